@@ -1,0 +1,244 @@
+using System;
+using System.Drawing;
+using GTA;
+using GTA.Math;
+using GTA.Native;
+using GTA.UI;
+using SoltaRex.Properties;
+
+namespace SoltaRex.UI
+{
+	/// <summary>
+	/// HUD with two boxes at the bottom left inside the safe zone: wind speed with a direction
+	/// arrow and the road gradient.
+	/// </summary>
+	public class EnvironmentHUD: InteractiveContainerElement
+	{
+
+        TextElement _windSpeed;
+        TextElement _windSpeedUnits;
+        TextElement _windSpeedLabel;
+        TextElement _currentSlope;
+        TextElement _currentSlopeUnits;
+        TextElement _currentSlopeLabel;
+        CustomSprite _windSockIcon; 
+        
+        public EnvironmentHUD(SizeF scale)
+        {
+            Centered = false;
+
+            SizeF containerSize = new SizeF(
+                Size.Width * scale.Width,
+                Size.Height * scale.Height);
+
+
+            InteractiveContainerElement container = new InteractiveContainerElement();
+            // GET_SAFE_ZONE_SIZE gives the usable fraction of the screen. For example 0.9 gives an
+            // offset of 0.05 on each side, so the HUD starts 5% in from the left.
+            float hudOffsetX = (1 - Function.Call<float>(Hash.GET_SAFE_ZONE_SIZE)) / 2; //calc position inside the HUD safe zone
+            // The vertical position reuses the horizontal margin. With an offset of 0.05 the
+            // container top sits at 0.825 - 0.05 = 0.775 of the screen height.
+            container.Position = new PointF(Size.Width * hudOffsetX, Size.Height * 0.825f - Size.Height * hudOffsetX);
+            container.Size = containerSize;
+            container.Centered = false;
+
+
+
+            InteractiveContainerElement subContainer1 = new InteractiveContainerElement(
+                PointF.Empty, 
+                new SizeF(container.Size.Width * 0.28f, container.Size.Height * 0.24f), 
+                Color.Transparent );
+            // The wind box sits in the right 28% of the container, near its bottom (71.5% down).
+            // The slope box sits above it at the top.
+            subContainer1.Position = new PointF(container.Size.Width * 0.72f, container.Size.Height * 0.715f);
+            subContainer1.Centered = false;
+
+            InteractiveContainerElement subContainer2 = new InteractiveContainerElement(
+                PointF.Empty,
+                new SizeF(container.Size.Width * 0.28f, container.Size.Height * 0.24f), 
+                Color.Transparent);
+            subContainer2.Position = new PointF(container.Size.Width * 0.72f, 0);
+            subContainer2.Centered = false;
+
+
+            _windSpeed = new GTA.UI.TextElement(
+                "",
+                new PointF(subContainer1.Size.Width * 0.64f, subContainer1.Size.Height * 0.24f),
+                0.6f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true, 
+                true
+            );  
+
+            _currentSlope = new GTA.UI.TextElement(
+                "",
+                new PointF(subContainer2.Size.Width * 0.80f , subContainer2.Size.Height * 0.2f),
+                0.6f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true,
+                true
+            );
+
+            _windSpeedUnits = new GTA.UI.TextElement(
+                "",
+                new PointF(subContainer1.Size.Width, subContainer1.Size.Height * 0.62f),
+                0.25f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true,
+                true
+            );
+
+            _currentSlopeUnits = new GTA.UI.TextElement(
+                "%",
+                new PointF(subContainer2.Size.Width, subContainer2.Size.Height * 0.50f),
+                0.3f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true,
+                true
+            );
+            // Units, label and arrow stay hidden until the first value arrives, so no bare "%" or
+            // label shows before there is data.
+            _currentSlopeUnits.Enabled = false;
+
+            _windSpeedLabel = new GTA.UI.TextElement(
+                Strings.Wind.Format(),
+                new PointF(subContainer1.Size.Width * 0.64f, subContainer1.Size.Height * 0f),
+                0.2f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true,
+                true
+            );
+            _windSpeedLabel.Enabled = false;
+
+            _currentSlopeLabel = new GTA.UI.TextElement(
+                "",
+                new PointF(subContainer2.Size.Width, subContainer2.Size.Height * 0f),
+                0.2f * Config.LanguageFontAdjust,
+                Color.White,
+                Config.HUDMagnitudesFont,
+                GTA.UI.Alignment.Right,
+                true,
+                true
+            );
+
+            _windSockIcon = new CustomSprite(
+                @"Scripts\mod_textures\wind_arrow.png",
+                new SizeF(16,16),
+                new PointF(subContainer1.Size.Width *0.65f, subContainer1.Size.Height * 0f),
+                Color.FromArgb(255, 255, 255, 255) //we always use white, modification for color will be done by blending parameter
+            );
+            _windSockIcon.Enabled = false;
+
+
+            subContainer1.Items.Add(_windSpeed);
+            subContainer1.Items.Add(_windSpeedUnits);
+            subContainer1.Items.Add(_windSpeedLabel);
+
+            subContainer2.Items.Add(_currentSlope);
+            subContainer2.Items.Add(_currentSlopeUnits);
+            subContainer2.Items.Add(_currentSlopeLabel);
+
+            // The arrow is added last so it draws over the wind texts.
+            subContainer1.Items.Add(_windSockIcon);
+            
+            container.Items.Add(subContainer1);
+            container.Items.Add(subContainer2);
+
+            this.Items.Add(container);
+        }
+
+        /// <summary>
+        /// The arrow's Enabled flag follows visibility because the sprite's drawing is controlled
+        /// by that flag.
+        /// </summary>
+        override public bool Visible
+        {
+            get { return base.Visible; }
+            set 
+            {
+                _windSockIcon.Enabled = value;
+                base.Visible = value;
+            }
+        }
+
+        /// <summary>
+        /// Takes the slope as a fraction, for example 0.045 for 4.5%. The value is truncated toward
+        /// zero, so 0.045 shows "4" and -0.009 shows "0" with the flat label.
+        /// </summary>
+        public float Slope {
+            set {
+                float percentageSlope = value * 100;
+                _currentSlope.Caption = ((Int32)percentageSlope).ToString();
+
+                if ((Int32)percentageSlope > 0)
+                {
+                    _currentSlopeLabel.Caption = Strings.Uphill.Format();
+                }
+                else if ((Int32)percentageSlope < 0)
+                {
+                    _currentSlopeLabel.Caption = Strings.Downhill.Format();
+                }
+                else
+                {
+                    _currentSlopeLabel.Caption = Strings.Flat.Format();
+                }
+
+                // Color bands on the truncated percent: 3 to 5 orange, 6 to 11 orange-red, 12 and
+                // above dark red, everything else white. Descents stay white.
+                if ((Int32)percentageSlope >= 3 && (Int32)percentageSlope < 6)
+                    _currentSlope.Color = Color.Orange;
+                else if ((Int32)percentageSlope >= 6 && (Int32)percentageSlope < 12)
+                    _currentSlope.Color = Color.OrangeRed;
+                else if ((Int32)percentageSlope >= 12)
+                    _currentSlope.Color = Color.DarkRed;
+                else
+                    _currentSlope.Color = Color.White;
+                _currentSlopeUnits.Enabled = true;
+            } 
+        }
+
+        /// <summary>
+        /// Takes speed in km/h. In imperial mode it converts to mph, for example 20 km/h gives
+        /// 12.43, which rounds to "12".
+        /// </summary>
+        public float WindSpeed { set { 
+                if (Config.Imperial)
+                {
+                    float windSpeedMilesHour = 0.621371f * value;
+                    _windSpeed.Caption = ((Int32)Math.Round(windSpeedMilesHour)).ToString();
+                    _windSpeedUnits.Caption = "Mph"; 
+                }
+                else
+                {
+                    _windSpeed.Caption = ((Int32)Math.Round(value)).ToString();
+                    _windSpeedUnits.Caption = "Kph"; 
+                } 
+                _windSpeedUnits.Enabled = true;
+                _windSpeedLabel.Enabled = true;
+            } 
+        }
+        
+        /// <summary>
+        /// Takes the direction in radians and rotates the arrow sprite in degrees.
+        /// </summary>
+        public float WindDirection { set { _windSockIcon.Rotation = (float)Utils.RadToDeg(value); } }
+        
+        
+        public void Update()
+        {
+            this.Draw();
+        }
+
+    }
+
+}
