@@ -586,13 +586,13 @@ namespace SoltaRex
             // system locale.
             CultureInfo.CurrentCulture = new CultureInfo("", false);
 
-            // All four folders hang off the user's Documents folder. Each path ends in a backslash
+            // All four folders hang off the user's Documents folder. Each path ends in a slash
             // because later code builds file names by plain concatenation.
-            UserDataPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\Rockstar Games\GTA V\";
-            UserSettingsPath = UserDataPath + @"ModSettings\";
-            UserActivitiesPath = UserDataPath + @"Activities\";
-            UserWorkoutsPath = UserDataPath + @"Workouts\";
-            UserLogsPath = UserDataPath + @"Logs\";
+            UserDataPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"/Rockstar Games/GTA V/";
+            UserSettingsPath = UserDataPath + @"ModSettings/";
+            UserActivitiesPath = UserDataPath + @"Activities/";
+            UserWorkoutsPath = UserDataPath + @"Workouts/";
+            UserLogsPath = UserDataPath + @"Logs/";
 
             /* Create Folders */
             if (!Directory.Exists(UserSettingsPath))
@@ -756,9 +756,9 @@ namespace SoltaRex
             if (_settings.GetValue<bool>("main", "DebugWindow", false)){Debug.Show();} else {Debug.Hide();}
             // Pushes waypoint defaults and the settings folder into Course as static state, once
             // at load time.
-            Course.DefaultWaypointColor = _settings.GetValue<string>("main", "WayPointDefaultColor", DEFAULT_WPT_COLOR);
-            Course.DefaultWaypointRadius = _settings.GetValue<float>("main", "WayPointDefaultRadius", DEFAULT_WPT_RADIUS);
-            Course.DefaultUserSettingsPath = UserSettingsPath;
+            Courses.Course.DefaultWaypointColor = _settings.GetValue<string>("main", "WayPointDefaultColor", DEFAULT_WPT_COLOR);
+            Courses.Course.DefaultWaypointRadius = _settings.GetValue<float>("main", "WayPointDefaultRadius", DEFAULT_WPT_RADIUS);
+            Courses.Course.DefaultUserSettingsPath = UserSettingsPath;
         }
 
         public static float FineSteeringValue { get { return _settings.GetValue<float>("main", "FineSteeringValue", DEFAULT_FINE_STEERING); } }

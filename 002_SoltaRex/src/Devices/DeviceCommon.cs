@@ -1,4 +1,4 @@
-using static SoltaRex.Main;
+using static SoltaRex.SoltaRexScript;
 
 namespace SoltaRex.Devices
 {

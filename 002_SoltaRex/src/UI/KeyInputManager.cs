@@ -1,4 +1,4 @@
-using BLEReceiver;
+using BLE_Receiver;
 using GTA;
 using System;
 using System.Collections.Concurrent;

@@ -1,0 +1,283 @@
+// Stand-in for the Garmin FIT SDK (Dynastream.Fit): the profile messages and types SoltaRex uses, with field
+// numbers, base types, scales and subfields as the public FIT profile defines them.
+using System;
+
+namespace Dynastream.Fit
+{
+    /// <summary>FIT file type (file_id.type).</summary>
+    public enum File : byte
+    {
+        Device = 1,
+        Settings = 2,
+        Sport = 3,
+        Activity = 4,
+        Workout = 5,
+        Course = 6
+    }
+
+    /// <summary>FIT sport.</summary>
+    public enum Sport : byte
+    {
+        Generic = 0,
+        Running = 1,
+        Cycling = 2,
+        Transition = 3,
+        FitnessEquipment = 4,
+        Swimming = 5,
+        Training = 10,
+        Walking = 11,
+        Hiking = 17
+    }
+
+    /// <summary>Where a device's data comes from (device_info.source_type).</summary>
+    public enum SourceType : byte
+    {
+        Ant = 0,
+        Antplus = 1,
+        Bluetooth = 2,
+        BluetoothLowEnergy = 3,
+        Wifi = 4,
+        Local = 5
+    }
+
+    /// <summary>How a workout step ends (workout_step.duration_type).</summary>
+    public enum WktStepDuration : byte
+    {
+        Time = 0,
+        Distance = 1,
+        HrLessThan = 2,
+        HrGreaterThan = 3,
+        Calories = 4,
+        Open = 5,
+        RepeatUntilStepsCmplt = 6,
+        RepeatUntilTime = 7,
+        RepeatUntilDistance = 8,
+        RepeatUntilCalories = 9,
+        RepeatUntilHrLessThan = 10,
+        RepeatUntilHrGreaterThan = 11,
+        RepeatUntilPowerLessThan = 12,
+        RepeatUntilPowerGreaterThan = 13,
+        PowerLessThan = 14,
+        PowerGreaterThan = 15,
+        RepetitionTime = 28,
+        Reps = 29
+    }
+
+    /// <summary>What a workout step targets (workout_step.target_type).</summary>
+    public enum WktStepTarget : byte
+    {
+        Speed = 0,
+        HeartRate = 1,
+        Open = 2,
+        Cadence = 3,
+        Power = 4,
+        Grade = 5,
+        Resistance = 6
+    }
+
+    /// <summary>Workout step intensity.</summary>
+    public enum Intensity : byte
+    {
+        Active = 0,
+        Rest = 1,
+        Warmup = 2,
+        Cooldown = 3,
+        Recovery = 4,
+        Interval = 5,
+        Other = 6
+    }
+
+    /// <summary>file_id (message 0).</summary>
+    public class FileIdMesg : Mesg
+    {
+        /// <summary>Creates an empty file_id message.</summary>
+        public FileIdMesg() : base("FileId", 0)
+        {
+        }
+
+        /// <summary>Sets type (field 0).</summary>
+        public void SetType(File? type) => Set(0, 0x00, (double?)type);
+
+        /// <summary>Sets manufacturer (field 1).</summary>
+        public void SetManufacturer(ushort? manufacturer) => Set(1, 0x84, manufacturer);
+
+        /// <summary>Sets product (field 2).</summary>
+        public void SetProduct(ushort? product) => Set(2, 0x84, product);
+
+        /// <summary>Sets serial_number (field 3).</summary>
+        public void SetSerialNumber(uint? serialNumber) => Set(3, 0x8C, serialNumber);
+
+        /// <summary>Sets time_created (field 4).</summary>
+        public void SetTimeCreated(DateTime timeCreated) => Set(4, 0x86, timeCreated?.GetTimeStamp());
+    }
+
+    /// <summary>device_info (message 23).</summary>
+    public class DeviceInfoMesg : Mesg
+    {
+        /// <summary>Creates an empty device_info message.</summary>
+        public DeviceInfoMesg() : base("DeviceInfo", 23)
+        {
+        }
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>Sets device_index (field 0).</summary>
+        public void SetDeviceIndex(byte? deviceIndex) => Set(0, 0x02, deviceIndex);
+
+        /// <summary>Sets device_type (field 1).</summary>
+        public void SetDeviceType(byte? deviceType) => Set(1, 0x02, deviceType);
+
+        /// <summary>Sets manufacturer (field 2).</summary>
+        public void SetManufacturer(ushort? manufacturer) => Set(2, 0x84, manufacturer);
+
+        /// <summary>Sets serial_number (field 3).</summary>
+        public void SetSerialNumber(uint? serialNumber) => Set(3, 0x8C, serialNumber);
+
+        /// <summary>Sets product (field 4).</summary>
+        public void SetProduct(ushort? product) => Set(4, 0x84, product);
+
+        /// <summary>Sets software_version (field 5, scale 100).</summary>
+        public void SetSoftwareVersion(float? softwareVersion) => Set(5, 0x84, softwareVersion, 100);
+
+        /// <summary>Sets source_type (field 25).</summary>
+        public void SetSourceType(SourceType? sourceType) => Set(25, 0x00, (double?)sourceType);
+
+        /// <summary>Sets product_name (field 27).</summary>
+        public void SetProductName(string productName) => SetString(27, productName);
+    }
+
+    /// <summary>record (message 20).</summary>
+    public class RecordMesg : Mesg
+    {
+        /// <summary>Creates an empty record message.</summary>
+        public RecordMesg() : base("Record", 20)
+        {
+        }
+
+        /// <summary>timestamp (field 253).</summary>
+        public DateTime GetTimestamp() => Get(253) is double t ? new DateTime((uint)t) : null;
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>position_lat in semicircles (field 0).</summary>
+        public int? GetPositionLat() => (int?)Get(0);
+
+        /// <summary>Sets position_lat in semicircles (field 0).</summary>
+        public void SetPositionLat(int? positionLat) => Set(0, 0x85, positionLat);
+
+        /// <summary>position_long in semicircles (field 1).</summary>
+        public int? GetPositionLong() => (int?)Get(1);
+
+        /// <summary>Sets position_long in semicircles (field 1).</summary>
+        public void SetPositionLong(int? positionLong) => Set(1, 0x85, positionLong);
+
+        /// <summary>altitude in m (field 2, scale 5, offset 500), else enhanced_altitude (field 78).</summary>
+        public float? GetAltitude() => Get(2, 5, 500) ?? Get(78, 5, 500);
+
+        /// <summary>Sets altitude in m (field 2).</summary>
+        public void SetAltitude(float? altitude) => Set(2, 0x84, altitude, 5, 500);
+
+        /// <summary>distance in m (field 5, scale 100).</summary>
+        public float? GetDistance() => Get(5, 100, 0);
+
+        /// <summary>Sets distance in m (field 5).</summary>
+        public void SetDistance(float? distance) => Set(5, 0x86, distance, 100);
+
+        /// <summary>speed in m/s (field 6, scale 1000).</summary>
+        public float? GetSpeed() => Get(6, 1000, 0);
+
+        /// <summary>Sets speed in m/s (field 6).</summary>
+        public void SetSpeed(float? speed) => Set(6, 0x84, speed, 1000);
+
+        /// <summary>power in W (field 7).</summary>
+        public ushort? GetPower() => (ushort?)Get(7);
+
+        /// <summary>Sets power in W (field 7).</summary>
+        public void SetPower(ushort? power) => Set(7, 0x84, power);
+
+        /// <summary>cadence in rpm (field 4).</summary>
+        public byte? GetCadence() => (byte?)Get(4);
+
+        /// <summary>Sets cadence in rpm (field 4).</summary>
+        public void SetCadence(byte? cadence) => Set(4, 0x02, cadence);
+
+        /// <summary>heart_rate in bpm (field 3).</summary>
+        public byte? GetHeartRate() => (byte?)Get(3);
+
+        /// <summary>Sets heart_rate in bpm (field 3).</summary>
+        public void SetHeartRate(byte? heartRate) => Set(3, 0x02, heartRate);
+    }
+
+    /// <summary>workout (message 26).</summary>
+    public class WorkoutMesg : Mesg
+    {
+        /// <summary>Creates an empty workout message.</summary>
+        public WorkoutMesg() : base("Workout", 26)
+        {
+        }
+
+        /// <summary>wkt_name (field 8).</summary>
+        public string GetWktNameAsString() => GetString(8);
+
+        /// <summary>sport (field 4).</summary>
+        public Sport? GetSport() => (Sport?)Get(4);
+    }
+
+    /// <summary>workout_step (message 27).</summary>
+    public class WorkoutStepMesg : Mesg
+    {
+        /// <summary>Creates an empty workout_step message.</summary>
+        public WorkoutStepMesg() : base("WorkoutStep", 27)
+        {
+        }
+
+        /// <summary>wkt_step_name (field 0).</summary>
+        public string GetWktStepNameAsString() => GetString(0);
+
+        /// <summary>duration_type (field 1).</summary>
+        public WktStepDuration? GetDurationType() => (WktStepDuration?)Get(1);
+
+        /// <summary>duration_value (field 2), raw: ms, cm, a step index, ... by duration_type.</summary>
+        public uint? GetDurationValue() => (uint?)Get(2);
+
+        /// <summary>duration_time in s (scale 1000), when duration_type is Time or RepetitionTime.</summary>
+        public float? GetDurationTime() => DurationIs(WktStepDuration.Time, WktStepDuration.RepetitionTime) ? Get(2, 1000, 0) : null;
+
+        /// <summary>duration_distance in m (scale 100), when duration_type is Distance.</summary>
+        public float? GetDurationDistance() => DurationIs(WktStepDuration.Distance) ? Get(2, 100, 0) : null;
+
+        /// <summary>duration_reps, when duration_type is Reps.</summary>
+        public uint? GetDurationReps() => DurationIs(WktStepDuration.Reps) ? GetDurationValue() : null;
+
+        /// <summary>target_type (field 3).</summary>
+        public WktStepTarget? GetTargetType() => (WktStepTarget?)Get(3);
+
+        /// <summary>target_value (field 4), raw: a zone, or the repeat count of a repeat step.</summary>
+        public uint? GetTargetValue() => (uint?)Get(4);
+
+        /// <summary>target_power_zone, when target_type is Power.</summary>
+        public uint? GetTargetPowerZone() => GetTargetType() == WktStepTarget.Power ? GetTargetValue() : null;
+
+        /// <summary>custom_target_value_low (field 5), raw.</summary>
+        public uint? GetCustomTargetValueLow() => (uint?)Get(5);
+
+        /// <summary>custom_target_value_high (field 6), raw.</summary>
+        public uint? GetCustomTargetValueHigh() => (uint?)Get(6);
+
+        /// <summary>custom_target_power_low (% FTP up to 1000, else W + 1000), when target_type is Power.</summary>
+        public uint? GetCustomTargetPowerLow() => GetTargetType() == WktStepTarget.Power ? GetCustomTargetValueLow() : null;
+
+        /// <summary>custom_target_power_high (% FTP up to 1000, else W + 1000), when target_type is Power.</summary>
+        public uint? GetCustomTargetPowerHigh() => GetTargetType() == WktStepTarget.Power ? GetCustomTargetValueHigh() : null;
+
+        /// <summary>intensity (field 7).</summary>
+        public Intensity? GetIntensity() => (Intensity?)Get(7);
+
+        /// <summary>notes (field 8).</summary>
+        public string GetNotesAsString() => GetString(8);
+
+        bool DurationIs(params WktStepDuration[] types) => GetDurationType() is WktStepDuration d && Array.IndexOf(types, d) >= 0;
+    }
+}
