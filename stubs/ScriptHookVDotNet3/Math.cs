@@ -55,6 +55,7 @@ namespace GTA.Math
         public float Length() => (float)System.Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3 Normalized => Length() == 0 ? Zero : this / Length();
         public float DistanceTo(Vector3 v) => (v - this).Length();
+        public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
         /// <summary>Game heading in degrees: 0 is +Y, 90 is -X.</summary>
         public float ToHeading() => Heading(X, Y);

@@ -12,7 +12,7 @@ namespace SoltaRex.Tests
         [Fact]
         public void StartWritesTheSettingsAndALog()
         {
-            new SoltaRexScript();
+            Assert.NotNull(TestGame.Script);
 
             string text = File.ReadAllText(Config.UserSettingsPath + "SoltaRexConfig.ini");
             Assert.Contains("ConfigVersion=117", text);
