@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using SoltaRex.Workouts;
 
-namespace SoltaRex
+namespace SoltaRex.Network
 {
     /// <summary>
     /// A computer rider that drives its own bike toward the course waypoints. Local bots compute
@@ -52,8 +52,17 @@ namespace SoltaRex
         public bool ShowName = true;
 
         public Workout Workout;
-        public ushort FTP;
-        public float Weight;
+        internal override ushort FTP { get; }
+        internal override float Weight { get; }
+        /// <summary>
+        /// Id source for bots made while offline: it counts down from 0, so their ids never meet the
+        /// positive ids of players and networked peds.
+        /// </summary>
+        internal static int StaticId;
+        /// <summary>
+        /// A local bot whose figures are sent to the other clients.
+        /// </summary>
+        internal bool IsNetworkSync { get; set; }
 
 
         protected Config.Bicycle _bicycle;
@@ -64,6 +73,8 @@ namespace SoltaRex
         private int _navmeshFails ;
 
         private TextElement _nameTag;
+        private string _name;
+        private float _distance;
         private VirtualTrainer _virtualTrainer;
         /// <summary>
         /// Stamina in joules: FTP watts sustained for STAMINA_HOURS, so 200 W gives 720000.
@@ -138,14 +149,21 @@ namespace SoltaRex
         /// <summary>
         /// Zero _maxEnergy would divide by zero; the constructor keeps it at least 3600 times FTP.
         /// </summary>
-        public byte EnergyPct { get { return (byte)((float)_energy / (float)_maxEnergy * 100.0f); } }
+        internal override byte EnergyPct { get { return (byte)((float)_energy / (float)_maxEnergy * 100.0f); } }
 
         /// <summary>
         /// Uses the trainer's power, so a retired bot reports 0.
         /// </summary>
-        public float WattPerKg { get { return _virtualTrainer.Power / Weight; } }
-        public float Speed { get { return _botVehicle.Speed; } }
-        public byte Cadence { 
+        internal override float WattPerKg { get { return _virtualTrainer.Power / Weight; } }
+        internal override float Speed { get { return _botVehicle.Speed; } }
+        internal override string Name => _name;
+        internal override ushort Power => _virtualTrainer.Power;
+        /// <summary>
+        /// Meters ridden since the bot was made.
+        /// </summary>
+        internal override float Distance => _distance;
+        internal override System.Drawing.Color Color => GetColor();
+        internal override byte Cadence { 
             get { if (_virtualTrainer != null) 
                         return _virtualTrainer.Cadence;
                     return 0;
@@ -158,9 +176,9 @@ namespace SoltaRex
         /// When ftp is 0 a random FTP in [100, 399] is drawn. createPedAndBicycle must run before
         /// Heading is set, since it creates _botVehicle.
         /// </summary>
-        public Bot(long id, Config.Bicycle bike, int pedModelHash, Vector3 position, float Heading, float weight, Courses.Course course, BotType type = BotType.BOT_COMPANION, bool local = true, ushort ftp = 0) : base(id, course)
+        public Bot(int id, Config.Bicycle bike, int pedModelHash, Vector3 position, float Heading, float weight, Courses.Course course, BotType type = BotType.BOT_COMPANION, bool local = true, ushort ftp = 0) : base(id, course)
         {
-            _virtualTrainer = new VirtualTrainer();
+            _virtualTrainer = new VirtualTrainer(new VirtualGearBox(""));
             if (ftp == 0)
             {
                 FTP = (ushort)random.Next(100, 400);
@@ -245,7 +263,7 @@ namespace SoltaRex
 
                     }
                     // Signed: positive means behind the player, negative means ahead.
-                    float dist = DistanceToPlayer(player);
+                    float dist = DistanceToPosition(player.Position, player.Heading);
 
                     // Bots further than 1500 units from the player retire, and then stop updating.
                     if (dist > 1500)
@@ -503,6 +521,7 @@ namespace SoltaRex
                     ApplyPower(_currentPower, userCadence);
 
                     _distanceTraveledSinceDestinationChange += _lastBotSpeed * ((float)(timeDelta)/1000.0f);
+                    _distance += _lastBotSpeed * ((float)(timeDelta)/1000.0f);
 
                     // A bot counts as stuck once it has gone more than 20% past the route
                     // distance, or more than 10 s worth of travel at its speed, whichever is
@@ -662,12 +681,12 @@ namespace SoltaRex
                 // Local bots always get a random ped; a given model is used only for remote bots.
                 if (IsLocal || pedModel == null)
                 {
-                    AssignPed(_botVehicle.CreateRandomPedOnSeat(VehicleSeat.Driver));
+                    Ped = _botVehicle.CreateRandomPedOnSeat(VehicleSeat.Driver);
                 }
                 else
                 {
                     while (!pedModel.IsLoaded) Script.Yield();
-                    AssignPed(_botVehicle.CreatePedOnSeat(VehicleSeat.Driver, pedModel));
+                    Ped = _botVehicle.CreatePedOnSeat(VehicleSeat.Driver, pedModel);
                     pedModel.MarkAsNoLongerNeeded();
                 }
 
@@ -675,14 +694,14 @@ namespace SoltaRex
                 {
                     if (Ped.Gender == Gender.Female)
                     {
-                        Name = BotNamesFemale[random.Next(BotNamesFemale.Length)];
+                        _name = BotNamesFemale[random.Next(BotNamesFemale.Length)];
                     }
                     else
                     {
-                        Name = BotNamesMale[random.Next(BotNamesMale.Length)];
+                        _name = BotNamesMale[random.Next(BotNamesMale.Length)];
                     }
 
-                    Name += " " + BotLastNames[_botType][random.Next(BotLastNames[_botType].Length)];
+                    _name += " " + BotLastNames[_botType][random.Next(BotLastNames[_botType].Length)];
                 }
                 _blip = _botVehicle.AddBlip();
                 _blip.Name = "Bot: " + Name;
@@ -693,7 +712,7 @@ namespace SoltaRex
         }
         public void ChangeName(string newName)
         {
-            Name = newName;
+            _name = newName;
             _blip.Name = "Bot: " + Name;
             _nameTag = new TextElement(Name ?? "", new PointF(0, 0), 1.0f, BotNameColors[_botType], Config.NameTagFont, Alignment.Center, false, true);
         }
@@ -725,18 +744,13 @@ namespace SoltaRex
         /// </summary>
         public void SetParametersFromMessage(GTBikeNetworkMessages.BotSyncMessage botm)
         {
-            AbsoluteVisitedWaypointCount = botm.AbsoluteCourseWayPointIndex;
-
-            if (botm.Retired == true && Retired == false)
-            {
-                retire();
-            }
+            AbsoluteVisitedWaypointCount = botm.CourseAbsoluteCurrentWaypointIndex;
 
             // EnergyPct is 0..100 and is scaled back to this bot's own maximum.
             _energy = (long)((botm.EnergyPct/100.0f) * _maxEnergy);
-            _currentPower = (ushort) (botm.WattPerKg * Weight );
+            _currentPower = botm.Power;
             ConstantSpeed = true;
-            ConstantSpeedValue = botm.Speed;
+            ConstantSpeedValue = botm.Speed / 10f;
             _virtualTrainer.Cadence = botm.Cadence;
             
             Vector3 pos = new Vector3();
@@ -745,11 +759,10 @@ namespace SoltaRex
             // Only X and Y are synced; height comes from the local ground.
             World.GetGroundHeight(pos, out pos.Z, GetGroundHeightMode.Normal);
 
-            float dist = DistanceToPosition(pos, botm.Heading);
+            float dist = DistanceToPosition(pos, _botVehicle.Heading);
             if (Math.Abs(dist) > 15)
             {
                 _botVehicle.Position = pos;
-                _botVehicle.Heading = botm.Heading;
             }
             else if (dist > 5)
             {
@@ -856,6 +869,29 @@ namespace SoltaRex
         public System.Drawing.Color GetColor()
         {
             return BotNameColors[_botType];
+        }
+        public static System.Drawing.Color GetColorForType(BotType type)
+        {
+            return BotNameColors[type];
+        }
+        public static BlipColor GetBlipColorForType(BotType type)
+        {
+            return BotBlipColors[type];
+        }
+
+        /// <summary>
+        /// Signed distance to the player along the course; positive means behind.
+        /// </summary>
+        internal override float DistanceToPlayer()
+        {
+            return DistanceToPosition(Game.Player.Character.Position, Game.Player.Character.Heading);
+        }
+
+        /// <summary>
+        /// The name tag is drawn by Update(userWpKg, userCadence, player), so nothing is drawn here.
+        /// </summary>
+        internal override void Update(Vector3 playerPosition)
+        {
         }
         
     }

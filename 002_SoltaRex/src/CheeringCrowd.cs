@@ -170,7 +170,7 @@ namespace SoltaRex
                     {
                         // The clear zone scales with speed, so at 10 m/s a fan closer than 20
                         // units runs to a point 5 units from the rider on its own side.
-                        if (World.GetDistance(fan.ThePed.Position, playerPed.Position) < playerPed.CurrentVehicle.Speed * 2)
+                        if (World.GetDistance(fan.ThePed.Position, playerPed.Position) < (playerPed.CurrentVehicle?.Speed ?? 0) * 2)
                         {
                             fan.ThePed.Task.ClearAll();
                             Vector3 newPosition = playerPed.Position + (fan.ThePed.Position - playerPed.Position).Normalized * 5;

@@ -33,6 +33,8 @@ namespace SoltaRex
         private const string DEFAULT_WORKOUT_LIBRARY_URL = DEFAULT_BASE_URL + "/workouts/";
         private const string DEFAULT_VERSION_FILE_URL = DEFAULT_BASE_URL + "/LastSoftwareVersions.txt";
         private const string DEFAULT_MULTIPLAYER_SERVER_URL = "multiplayer.ridemod.example:4499";
+        private const string DEFAULT_STRAVA_URL = "https://www.strava.com";
+        private const string DEFAULT_TELEMETRY_URL = "https://telemetry.example/api/LogTelemetryData";
         private const string DEFAULT_BIKE = "Road";
         private const string DEFAULT_PED = "Michael";
         public const float DEFAULT_SLOPE_SCALE = 0.5f;
@@ -349,6 +351,33 @@ namespace SoltaRex
 		public static string WorkoutLibraryURL
         {
             get { return WebUtility.UrlDecode(_settings.GetValue<string>("network", "WorkoutLibraryURL", DEFAULT_WORKOUT_LIBRARY_URL)); }
+        }
+        public static string StravaURL
+        {
+            get { return WebUtility.UrlDecode(_settings.GetValue<string>("network", "StravaURL", DEFAULT_STRAVA_URL)); }
+        }
+        public static string TelemetryURL
+        {
+            get { return WebUtility.UrlDecode(_settings.GetValue<string>("network", "TelemetryURL", DEFAULT_TELEMETRY_URL)); }
+        }
+        /// <summary>
+        /// The linked Strava account's tokens, kept in [strava]; empty when no account is linked.
+        /// </summary>
+        public static string StravaAccessToken { get { return _settings.GetValue<string>("strava", "AccessToken", ""); } }
+        public static string StravaRefreshToken { get { return _settings.GetValue<string>("strava", "RefreshToken", ""); } }
+        /// <summary>
+        /// Unix time, in seconds, at which the access token expires.
+        /// </summary>
+        public static long StravaTokenExpiresAt { get { return _settings.GetValue<long>("strava", "ExpiresAt", 0); } }
+        /// <summary>
+        /// Keeps the tokens of the linked Strava account.
+        /// </summary>
+        public static void SetStravaTokens(string accessToken, string refreshToken, long expiresAt)
+        {
+            _settings.SetValue("strava", "AccessToken", accessToken);
+            _settings.SetValue("strava", "RefreshToken", refreshToken);
+            _settings.SetValue("strava", "ExpiresAt", expiresAt);
+            _settings.Save();
         }
         public static string VersionFileURL
         {
@@ -674,6 +703,8 @@ namespace SoltaRex
                 _settings.SetValue("network", "CourseLibraryURL", WebUtility.UrlEncode(DEFAULT_COURSE_LIBRARY_URL));
                 _settings.SetValue("network", "MultiplayerServerURL", DEFAULT_MULTIPLAYER_SERVER_URL);
                 _settings.SetValue("network", "WorkoutLibraryURL", WebUtility.UrlEncode(DEFAULT_WORKOUT_LIBRARY_URL));
+                _settings.SetValue("network", "StravaURL", WebUtility.UrlEncode(DEFAULT_STRAVA_URL));
+                _settings.SetValue("network", "TelemetryURL", WebUtility.UrlEncode(DEFAULT_TELEMETRY_URL));
 
                 /* Devices values */
                 _settings.SetValue("devices", "Resistance", "Auto");
@@ -716,6 +747,7 @@ namespace SoltaRex
                 _settings.SetValue("keys", "BrakeReleaseKey", DEFAULT_BRAKE_RELEASE_KEY);
                 _settings.SetValue("keys", "ExtraBrakeKey", DEFAULT_EXTRA_BRAKE_KEY);
                 _settings.SetValue("keys", "SelectNextBikeKey", DEFAULT_SELECT_NEXT_BIKE_KEY);
+                _settings.SetValue("keys", "ChatKey", DEFAULT_CHAT_KEY);
 
                 // Runs after every default is written, so values found in the old file override
                 // the defaults. Keys the old file lacks keep their defaults.

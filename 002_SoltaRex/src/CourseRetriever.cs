@@ -338,13 +338,14 @@ namespace SoltaRex
 
             if (ci != null)
             {
-                FitActivityDecoder fitDecoder = new FitActivityDecoder(fileName);
+                FitActivityDecoder fitDecoder = new FitActivityDecoder();
+                fitDecoder.LoadFile(fileName);
                 CourseLib.CourseList[indexOfCourse].Distance = fitDecoder.TotalDistance / 1000.0f;
                 CourseLib.CourseList[indexOfCourse].ElevationGain = (int)fitDecoder.TotalElevationUp;
                 CourseLib.CourseList[indexOfCourse].ElevationLoss = (int)fitDecoder.TotalElevationDown;
                 CourseLib.CourseList[indexOfCourse].MaxElevation = (int)fitDecoder.MaxElevation;
                 SerializeCourseLibrary();
-                fitDecoder.GenerateImages(@"Scripts\mod_textures\gtavsatmap_700x900.png", localMapFileName(ci), localProfileFileName(ci));
+                fitDecoder.GenerateImages("Scripts/mod_textures/gtavsatmap_700x900.png", localMapFileName(ci), localProfileFileName(ci));
                 OnLoadImages?.Invoke(localMapFileName(ci), localProfileFileName(ci));
                 OnStatsUpdated?.Invoke(ci);
             }

@@ -18,7 +18,7 @@ namespace SoltaRex
         public bool Retired { get; protected set; }
 
         private Ped _ped;
-        protected Course _course;
+        protected Courses.Course _course;
         private Vector3 _position;
         public Ped Ped
         {
@@ -42,7 +42,7 @@ namespace SoltaRex
                 _position = value;
             }
         }
-        public Course Course
+        public Courses.Course Course
         {
             get
             {
@@ -78,7 +78,7 @@ namespace SoltaRex
         /// Starts at the course's current count, so the rider begins level with the player. course
         /// must not be null.
         /// </summary>
-        public Cyclist(long id, Course course)
+        public Cyclist(long id, Courses.Course course)
         {
             Id = id;
             Retired = false;
@@ -91,7 +91,7 @@ namespace SoltaRex
             Retired = false;
         }
 
-        public void SetCourse(Course course)
+        public void SetCourse(Courses.Course course)
         {
             _course = course;
         }

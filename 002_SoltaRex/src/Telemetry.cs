@@ -10,7 +10,6 @@ namespace SoltaRex
 {
     static class Telemetry
     {
-        private const string TELEMETRY_URL = "https://telemetry.example/api/LogTelemetryData";
         private const string API_KEY = "?code=YOUR_FUNCTION_KEY";
         private static bool uploadInProgress = false;
 
@@ -65,7 +64,7 @@ namespace SoltaRex
                 }
                 tdata.pcProcessorName = Utils.GetRegistryKeyValue(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString");
                 tdata.pcScreenResolution = Utils.GetScreenResolution();
-                tdata.isoCountryCode = Utils.GetRegionInfo().ThreeLetterISORegionName;
+                tdata.isoCountryCode = Utils.GetRegionInfo()?.ThreeLetterISORegionName;
                 tdata.modVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 tdata.osVersion = Utils.GetRegistryKeyValue(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber") +
                     "." + Utils.GetRegistryKeyValue(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber") +
@@ -78,28 +77,30 @@ namespace SoltaRex
 
         public static async void SendData(int distance, int time)
         {
-            var data = GetData(distance, time);
-            if (data != string.Empty && !uploadInProgress)
+            if (uploadInProgress)
+                return;
+            uploadInProgress = true;
+            try
             {
-                uploadInProgress = true;
-                var httpClient = new HttpClient();
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3
-                    | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                using (var httpContent = new StringContent(data, Encoding.UTF8, "application/json"))
+                var data = GetData(distance, time);
+                if (data != string.Empty)
                 {
-                    httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    try
+                    var httpClient = new HttpClient();
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+                    using (var httpContent = new StringContent(data, Encoding.UTF8, "application/json"))
                     {
-                        var res = await httpClient.PostAsync(TELEMETRY_URL + API_KEY, httpContent);
+                        httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                        var res = await httpClient.PostAsync(Config.TelemetryURL + API_KEY, httpContent);
                         LastTelemetryStatus = res.StatusCode.ToString();
                     }
-                    catch
-                    {
-                        LastTelemetryStatus = "HTTP Error";
-                    }
                 }
-                uploadInProgress = false;
             }
+            catch (Exception ex)
+            {
+                Log.Error("Telemetry not sent: " + ex.Message);
+                LastTelemetryStatus = "HTTP Error";
+            }
+            uploadInProgress = false;
         }
 
         private class TelemetryData

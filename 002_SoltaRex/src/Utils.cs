@@ -66,7 +66,7 @@ namespace SoltaRex
                 double lon1 = DegToRad(from.Y);
                 double d = distance / EARTH_RADIUS;
                 double lat2 = Math.Asin(Math.Sin(lat1) * Math.Cos(d) + Math.Cos(lat1) * Math.Sin(d) * Math.Cos(brng));
-                double lon2 = lon1 + Math.Atan2(Math.Sin(brng) * Math.Sin(d) * Math.Cos(lat1), Math.Cos(d) - Math.Sin(lat1) * Math.Sin(lat1));
+                double lon2 = lon1 + Math.Atan2(Math.Sin(brng) * Math.Sin(d) * Math.Cos(lat1), Math.Cos(d) - Math.Sin(lat1) * Math.Sin(lat2));
                 // Wraps the longitude into the range from -π to π.
                 lon2 = (lon2 + Math.PI) % (2 * Math.PI) - Math.PI;
                 PointF target = new PointF() { X = RadToDeg(lat2), Y = RadToDeg(lon2), };
@@ -293,10 +293,12 @@ namespace SoltaRex
         }
         public static RegionInfo GetRegionInfo()
         {
-            // Throws when the Geo key or the Nation value is missing; the result is null when no
+            // The result is null when the Geo key or the Nation value is missing, or when no
             // culture has that GeoId.
             var key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International\Geo");
-            string geoID = (string)key.GetValue("Nation");
+            string geoID = (string)key?.GetValue("Nation");
+            if (geoID == null)
+                return null;
             return CultureInfo.GetCultures(CultureTypes.SpecificCultures)
                 .Select(x => new RegionInfo(x.ToString()))
                 .FirstOrDefault(r => r.GeoId == Int32.Parse(geoID));

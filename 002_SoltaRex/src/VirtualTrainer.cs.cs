@@ -56,7 +56,11 @@ namespace SoltaRex
 
         public VirtualGearBox VirtualGearBox { get; private set; }
 
-        public VirtualTrainer()
+        /// <summary>
+        /// Takes over gearBox, or the player's Config.VirtualGears when none is given: a bot's
+        /// trainer brings a box of its own, so it does not take over the player's power function.
+        /// </summary>
+        public VirtualTrainer(VirtualGearBox gearBox = null)
         {
             Power = 0;
             Cadence = 0;
@@ -77,7 +81,7 @@ namespace SoltaRex
             _inertia = new InertiaValues();
             // The gearbox asks this trainer for the power needed at a given speed, so the delegate
             // must be set before any gear update.
-            VirtualGearBox = Config.VirtualGears;
+            VirtualGearBox = gearBox ?? Config.VirtualGears;
             VirtualGearBox.PowerCalculationFunction = PowerFromSpeed;
         }
 

@@ -43,6 +43,7 @@ namespace GTA.Native
         _UPDATE_MOUSE_CONTROLS = 11,
         GET_WIND_SPEED = 0xA8CF1CC0AFCD3F12,
         GET_WIND_DIRECTION = 0x1F400FEF721170DA,
+        GET_IS_TASK_ACTIVE = 0xB0760331C7AA4155,
     }
 
     /// <summary>An argument of a native call.</summary>
@@ -109,6 +110,9 @@ namespace GTA.Native
                     return null;
                 case Hash.IS_NAVMESH_LOADED_IN_AREA:
                     return true;
+                case Hash.GET_IS_TASK_ACTIVE:
+                    // 169 is the task that drives a vehicle (CTaskControlVehicle); a running DriveTo has it.
+                    return a[1].I == 169 && (StandIn.Find(a[0].I) as Ped)?.Task.Target != null;
                 case Hash.FIND_SPAWN_POINT_IN_DIRECTION:
                     Write(a[7], new Vector3(a[0].F, a[1].F, a[2].F) + new Vector3(a[3].F, a[4].F, a[5].F).Normalized * a[6].F);
                     return true;

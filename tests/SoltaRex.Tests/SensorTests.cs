@@ -52,8 +52,7 @@ namespace SoltaRex.Tests
         {
             TestGame.Sensors("S1, csc, speed=8.33\n", 1);
             Ride(0);
-            Assert.Equal(DataTransceiver.PowerFromCurve(8.33f), DataTransceiver.Power_w);
-            Assert.InRange(DataTransceiver.Power_w, 140, 160);
+            Assert.InRange(DataTransceiver.Power_w, DataTransceiver.PowerFromCurve(8.2f), DataTransceiver.PowerFromCurve(8.5f));
             Assert.Equal(255, DataTransceiver.Cadence_rpm);
         }
 

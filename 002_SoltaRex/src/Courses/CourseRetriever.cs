@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Widgets;
 namespace SoltaRex.Courses
 {
     class CourseRetriever
@@ -333,7 +332,7 @@ namespace SoltaRex.Courses
             var ciIdx = CourseLib.CourseList.IndexOf(cInfo);
             if (cInfo != null)
             {
-                SoltaRex.Utils.FitActivityDecoder fd = new SoltaRex.Utils.FitActivityDecoder();
+                SoltaRex.FitActivityDecoder fd = new SoltaRex.FitActivityDecoder();
                 fd.LoadFile(fileName);
                 if (fd.Ready)
                 {
@@ -347,7 +346,7 @@ namespace SoltaRex.Courses
                     // generation throws.
                     SerializeCourseLibrary();
 
-                    fd.GenerateImages(@"Scripts\mod_textures\gtavsatmap_700x900.png", localMapFileName(cInfo), localProfileFileName(cInfo));
+                    fd.GenerateImages("Scripts/mod_textures/gtavsatmap_700x900.png", localMapFileName(cInfo), localProfileFileName(cInfo));
                     cInfo.ImagesGenerated = true;
 
                     OnLoadImages?.Invoke(cInfo, localMapFileName(cInfo), localProfileFileName(cInfo));

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using GTA;
 using GTBikeNetworkMessages;
 using SoltaRex.Properties;
-using SoltaRex.Weathers;
 using RageCoop.Core;
 using GTA.UI;
 using System.Windows.Forms;

@@ -1,8 +1,6 @@
 using GTA;
 using GTA.Math;
 using GTA.UI;
-using SoltaRex.Courses;
-using SoltaRex.Weathers;
 using RageCoop.Client;
 using RageCoop.Client.Scripting;
 using System;
@@ -12,7 +10,6 @@ using System.Threading;
 using System.Windows.Forms;
 using static SoltaRex.SoltaRexScript;
 using static SoltaRex.Properties.Strings;
-using static SoltaRex.UI.MiniMap;
 using RageCoop.Core.Scripting;
 using GTBikeNetworkMessages;
 using SoltaRex.Network.Types;
@@ -20,6 +17,8 @@ using System.Reflection;
 
 namespace SoltaRex.Network
 {
+    using SoltaRex.Courses;
+
     internal static class Multiplayer
     {
         /// <summary>
@@ -95,6 +94,10 @@ namespace SoltaRex.Network
             API.RegisterCustomEventHandler(new BotSyncMessage().GetMessageHash(), BotSyncReceived);
             API.RegisterCustomEventHandler(new BotControlMessage().GetMessageHash(), BotControlReceived);
             API.RegisterCustomEventHandler(new PlayerStatsMessage().GetMessageHash(), PlayerStatsReceived);
+
+            Timer.Add("NETWORK_HIGHRATE_UPDATE", NETWORK_HIGHRATE_INTERVAL);
+            Timer.Add("NETWORK_LOWRATE_UPDATE", NETWORK_LOWRATE_INTERVAL);
+            Timer.Add("NETWORK_CONNECTION_RETRY", NETWORK_CONNECTION_RETRY_INTERVAL);
         }
 
         private static void UserMetricsReceived(CustomEventReceivedArgs obj)
@@ -352,7 +355,7 @@ namespace SoltaRex.Network
             LocalId = API.LocalPlayerID;
 
             // The message version is read from the DLL on disk, relative to the working directory.
-            Version version = AssemblyName.GetAssemblyName(@"Scripts\GTBikeNetworkMessages.dll").Version;
+            Version version = AssemblyName.GetAssemblyName("Scripts/GTBikeNetworkMessages.dll").Version;
 
             ClientFeaturesMessage cfm = new ClientFeaturesMessage
             {
@@ -371,7 +374,7 @@ namespace SoltaRex.Network
             // in case we already have a current course selected and we join midway
             API.SendCustomEvent(cfm.GetMessageHash(), cfm.ToCustomEventArgs());
             UserMetricsMessage m = GetUserMetricsMessageFromCurrentData();
-            API.SendCustomEvent(m.GetMessageHash(), m.ToCustomEventArgs());
+            if (m != null) API.SendCustomEvent(m.GetMessageHash(), m.ToCustomEventArgs());
 
             // Network updates for local bots are switched off on connection
             foreach (Bot b in BotGang.GetLocalBots())

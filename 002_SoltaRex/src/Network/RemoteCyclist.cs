@@ -55,7 +55,7 @@ namespace SoltaRex.Network
                 // Position reads from the ped instead.
                 if (Ped == null)
                 {
-                    Position = new Vector3(botSync.PositionX, botSync.PositionX, 0);
+                    Position = new Vector3(botSync.PositionX, botSync.PositionY, 0);
                 }
             }
         }

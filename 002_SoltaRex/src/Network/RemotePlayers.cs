@@ -4,10 +4,11 @@ using System.Linq;
 using GTA;
 using GTA.Math;
 using GTBikeNetworkMessages;
-using SoltaRex.Courses;
 
 namespace SoltaRex.Network
 {
+    using SoltaRex.Courses;
+
     public static class RemotePlayers
     {
         internal delegate void RankingViewUpdateEvent(Multiplayer.RemotePlayerEvent remoteEvent);
@@ -105,6 +106,8 @@ namespace SoltaRex.Network
             }
 
             CourseCyclistInfo localCourseInfo = CourseCyclists[courseId];
+            // The local rider's count is the course's, which the ranking compares with the others'.
+            localCourseInfo.Cyclists[userId].AbsoluteVisitedWaypointCount = currentCourse?.AbsoluteVisitedWaypointCount ?? 0;
             if (currentCourse != null && localCourseInfo.Cyclists[userId].Course != currentCourse)
             {
                 localCourseInfo.Cyclists[userId].SetCourse(currentCourse);
@@ -143,8 +146,9 @@ namespace SoltaRex.Network
                 CourseCyclists[courseId].Cyclists.Add(cyclistId, new RemoteCyclist(cyclistId));
             }
 
-            RemoteCyclist remoteBot = (RemoteCyclist)CourseCyclists[courseId].Cyclists[cyclistId];
-            if (currentCourse != null && courseId == currentCourse.Id && remoteBot.Course != currentCourse)
+            // Null for a local bot: its own messages come back from the server under its id.
+            RemoteCyclist remoteBot = CourseCyclists[courseId].Cyclists[cyclistId] as RemoteCyclist;
+            if (remoteBot != null && currentCourse != null && courseId == currentCourse.Id && remoteBot.Course != currentCourse)
             {
                 remoteBot.SetCourse(currentCourse);
             }
@@ -224,7 +228,7 @@ namespace SoltaRex.Network
                 return new List<int>();
             }
             // form a list with all cyclists sorted by 1. passed waypoint, 2. distance to the player, 3. speed, 4. wattperkg 5. name
-            return CourseCyclists[courseId].Cyclists.Values.OrderBy(rc => rc.Course?.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).Select(rc => rc.Id).ToList();
+            return CourseCyclists[courseId].Cyclists.Values.OrderByDescending(rc => rc.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).Select(rc => rc.Id).ToList();
         }
 
         internal static List<Cyclist> GetSortedRankingCyclistList(ushort courseId)
@@ -235,7 +239,7 @@ namespace SoltaRex.Network
                 return new List<Cyclist>();
             }
             // form a list with all cyclists sorted by 1. passed waypoint, 2. distance to the player, 3. speed, 4. wattperkg 5. name
-            return CourseCyclists[courseId].Cyclists.Values.OrderBy(rc => rc.Course?.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).ToList();
+            return CourseCyclists[courseId].Cyclists.Values.OrderByDescending(rc => rc.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).ToList();
         }
 
         internal static void Clear()
@@ -248,7 +252,7 @@ namespace SoltaRex.Network
         private static RemoteCyclist GetLastRemoteCyclist(ushort courseId)
         {
             // form a list with all remote cyclists sorted by 1. passed waypoint, 2. distance to the player, 3. speed, 4. wattperkg 5. name
-            return (RemoteCyclist)CourseCyclists[courseId].Cyclists.Values.Where(rc => (rc is RemoteCyclist)).OrderBy(rc => rc.Course?.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).LastOrDefault();
+            return (RemoteCyclist)CourseCyclists[courseId].Cyclists.Values.Where(rc => (rc is RemoteCyclist)).OrderByDescending(rc => rc.AbsoluteVisitedWaypointCount).ThenBy(rc => rc.DistanceToPlayer()).ThenByDescending(rc => rc.Speed).ThenByDescending(rc => rc.WattPerKg).ThenBy(rc => rc.Name).LastOrDefault();
         }
 
         internal static bool FindCyclist(int userId, out Cyclist cyclist, out ushort courseId)
@@ -456,7 +460,8 @@ namespace SoltaRex.Network
                 {
                     distanceFromWaypointToCyclist += World.CalculateTravelDistance(_course.GetWaypointAt(i), _course.GetWaypointAt(i + 1));
                 }
-                distanceToWaypoint = World.CalculateTravelDistance(playerWaypoint, Position);
+                // from the last waypoint the cyclist passed
+                distanceToWaypoint = World.CalculateTravelDistance(_course.GetWaypointAt(AbsoluteVisitedWaypointCount - 1), Position);
                 // player side
                 distanceToGo = -1 * (distanceFromPlayerToWaypoint + distanceFromWaypointToCyclist + distanceToWaypoint);
             }

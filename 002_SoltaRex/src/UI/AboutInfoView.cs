@@ -6,7 +6,6 @@ using SoltaRex.Properties;
 using SoltaRex.UI;
 using System.Drawing;
 using System.Windows.Forms;
-using static SoltaRex.UI.ConfigurationView;
 
 namespace SoltaRex.UI
 {

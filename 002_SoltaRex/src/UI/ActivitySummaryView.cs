@@ -102,7 +102,7 @@ namespace SoltaRex.UI
                 _activity = value;
                 string IMG_PATH_MAP;
                 string IMG_PATH_PRF;
-                string defaultMapImgPath = "Scripts\\mod_textures\\gtavsatmap_700x900.png";
+                string defaultMapImgPath = "Scripts/mod_textures/gtavsatmap_700x900.png";
                 if (value != null)
                 {
                     _activityInfo = new ActivitySummaryInfo(value);

@@ -6,7 +6,6 @@ using System.Xml.Schema;
 using GTA;
 using GTA.UI;
 using SoltaRex;
-using SoltaRex.Courses;
 using SoltaRex.Properties;
 using SoltaRex.Network;
 using GTA.Native;
@@ -14,6 +13,8 @@ using GTA.Native;
 
 namespace SoltaRex.UI
 {
+    using SoltaRex.Courses;
+
     class CourseSelectionView : InteractiveContainerElement
     {
         public delegate void CourseSelectEventHandler(InteractiveContainerElement element, CourseRetriever.CourseInfo course);

@@ -109,7 +109,7 @@ namespace SoltaRex.UI
             _currentSlopeUnits.Enabled = false;
 
             _windSpeedLabel = new GTA.UI.TextElement(
-                Strings.Wind.Format(),
+                Utils.Format(Strings.Wind),
                 new PointF(subContainer1.Size.Width * 0.64f, subContainer1.Size.Height * 0f),
                 0.2f * Config.LanguageFontAdjust,
                 Color.White,
@@ -182,15 +182,15 @@ namespace SoltaRex.UI
 
                 if ((Int32)percentageSlope > 0)
                 {
-                    _currentSlopeLabel.Caption = Strings.Uphill.Format();
+                    _currentSlopeLabel.Caption = Utils.Format(Strings.Uphill);
                 }
                 else if ((Int32)percentageSlope < 0)
                 {
-                    _currentSlopeLabel.Caption = Strings.Downhill.Format();
+                    _currentSlopeLabel.Caption = Utils.Format(Strings.Downhill);
                 }
                 else
                 {
-                    _currentSlopeLabel.Caption = Strings.Flat.Format();
+                    _currentSlopeLabel.Caption = Utils.Format(Strings.Flat);
                 }
 
                 // Color bands on the truncated percent: 3 to 5 orange, 6 to 11 orange-red, 12 and

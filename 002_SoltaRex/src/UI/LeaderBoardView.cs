@@ -1,11 +1,12 @@
 using GTA.UI;
-using SoltaRex.Network;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
 namespace SoltaRex.UI
 {
+    using SoltaRex.Network;
+
     /// <summary>
     /// Top-right leaderboard. Row widgets are reused between updates and all rows share one panel
     /// under a half-height title.

@@ -63,7 +63,7 @@ namespace SoltaRex.UI
 
         public Color HoverColor = Color.Transparent;
 
-        public ListItemWidget(PointF position, SizeF size, List<object> items, int index) : base(position, size)
+        public ListItemWidget(PointF position, SizeF size, List<object> items, int index = 0) : base(position, size)
         {
             SizeF arrowSize = new SizeF(30, 30);
             // Width and height are at least 30 pixels so the arrow sprites fit.

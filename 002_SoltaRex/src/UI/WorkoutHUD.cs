@@ -385,7 +385,7 @@ namespace SoltaRex.UI
             // power coloring.
             if (_workout.CurrentSegment.Type == Workouts.WorkoutSegmentType.FreeRide)
             {
-                _targetPower.Caption = Strings.FreeRideSegment.Format("");
+                _targetPower.Caption = Utils.Format(Strings.FreeRideSegment, "");
                 _targetPowerUnits.Caption = "";
                 _targetPowerValue = 0;
             }

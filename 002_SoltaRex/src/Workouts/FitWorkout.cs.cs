@@ -63,6 +63,7 @@ namespace SoltaRex.Workouts
                 if ((sport == Sport.Cycling) || (sport == Sport.Running))
                 {
                     this.Workout.Valid = true;
+                    this.Workout.SportType = sport == Sport.Running ? SportsType.run : SportsType.bike;
                 }
             }
         }
@@ -85,29 +86,46 @@ namespace SoltaRex.Workouts
             if (mesg.GetDurationTime() != null || mesg.GetDurationDistance() != null)
             {
                 WorkoutSegment ws = new WorkoutSegment();
-                ws.Name = mesg.Name;
+                ws.Name = mesg.GetWktStepNameAsString();
 
                 // Each step's notes become a 5-second note shown when the segment starts.
                 ws.Notes.Add(new Note() { Text = mesg.GetNotesAsString(), StartDisplayTime = LastStartDuration, Duration = 5 });
 
                 ws.StartDurationValue = LastStartDuration;
-                ws.EndDurationValue = LastStartDuration + mesg.GetDurationValue().Value;
+                ws.DurationValue = (long)(mesg.GetDurationTime() ?? mesg.GetDurationDistance()).Value;
+                ws.EndDurationValue = LastStartDuration + ws.DurationValue;
                 ws.TargetCadence = 0;
 
                 // Running offset, so each segment starts where the previous one ended.
                 LastStartDuration = ws.EndDurationValue;
 
-                if (mesg.GetTargetType() != null)
+                if (mesg.GetTargetType() == WktStepTarget.Power)
                 {
-                    // The start and end power come from the target value and the power-zone field
-                    // of the step.
-                    ws.StartTargetPower = (ushort)mesg.GetTargetValue().Value;
-                    ws.EndTargetPower = (ushort)mesg.GetTargetPowerZone().Value;
+                    // The start and end power come from the custom low and high values of the
+                    // step, or from its power zone.
+                    ws.StartTargetPower = FitPower(mesg.GetTargetPowerZone(), mesg.GetCustomTargetPowerLow());
+                    ws.EndTargetPower = FitPower(mesg.GetTargetPowerZone(), mesg.GetCustomTargetPowerHigh());
                 }
+                // A step with no power target is a free ride.
+                ws.Type = mesg.GetTargetType() != WktStepTarget.Power ? WorkoutSegmentType.FreeRide
+                    : mesg.GetIntensity() == Intensity.Warmup ? WorkoutSegmentType.Warmup
+                    : mesg.GetIntensity() == Intensity.Cooldown ? WorkoutSegmentType.Cooldown
+                    : ws.StartTargetPower != ws.EndTargetPower ? WorkoutSegmentType.Ramp : WorkoutSegmentType.Steady;
 
                 this.Workout.AddSegment(ws);
             }
             Log.Debug($"Workout segment read: time {mesg.GetDurationTime()} - {mesg.GetTargetType()} - {mesg.GetDurationReps()}x {mesg.GetTargetPowerZone()} - {mesg.GetCustomTargetPowerHigh()} - {mesg.GetCustomTargetPowerLow()} - {mesg.GetNotesAsString()}");
+        }
+
+        /// <summary>
+        /// Watts of a power target: zone 1-7 gives the zone's power; zone 0 takes the custom value,
+        /// % FTP up to 1000, above that watts + 1000.
+        /// </summary>
+        private static ushort FitPower(uint? zone, uint? custom)
+        {
+            if (zone > 0)
+                return (ushort)Math.Round(Workout.GetPowerPctFromZone((int)zone.Value - 1) * Config.UserFTP);
+            return (ushort)Math.Round(custom > 1000 ? custom.Value - 1000 : (custom ?? 0) * Config.UserFTP / 100);
         }
     }
 }

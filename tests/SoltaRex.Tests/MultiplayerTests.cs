@@ -1,0 +1,120 @@
+// Tests of multiplayer: the course ranking and its gaps, and the network timers that send the rider's
+// figures to the relay.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using GTA;
+using GTA.Math;
+using GTBikeNetworkMessages;
+using RageCoop.Client.Scripting;
+using SoltaRex.Courses;
+using SoltaRex.Network;
+using Xunit;
+
+namespace SoltaRex.Tests
+{
+    using Course = SoltaRex.Courses.Course;
+
+    public class MultiplayerTests
+    {
+        /// <summary>
+        /// A course of waypoints every 100 m north of the player, starting 150 m behind; the player has
+        /// passed the first two and heads for the third, 50 m ahead.
+        /// </summary>
+        internal static Course CourseAroundThePlayer(ushort id)
+        {
+            Vector3 p = Game.Player.Character.Position;
+            Func<int, string> point = k => string.Format(CultureInfo.InvariantCulture, "{{\"X\":{0},\"Y\":{1},\"Z\":{2}}}", p.X, p.Y + 100 * k - 150, p.Z);
+            Course course = Course.CreateCourseFromJson($"{{\"Name\":\"Test\",\"StartPoint\":{point(0)},\"Props\":[],\"WayPointList\":[{string.Join(",", Enumerable.Range(0, 5).Select(point))}]}}", "test.json", id);
+            course.InitializeCourse();
+            course.GoNextWaypoint();
+            course.GoNextWaypoint();
+            return course;
+        }
+
+        /// <summary>
+        /// Another client's rider as the messages make it: waypoints passed and position.
+        /// </summary>
+        internal static RemoteCyclist Rider(int id, Course course, int waypoints, float metresAhead)
+        {
+            RemoteCyclist rider = RemotePlayers.UpdateRemoteBotCyclist(id, course);
+            Vector3 p = Game.Player.Character.Position;
+            rider.BotSync = new BotSyncMessage { CyclistId = id, CourseId = course.Id, CourseAbsoluteCurrentWaypointIndex = waypoints, PositionX = p.X, PositionY = p.Y + metresAhead };
+            return rider;
+        }
+
+        [Fact]
+        public void TheRiderFurthestAlongRanksFirstWithTheGapsAlongTheCourse()
+        {
+            Course course = CourseAroundThePlayer(41);
+            try
+            {
+                Rider(104, course, 1, -80);
+                Rider(102, course, 3, 100);
+                Rider(103, course, 2, 20);
+                Rider(101, course, 4, 200);
+                RemotePlayers.UpdateLocalCyclist(course);
+
+                List<Network.Cyclist> ranking = RemotePlayers.GetSortedRankingCyclistList(course.Id);
+                Assert.Equal(new[] { 101, 102, 103, Multiplayer.LocalId, 104 }, ranking.Select(c => c.Id));
+                Assert.Equal(new[] { -200f, -100, -20, 0, 80 }, ranking.Select(c => (float)Math.Round(c.DistanceToPlayer(), 1)));
+            }
+            finally
+            {
+                RemotePlayers.Clear();
+                course.Deinitialize();
+            }
+        }
+
+        [Fact]
+        public void TheTimersSendTheRidersFiguresOnceASecond()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            MethodInfo relay = Assembly.Load("RageCoop.Server").GetType("RageCoop.Server.Relay").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            new Thread(() => relay.Invoke(null, new object[] { new[] { port.ToString() } })) { IsBackground = true }.Start();
+            Thread.Sleep(500);
+
+            List<UserMetricsMessage> received = new List<UserMetricsMessage>();
+            DataTransceiver.Start();
+            Multiplayer.Configure("Tester");
+            API.RegisterCustomEventHandler(new UserMetricsMessage().GetMessageHash(), e => received.Add(new UserMetricsMessage(e)));
+            try
+            {
+                API.Connect("127.0.0.1:" + port);
+                Run(() => Multiplayer.IsConnected && received.Count > 0, 5000);
+                received.Clear();
+
+                Run(() => false, 2500);
+                Assert.InRange(received.Count(m => m.CyclistId == Multiplayer.LocalId), 2, 3);
+            }
+            finally
+            {
+                Multiplayer.Disconnect();
+                API.ProcessFrame();
+                DataTransceiver.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Runs frames of the mod and of the coop client until done or the time is up.
+        /// </summary>
+        private static void Run(Func<bool> done, int milliseconds)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!done() && DateTime.Now < end)
+            {
+                TestGame.Frames(1);
+                API.ProcessFrame();
+                Thread.Sleep(33);
+            }
+        }
+    }
+}
