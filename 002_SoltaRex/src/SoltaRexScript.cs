@@ -1,6 +1,8 @@
 // SoltaRexScript: the mod's start. The script host instantiates it; it creates the mod's parts and
-// wires every hook that nothing else calls.
+// wires every hook that nothing else calls. This file holds the start, the keys and the riding; the
+// other SoltaRexScript.*.cs files join the menus, courses, workouts, activities, multiplayer and logs.
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Linq;
 using GTA;
@@ -13,7 +15,7 @@ namespace SoltaRex
     /// <summary>
     /// The script class that the host loads. Everything the mod does starts from here.
     /// </summary>
-    public class SoltaRexScript : Script
+    public partial class SoltaRexScript : Script
     {
         private const int MULTI_GEAR_SHIFT = 3;
         private const float MIN_DRAFTING_FACTOR = 0.65f;
@@ -33,6 +35,7 @@ namespace SoltaRex
         private bool lookingBehind;
         private bool hudVisible = true;
         private int screenshotSequence;
+        private readonly ConcurrentQueue<Action> nextTick = new ConcurrentQueue<Action>();
 
         public SoltaRexScript()
         {
@@ -44,12 +47,44 @@ namespace SoltaRex
             clock = new Clock(new PointF(0.01f * GTA.UI.Screen.Width, 0.01f * GTA.UI.Screen.Height), new SizeF(0.06f, 0.04f));
             HUD.Hide();
             AddKeyActions();
+            InitMenus();
+            InitCourses();
+            InitWorkouts();
+            InitActivities();
+            InitMultiplayer();
+            InitLogs();
 
             KeyDown += KeyInputManager.OnKeyBoardKeyDown;
             KeyUp += KeyInputManager.OnKeyBoardKeyUp;
             Tick += OnTick;
             Aborted += OnAborted;
         }
+
+        partial void InitMenus();
+        partial void InitCourses();
+        partial void InitWorkouts();
+        partial void InitActivities();
+        partial void InitMultiplayer();
+        partial void InitLogs();
+        partial void TickMenus();
+        partial void TickCourses();
+        partial void TickWorkouts();
+        partial void TickActivities();
+        partial void TickMultiplayer();
+        partial void TickLogs();
+        partial void OnActivated();
+        partial void OnDeactivated();
+        partial void OnStopped();
+
+        /// <summary>
+        /// Runs an action on the script thread at the next tick; for handlers raised on other threads.
+        /// </summary>
+        private void RunOnNextTick(Action action)
+        {
+            nextTick.Enqueue(action);
+        }
+
+        private bool Riding => DataTransceiver.IsDTOK && bike != null && bike.Exists() && Game.Player.Character.IsInVehicle(bike);
 
         /// <summary>
         /// Starts the sensors and puts the rider on the bike.
@@ -60,12 +95,14 @@ namespace SoltaRex
             MountBike();
             if (hudVisible)
                 HUD.Show();
+            OnActivated();
         }
 
         private void Deactivate()
         {
             DataTransceiver.Stop();
             HUD.Hide();
+            OnDeactivated();
         }
 
         /// <summary>
@@ -111,10 +148,18 @@ namespace SoltaRex
         private void OnTick(object sender, EventArgs e)
         {
             Timer.Update();
+            while (nextTick.TryDequeue(out Action action))
+                action();
             KeyInputManager.ExecutePendingTasks(sender, e);
 
-            if (DataTransceiver.IsDTOK && bike != null && bike.Exists() && Game.Player.Character.IsInVehicle(bike))
+            if (Riding)
                 Ride();
+            TickCourses();
+            TickWorkouts();
+            TickActivities();
+            TickMultiplayer();
+            TickLogs();
+            TickMenus();
             if (Config.ShowRTC)
                 clock.Draw();
         }
@@ -142,6 +187,7 @@ namespace SoltaRex
             float drafting = DraftingFactor(position, forward);
             DataTransceiver.Update(Game.LastFrameTime, slope, Material.GetMaterialFriction(material), headWind, drafting, position.Z, Material.getMaterialFeelIndex(material));
             bike.ForwardSpeed = DataTransceiver.Speed_ms;
+            Menus.SetEnvironmentParameters(slope / 100f, atmosphere.realWindSpeed_kmh, (float)(Math.Atan2(windDirection.Y, windDirection.X) - Math.Atan2(forward.Y, forward.X)));
 
             if (DataTransceiver.SteeringAngle != Ble.Devices.Services.SterzoService.INVALID_STEERING_ANGLE)
                 bike.SteeringAngle = SteeringFromSensor(DataTransceiver.SteeringAngle);
@@ -201,6 +247,7 @@ namespace SoltaRex
 
         private void OnAborted(object sender, EventArgs e)
         {
+            OnStopped();
             DataTransceiver.Stop();
             Log.Information("SoltaRex stopped");
             Log.Close();

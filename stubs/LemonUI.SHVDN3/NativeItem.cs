@@ -32,7 +32,7 @@ namespace LemonUI.Menus
     public class NativeItem
     {
         internal static readonly Color DisabledColor = Color.FromArgb(163, 159, 148);
-        private static readonly SizeF badgeSize = new SizeF(30, 30);
+        private static readonly SizeF badgeSize = new SizeF(20, 20);
 
         /// <summary>An item with a title.</summary>
         public NativeItem(string title) : this(title, "")
@@ -82,18 +82,18 @@ namespace LemonUI.Menus
         {
             Color color = !Enabled ? DisabledColor : selected ? Color.Black : Color.WhiteSmoke;
             float left = at.X + 8, right = at.X + NativeMenu.Width - 4;
-            LeftBadge?.Draw(new PointF(at.X + 4, at.Y + 4), badgeSize);
+            LeftBadge?.Draw(new PointF(at.X + 3, at.Y + 3), badgeSize);
             if (LeftBadge != null)
-                left += 34;
-            new TextElement(Title, new PointF(left, at.Y + 6), 0.35f, color, Font.ChaletLondon).Draw();
+                left += 24;
+            new TextElement(Title, new PointF(left, at.Y + 3), 0.35f, color, Font.ChaletLondon).Draw();
             if (RightBadge != null)
             {
-                right -= 30;
-                RightBadge.Draw(new PointF(right, at.Y + 4), badgeSize);
+                right -= 20;
+                RightBadge.Draw(new PointF(right, at.Y + 3), badgeSize);
             }
             right = DrawValue(right, at.Y, color);
             if (!string.IsNullOrEmpty(AltTitle))
-                new TextElement(AltTitle, new PointF(right - 4, at.Y + 6), 0.35f, color, Font.ChaletLondon, Alignment.Right).Draw();
+                new TextElement(AltTitle, new PointF(right - 4, at.Y + 3), 0.35f, color, Font.ChaletLondon, Alignment.Right).Draw();
         }
 
         /// <summary>Draws the item's value left of <paramref name="right"/>; returns the space's new right edge.</summary>
@@ -135,7 +135,7 @@ namespace LemonUI.Menus
 
         internal override float DrawValue(float right, float y, Color color)
         {
-            new Sprite("commonmenu", Checked ? "shop_box_tick" : "shop_box_blank", new SizeF(30, 30), new PointF(right - 30, y + 4)).Draw();
+            new Sprite("commonmenu", Checked ? "shop_box_tick" : "shop_box_blank", new SizeF(20, 20), new PointF(right - 20, y + 3)).Draw();
             return right - 34;
         }
     }
@@ -187,7 +187,7 @@ namespace LemonUI.Menus
         {
             if (index < 0)
                 return right;
-            TextElement text = new TextElement($"< {items[index]} >", new PointF(right - 4, y + 6), 0.35f, color, Font.ChaletLondon, Alignment.Right);
+            TextElement text = new TextElement($"< {items[index]} >", new PointF(right - 4, y + 3), 0.35f, color, Font.ChaletLondon, Alignment.Right);
             text.Draw();
             return right - 8 - text.Width;
         }

@@ -1,5 +1,5 @@
 // Stand-in for LemonUI (SHVDN3 flavour): the menu, read from the frontend controls and drawn through the GTA.UI
-// stand-in as a column 431 wide with 38 px rows on the 1280x720 canvas.
+// stand-in as a column 431 wide with 38 px rows on a 1080-high screen, scaled to the 1280x720 canvas.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -22,8 +22,12 @@ namespace LemonUI.Menus
     /// <summary>A menu of items; one item is selected.</summary>
     public class NativeMenu : IProcessable
     {
-        internal const float Width = 431f;
-        internal const float RowHeight = 38f;
+        /// <summary>
+        /// The library lays menus out on a 1080-high screen; drawing scales that to the 720-high canvas.
+        /// </summary>
+        internal const float ToCanvas = 720f / 1080f;
+        internal const float Width = 431f * ToCanvas;
+        internal const float RowHeight = 38f * ToCanvas;
         private bool visible;
         private bool justShown;
         private int index;
@@ -67,7 +71,7 @@ namespace LemonUI.Menus
         public Alignment Alignment { get; set; } = Alignment.Left;
 
         /// <summary>The banner, 431x107.</summary>
-        public ScaledTexture Banner { get; set; } = new ScaledTexture("commonmenu", "interaction_bgd") { Size = new SizeF(Width, 107f) };
+        public ScaledTexture Banner { get; set; } = new ScaledTexture("commonmenu", "interaction_bgd") { Size = new SizeF(431f, 107f) };
 
         /// <summary>The items.</summary>
         public List<NativeItem> Items { get; } = new List<NativeItem>();
@@ -169,14 +173,14 @@ namespace LemonUI.Menus
 
         private void Draw()
         {
-            float x = Alignment == Alignment.Right ? GTA.UI.Screen.Width - Width - Offset.X : Offset.X;
-            float y = Offset.Y;
+            float x = Alignment == Alignment.Right ? GTA.UI.Screen.Width - Width - Offset.X * ToCanvas : Offset.X * ToCanvas;
+            float y = Offset.Y * ToCanvas;
             if (HeaderBehavior != HeaderBehavior.ForceHidden)
             {
-                Banner.Draw(new PointF(x, y), Banner.Size);
-                new TextElement(Title, new PointF(x + Width / 2, y + 30), 1.1f, Color.White, Font.HouseScript, Alignment.Center).Draw();
+                Banner.Draw(new PointF(x, y), new SizeF(Banner.Size.Width * ToCanvas, Banner.Size.Height * ToCanvas));
+                new TextElement(Title, new PointF(x + Width / 2, y + 20), 1.1f, Color.White, Font.HouseScript, Alignment.Center).Draw();
             }
-            y += Banner.Size.Height;
+            y += Banner.Size.Height * ToCanvas;
             if (!string.IsNullOrEmpty(Subtitle))
             {
                 new ContainerElement(new PointF(x, y), new SizeF(Width, RowHeight), Color.Black).Draw();
@@ -194,8 +198,8 @@ namespace LemonUI.Menus
             string description = Items[selected].Description;
             if (!string.IsNullOrEmpty(description))
             {
-                TextElement text = new TextElement(description, new PointF(x + 8, y + RowHeight * rows + 10), 0.35f, Color.WhiteSmoke, Font.ChaletLondon) { WrapWidth = Width - 16 };
-                new ContainerElement(new PointF(x, y + RowHeight * rows + 4), new SizeF(Width, 12 + 24 * (float)Math.Ceiling(text.Width / (Width - 16))), Color.FromArgb(160, 0, 0, 0)).Draw();
+                TextElement text = new TextElement(description, new PointF(x + 6, y + RowHeight * rows + 8), 0.35f, Color.WhiteSmoke, Font.ChaletLondon) { WrapWidth = Width - 16 };
+                new ContainerElement(new PointF(x, y + RowHeight * rows + 4), new SizeF(Width, 10 + 18 * (float)Math.Ceiling(text.Width / (Width - 16))), Color.FromArgb(160, 0, 0, 0)).Draw();
                 text.Draw();
             }
         }
