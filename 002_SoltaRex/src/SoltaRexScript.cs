@@ -36,6 +36,19 @@ namespace SoltaRex
         private bool hudVisible = true;
         private int screenshotSequence;
         private readonly ConcurrentQueue<Action> nextTick = new ConcurrentQueue<Action>();
+        /// <summary>
+        /// Road grade under the bike in percent, measured by the last ride frame.
+        /// </summary>
+        private float slope;
+        /// <summary>
+        /// The course library, and the course being ridden (null for none); kept by the courses part.
+        /// </summary>
+        private Courses.CourseRetriever courseRetriever;
+        private Courses.Course course;
+        /// <summary>
+        /// The selected workout (null for none); kept by the workouts part.
+        /// </summary>
+        private Workouts.Workout workout;
 
         public SoltaRexScript()
         {
@@ -72,9 +85,17 @@ namespace SoltaRex
         partial void TickActivities();
         partial void TickMultiplayer();
         partial void TickLogs();
-        partial void OnActivated();
-        partial void OnDeactivated();
-        partial void OnStopped();
+
+        /// <summary>
+        /// Raised when the mod is activated, deactivated from the menu, and when the script stops.
+        /// </summary>
+        private event Action ModActivated, ModDeactivated, ScriptStopping;
+        /// <summary>
+        /// Raised by the courses part once a course is loaded and the rider is at its start, and
+        /// when the course is left.
+        /// </summary>
+        private event Action<Courses.Course> CourseStarted;
+        private event Action CourseEnded;
 
         /// <summary>
         /// Runs an action on the script thread at the next tick; for handlers raised on other threads.
@@ -95,14 +116,24 @@ namespace SoltaRex
             MountBike();
             if (hudVisible)
                 HUD.Show();
-            OnActivated();
+            ModActivated?.Invoke();
         }
 
         private void Deactivate()
         {
             DataTransceiver.Stop();
             HUD.Hide();
-            OnDeactivated();
+            ModDeactivated?.Invoke();
+        }
+
+        /// <summary>
+        /// Takes the rider, on the bike when riding, to the given place.
+        /// </summary>
+        private void TeleportRider(Vector3 position, float heading)
+        {
+            Entity entity = Riding ? (Entity)bike : Game.Player.Character;
+            entity.Position = position;
+            entity.Heading = heading;
         }
 
         /// <summary>
@@ -175,7 +206,7 @@ namespace SoltaRex
 
             World.GetGroundHeight(position, out float ground);
             World.GetGroundHeight(position + forward * Config.SLOPE_CALCULATION_DISTANCE, out float groundAhead);
-            float slope = (groundAhead - ground) / Config.SLOPE_CALCULATION_DISTANCE * 100f;
+            slope = (groundAhead - ground) / Config.SLOPE_CALCULATION_DISTANCE * 100f;
 
             RaycastResult surface = World.Raycast(position + new Vector3(0, 0, 1), position - new Vector3(0, 0, 20), IntersectFlags.Map, bike);
             MaterialHash material = surface.DidHit ? surface.MaterialHash : MaterialHash.None;
@@ -247,7 +278,7 @@ namespace SoltaRex
 
         private void OnAborted(object sender, EventArgs e)
         {
-            OnStopped();
+            ScriptStopping?.Invoke();
             DataTransceiver.Stop();
             Log.Information("SoltaRex stopped");
             Log.Close();

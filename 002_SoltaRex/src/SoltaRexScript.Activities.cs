@@ -1,0 +1,7 @@
+// SoltaRexScript, activities: joined to the start.
+namespace SoltaRex
+{
+    public partial class SoltaRexScript
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// SoltaRexScript, courses: joined to the start.
+namespace SoltaRex
+{
+    public partial class SoltaRexScript
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// SoltaRexScript, logs: joined to the start.
+namespace SoltaRex
+{
+    public partial class SoltaRexScript
+    {
+    }
+}

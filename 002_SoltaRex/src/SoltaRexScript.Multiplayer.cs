@@ -1,0 +1,7 @@
+// SoltaRexScript, multiplayer: joined to the start.
+namespace SoltaRex
+{
+    public partial class SoltaRexScript
+    {
+    }
+}

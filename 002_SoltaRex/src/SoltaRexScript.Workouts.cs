@@ -1,0 +1,7 @@
+// SoltaRexScript, workouts: joined to the start.
+namespace SoltaRex
+{
+    public partial class SoltaRexScript
+    {
+    }
+}
