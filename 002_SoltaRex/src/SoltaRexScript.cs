@@ -217,7 +217,8 @@ namespace SoltaRex
 
             float drafting = DraftingFactor(position, forward);
             DataTransceiver.Update(Game.LastFrameTime, slope, Material.GetMaterialFriction(material), headWind, drafting, position.Z, Material.getMaterialFeelIndex(material));
-            bike.ForwardSpeed = DataTransceiver.Speed_ms;
+            if (autoPilotTarget == null)
+                bike.ForwardSpeed = DataTransceiver.Speed_ms;
             Menus.SetEnvironmentParameters(slope / 100f, atmosphere.realWindSpeed_kmh, (float)(Math.Atan2(windDirection.Y, windDirection.X) - Math.Atan2(forward.Y, forward.X)));
 
             if (DataTransceiver.SteeringAngle != Ble.Devices.Services.SterzoService.INVALID_STEERING_ANGLE)

@@ -1,6 +1,6 @@
 // Stand-in for the ScriptHookVDotNet script host program. Run from the game folder: it loads every GTA.Script
 // class from Scripts/*.dll, runs frames on the main thread and reads one command a line on standard input:
-// tick N, key NAME [down|up], control NAME, text STRING, grade PERCENT, screen, quit.
+// tick N, key NAME [down|up], control NAME, cursor X Y, text STRING, grade PERCENT, screen, quit.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -225,6 +225,10 @@ namespace SHVDN
                         break;
                     case "control":
                         StandIn.PressControl((GTA.Control)Enum.Parse(typeof(GTA.Control), arg, true));
+                        break;
+                    case "cursor":
+                        string[] xy = arg.Split(' ');
+                        StandIn.Cursor = new System.Drawing.PointF(float.Parse(xy[0], CultureInfo.InvariantCulture) / 1280f, float.Parse(xy[1], CultureInfo.InvariantCulture) / 720f);
                         break;
                     case "text":
                         StandIn.QueueUserInput(arg);

@@ -87,7 +87,7 @@ namespace GTA
         public static bool IsControlJustPressed(Control control) => StandIn.IsPressed(control);
         public static bool IsControlJustReleased(Control control) => StandIn.IsReleased(control);
         public static bool IsControlEnabled(Control control) => true;
-        public static float GetControlValueNormalized(Control control) => control == Control.CursorX || control == Control.CursorY ? 0.5f : IsControlPressed(control) ? 1f : 0f;
+        public static float GetControlValueNormalized(Control control) => control == Control.CursorX ? StandIn.Cursor.X : control == Control.CursorY ? StandIn.Cursor.Y : IsControlPressed(control) ? 1f : 0f;
         /// <summary>Sets a control for the next frame: a value above 0 reads as pressed then.</summary>
         public static void SetControlValueNormalized(Control control, float value) { if (value > 0) StandIn.PressControl(control); }
         public static void DisableControlThisFrame(Control control) { }

@@ -33,6 +33,9 @@ namespace GTA
         /// <summary>Ground slope along +Y, in percent: ground height is Grade / 100 * y.</summary>
         public static float Grade { get; set; }
 
+        /// <summary>Mouse cursor position on the screen, 0 to 1 on each axis.</summary>
+        public static PointF Cursor { get; set; }
+
         /// <summary>What the last finished frame drew, one line per element.</summary>
         public static IReadOnlyList<string> LastFrame
         {
@@ -100,6 +103,7 @@ namespace GTA
                 Waypoint = null;
                 CamViewMode = 1;
                 Grade = 0;
+                Cursor = new PointF(0.5f, 0.5f);
                 GameplayCamera.RelativeHeading = 0;
                 Player = new Player(new Ped(new Model("player_zero"), Vector3.Zero, 0));
             }

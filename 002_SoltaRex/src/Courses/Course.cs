@@ -242,8 +242,7 @@ namespace SoltaRex.Courses
             {
                 // use JsonSerializer to read the JSON
                 course.courseDefinition = JsonConvert.DeserializeObject<CourseDef>(json);
-                // Later saves go to the user settings folder, not the source of the JSON.
-                course.fileName = DefaultUserSettingsPath + localFileName;
+                course.fileName = localFileName;
                 course.Name = course.courseDefinition.Name;
                 course.Id = id;
             }
@@ -451,7 +450,7 @@ namespace SoltaRex.Courses
             }
             else
             {
-                if (AbsoluteVisitedWaypointCount > 0 && CurrentWaypointIndex == 0 && !_justCompleted)
+                if (AbsoluteVisitedWaypointCount > 0 && CurrentWaypointIndex == (Reverse ? WaypointCount - 1 : 0) && !_justCompleted)
                 {
                     _justCompleted = true;
                     OnCourseCompleted?.Invoke(Name, false, 0u, _lapData);

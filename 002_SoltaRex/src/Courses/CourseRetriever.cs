@@ -37,7 +37,7 @@ namespace SoltaRex.Courses
             CourseLib = null;
             downloadInProgress = false;
             localFilesPath = filesPath;
-            localCourseLibraryFileName = localFilesPath + @"\" + COURSE_LIBRARY_FILE_NAME;
+            localCourseLibraryFileName = localFilesPath + "/" + COURSE_LIBRARY_FILE_NAME;
             courseLibraryURL = remoteURL;
             courseLibraryURI = courseLibraryURL + COURSE_LIBRARY_FILE_NAME;
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -107,7 +107,7 @@ namespace SoltaRex.Courses
                                     {
                                         File.Delete(fName);
                                     }
-                                    fName = localFileName(cInfoLocal);
+                                    fName = localFileName(cInfoLocal) + ".json";
                                     if (File.Exists(fName))
                                     {
                                         File.Delete(fName);
@@ -145,8 +145,11 @@ namespace SoltaRex.Courses
                     // If an error occurs loading the course library from remote URL
                     // fallback onto the local file.
                     CourseLib = DeserializeCourseLibrary();
-                    CourseLib.Local = true;
-                    CourseLib.Ready = true;
+                    if (CourseLib != null)
+                    {
+                        CourseLib.Local = true;
+                        CourseLib.Ready = true;
+                    }
                 }
 
                 if (CourseLib != null)
@@ -237,7 +240,7 @@ namespace SoltaRex.Courses
             {
                 // The course is reversed when either the list entry or the caller asks for it.
                 course.Reverse = (courseInfo.Reverse | reverse);
-                course.Loop = courseInfo.LoopActive;
+                course.Loop = courseInfo.Loop && courseInfo.LoopActive;
                 OnLoadCourse?.Invoke(course);
             }
             else
@@ -424,8 +427,8 @@ namespace SoltaRex.Courses
             [JsonIgnore]
             public bool ImagesGenerated;
             /// <summary>
-            /// Loop is read from the list, while LoopActive is a runtime setting that is not saved
-            /// and is what LoadCourse applies.
+            /// Loop is read from the list, while LoopActive is a runtime setting that is not saved;
+            /// LoadCourse loops the course only when both are set.
             /// </summary>
             public bool Loop = true;
             [JsonIgnore]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
@@ -61,6 +62,7 @@ namespace SoltaRex.UI
 
         bool _imagesChanged;
         bool _recalculateLabelPositions;
+        readonly ConcurrentQueue<Action> _retrieverUpdates = new ConcurrentQueue<Action>();
 
         public string Title { get; set; }
         public bool ImperialUnits { get; set; }
@@ -69,11 +71,11 @@ namespace SoltaRex.UI
             private get { return _courseRetriever; }
             // Each assignment adds the handlers again without removing them from the previous
             // retriever. Setting this more than once means both handlers run once for each
-            // assignment.
+            // assignment. The retriever raises them on its own thread, so they run in Update.
             set { 
                 _courseRetriever = value;
-                _courseRetriever.OnLoadImages  += OnCourseImagesLoaded;
-                _courseRetriever.OnStatsUpdated += OnCourseStatsUpdated;
+                _courseRetriever.OnLoadImages  += (c, m, p) => _retrieverUpdates.Enqueue(() => OnCourseImagesLoaded(c, m, p));
+                _courseRetriever.OnStatsUpdated += c => _retrieverUpdates.Enqueue(() => OnCourseStatsUpdated(c));
             }
         }
 
@@ -308,9 +310,7 @@ namespace SoltaRex.UI
             if (Index > 0)
             {
                 course = (CourseRetriever.CourseInfo)ItemList[Index];
-                // Only the join button copies the checkbox states into the course. Selecting with
-                // Enter sends the course with whatever LoopActive and Reverse values it already
-                // holds.
+                // The button and Enter both copy the checkbox states into the course.
                 course.LoopActive = _loopCourse.Checked;
                 course.Reverse = _reverseCourse.Checked;
             }
@@ -331,7 +331,7 @@ namespace SoltaRex.UI
                 // plus 12 courses and the third course selected, Index is 3 and Count is 13, so
                 // the caption reads "3/12".
                 _courseCount.Caption = string.Format("{0}/{1}", Index, ItemList.Count - 1);
-                _courseDescription.Caption = SoltaRex.Utils.LineWrap(course.Description, TEXT_WRAPPING_LENGTH);
+                _courseDescription.Caption = SoltaRex.Utils.LineWrap(course.Description ?? "", TEXT_WRAPPING_LENGTH);
                 
                 _profileBkg.Enabled = true;
                 _distanceLabel.Enabled = true;
@@ -344,7 +344,7 @@ namespace SoltaRex.UI
 
                 SetDynamicCaptions(course);
 
-                _courseAuthor.Caption = SoltaRex.Utils.LineCrop(SoltaRex.Utils.Format(Strings.Author, course.Author.Name), TEXT_WRAPPING_LENGTH);
+                _courseAuthor.Caption = SoltaRex.Utils.LineCrop(SoltaRex.Utils.Format(Strings.Author, course.Author?.Name), TEXT_WRAPPING_LENGTH);
                 // The loop and reverse options only appear for courses that can be looped. The
                 // reverse option is cleared every time the selection changes, while the loop
                 // option follows the course's own LoopActive value.
@@ -392,13 +392,7 @@ namespace SoltaRex.UI
         {
             if (keyPressed == System.Windows.Forms.Keys.Enter)
             {
-                CourseRetriever.CourseInfo course = null;
-                if (Index > 0)
-                {
-                    course = (CourseRetriever.CourseInfo)ItemList[Index];
-                }
-                if (OnCourseSelected != null)
-                    OnCourseSelected(this, course);
+                SelectCourseButton_OnRelease(this, PointF.Empty, false);
             } else if (keyPressed == System.Windows.Forms.Keys.Escape)
             {
                 Close();
@@ -451,7 +445,7 @@ namespace SoltaRex.UI
             
             // Categories are joined with commas and cut to the wrapping length, so a long list
             // cannot run past the stats area.
-            _courseCategory.Caption = SoltaRex.Utils.LineCrop(string.Join(", ", course.Category) ?? "", TEXT_WRAPPING_LENGTH);
+            _courseCategory.Caption = SoltaRex.Utils.LineCrop(string.Join(", ", course.Category ?? new List<string>()), TEXT_WRAPPING_LENGTH);
         }
 
         public void ShowInstructionalButtons()
@@ -486,6 +480,8 @@ namespace SoltaRex.UI
 
         public void Update()
         {
+            while (_retrieverUpdates.TryDequeue(out Action update))
+                update();
             // While the view is hidden, nothing is drawn and no per-frame HUD hiding or control
             // changes are applied.
             if (!Visible)
