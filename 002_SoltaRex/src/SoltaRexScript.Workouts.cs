@@ -1,7 +1,89 @@
-// SoltaRexScript, workouts: joined to the start.
+// SoltaRexScript, workouts: joined to the start. The workout library fills the Workouts menu, the
+// selected workout runs on the sensor readings every tick and gives the trainer its ERG target, and
+// ending a running workout early goes through the confirmation dialog.
+using SoltaRex.UI;
+using SoltaRex.Workouts;
+
 namespace SoltaRex
 {
     public partial class SoltaRexScript
     {
+        private bool workoutLibraryLoaded;
+        /// <summary>
+        /// Picked while another workout ran; it starts once the user confirms the end of that one.
+        /// </summary>
+        private Workout pendingWorkout;
+
+        partial void InitWorkouts()
+        {
+            WorkoutLibrary.OnLoadLib += library => RunOnNextTick(() =>
+            {
+                Menus.SetWorkoutPlanList(library);
+                workoutLibraryLoaded = library != null;
+                if (workoutLibraryLoaded && DataTransceiver.IsDTOK)
+                    Menus.EnableWorkoutMenu();
+            });
+            ModActivated += () =>
+            {
+                if (workoutLibraryLoaded)
+                    Menus.EnableWorkoutMenu();
+            };
+            Menus.SetWorkoutSelectedHandler((view, selected) =>
+            {
+                if (workout != null)
+                {
+                    pendingWorkout = selected;
+                    view.Close();
+                    ConfirmEndOfRunningWorkout();
+                    return;
+                }
+                Menus.SetWorkout(selected);
+                view.Close();
+                StartWorkout(selected);
+            });
+            WorkoutLibrary.Download();
+        }
+
+        /// <summary>
+        /// Asks the user to confirm the end of the running workout; false when none runs.
+        /// </summary>
+        private bool ConfirmEndOfRunningWorkout()
+        {
+            if (workout == null)
+                return false;
+            Menus.ConfirmWorkoutFinished(workout);
+            return true;
+        }
+
+        private void StartWorkout(Workout selected)
+        {
+            workout = selected;
+            selected.OnWorkoutSegmentChanged += Menus.WorkoutSegmentChanged;
+            selected.OnWorkoutNote += Menus.WorkoutNoteEvent;
+            selected.OnWorkoutFinished += (previous, current) =>
+            {
+                Menus.WorkoutFinished(previous, current);
+                workout = null;
+                Log.Information($"Workout {selected.Name} finished");
+                if (pendingWorkout != null)
+                {
+                    Workout next = pendingWorkout;
+                    pendingWorkout = null;
+                    Menus.SetWorkout(next);
+                    StartWorkout(next);
+                }
+            };
+            Log.Information($"Workout {selected.Name} started");
+        }
+
+        partial void TickWorkouts()
+        {
+            // A workout picked during a running one is dropped when the user keeps the running one.
+            if (pendingWorkout != null && !Menus.AnyPopUpVisible)
+                pendingWorkout = null;
+            if (workout != null && DataTransceiver.IsDTOK)
+                workout.Update(DataTransceiver.RidingTime_ms, DataTransceiver.TotalDistance_m, DataTransceiver.Power_w, DataTransceiver.Cadence_rpm, DataTransceiver.HeartRate);
+            DataTransceiver.WorkoutTargetPower = workout == null || !workout.Running ? -1 : workout.CurrentTarget.NoTarget ? 0 : workout.CurrentTarget.Power;
+        }
     }
 }

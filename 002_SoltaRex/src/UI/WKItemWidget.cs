@@ -40,12 +40,17 @@ namespace SoltaRex.UI
         Color COMPLETED_TEXT_COLOR = Color.Gray;
 
         WKItemData _itemData;
+        bool _timeDuration;
 
         TextElement _textElement;
         Sprite _completionSprite;
 
-        public WKItemWidget(PointF position, SizeF size, WorkoutSegment segment) : base(position, size)
+        /// <summary>
+        /// timeDuration: the segment durations are seconds; false: metres.
+        /// </summary>
+        public WKItemWidget(PointF position, SizeF size, WorkoutSegment segment, bool timeDuration) : base(position, size)
         {
+            _timeDuration = timeDuration;
              // Medal sits at the top right, sized to match the 24 px medal sprite.
              MEDAL_POSITION = new PointF(Size.Width - 24, 0);
             _textElement = new TextElement("", new PointF(2, 0) ,0.5f * Config.LanguageFontAdjust, Color.White, Config.TitleFont, GTA.UI.Alignment.Left);
@@ -193,6 +198,8 @@ namespace SoltaRex.UI
 
         private string ConvertDurationToString(float durationValue)
         {
+            if (!_timeDuration)
+                return FormatDistance(durationValue);
             string sDuration;
             // Whole minutes print as integers, other times at one decimal: 120 s gives "2 min", 90
             // s gives "1.5 min", 45 s gives "45 sec".
@@ -214,6 +221,16 @@ namespace SoltaRex.UI
             }
 
             return sDuration;
+        }
+
+        /// <summary>
+        /// Duration of a distance workout: "800 m" or "1.5 km", or miles with imperial units.
+        /// </summary>
+        internal static string FormatDistance(double metres)
+        {
+            if (Config.Imperial)
+                return String.Format("{0:F2} mi", metres / 1000 * Utils.KM_TO_MILES);
+            return metres >= 1000 ? String.Format("{0:F1} km", metres / 1000) : String.Format("{0} m", (int)metres);
         }
     }
 }

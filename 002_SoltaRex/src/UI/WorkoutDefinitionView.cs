@@ -136,7 +136,8 @@ namespace SoltaRex.UI
             WKItemWidget segmentWidget = new WKItemWidget(
                 new PointF(0, _segmentCount++ * LINE_HEIGHT),
                 new SizeF(_mainPanel.Size.Width, LINE_HEIGHT),
-                segment);
+                segment,
+                _workout.TimeDuration);
 
             _mainPanel.Items.Add(segmentWidget);
 
@@ -149,7 +150,7 @@ namespace SoltaRex.UI
             if (segment != null)
             {
                 // Next segment appear at < 50% of the screen height
-                if (segment.Order > (_firstVisibleSegment + (_segmentsInViewport / 2.0f)) && _workout.SegmentCount > (_firstVisibleSegment + _segmentsInViewport))
+                while (segment.Order > (_firstVisibleSegment + (_segmentsInViewport / 2.0f)) && _workout.SegmentCount > (_firstVisibleSegment + _segmentsInViewport))
                 {
                     _firstVisibleSegment++;
                     FillViewWithSegments();
@@ -159,9 +160,8 @@ namespace SoltaRex.UI
 
                 int firstPositionInList = segment.Order - _firstVisibleSegment;
 
-                // Segments outside the visible window are skipped; a negative slot is not checked
-                // here.
-                if (firstPositionInList < _mainPanel.Items.Count)
+                // Segments outside the visible window are skipped.
+                if (firstPositionInList >= 0 && firstPositionInList < _mainPanel.Items.Count)
                     ((WKItemWidget)_mainPanel.Items[firstPositionInList]).HighLight();
 
                 _segmentCountText.Caption = string.Format("{0}/{1}", segment.Order + 1, _workout.SegmentList.Last.Value.Order + 1);
@@ -173,7 +173,7 @@ namespace SoltaRex.UI
             if (segment != null && segment.Completed)
             {
                 int firstPositionInList = segment.Order - _firstVisibleSegment;
-                if (firstPositionInList < _mainPanel.Items.Count)
+                if (firstPositionInList >= 0 && firstPositionInList < _mainPanel.Items.Count)
                     ((WKItemWidget)_mainPanel.Items[firstPositionInList]).CompletionLevel = (byte)(segment.PowerCompliance * 100);
             }
         }
@@ -187,7 +187,11 @@ namespace SoltaRex.UI
             System.TimeSpan t1 = System.TimeSpan.FromSeconds(timeLeft);
 
             // Hours are shown only at one hour or more left, otherwise minutes and seconds.
-            if (timeLeft >= 3600)
+            if (!_workout.TimeDuration)
+            {
+                _timeLeftText.Caption = WKItemWidget.FormatDistance(timeLeft);
+            }
+            else if (timeLeft >= 3600)
             {
                 _timeLeftText.Caption = t1.ToString(@"hh\:mm\:ss");
             }

@@ -279,8 +279,12 @@ namespace SoltaRex.UI
                 double timeRemaining = _workout.CurrentSegment.TotalDuration - _workout.CurrentSegment.ElapsedDuration;
                 TimeSpan t = TimeSpan.FromSeconds(timeRemaining);
                 // The hours field is shown only at one hour or more. For example 3725 s shows
-                // "01:02:05" and 125 s shows "02:05".
-                if (timeRemaining >= 3600)
+                // "01:02:05" and 125 s shows "02:05". A distance workout shows the distance left.
+                if (!_workout.TimeDuration)
+                {
+                    _timeLeftText.Caption = WKItemWidget.FormatDistance(timeRemaining);
+                }
+                else if (timeRemaining >= 3600)
                 {
                     _timeLeftText.Caption = t.ToString(@"hh\:mm\:ss");
                 }
@@ -356,13 +360,15 @@ namespace SoltaRex.UI
         {
             if (newTarget.NominalTargetChanged)
             {
-                byte  nomPowerZone = Workouts.Workout.GetPowerZoneFromPower(newTarget.NominalPower);
+                // The band and its zone follow the adjusted target, as the target caption does.
+                float adjust = newTarget.PowerAdjust / 100f;
+                byte  nomPowerZone = Workouts.Workout.GetPowerZoneFromPower((int)(newTarget.NominalPower * adjust));
                 // The zone bar scale runs from 25% to 150% of FTP. With an FTP of 200 that is 50
                 // to 300 W.
                 int powerZoneLow = (int)(Config.UserFTP * 0.25f);
                 int powerZoneHigh = (int)(Config.UserFTP * 1.5f);
                 
-                _powerZoneBar.SetPowerScale(powerZoneLow, powerZoneHigh, newTarget.PowerToleranceBottom, newTarget.PowerToleranceTop, nomPowerZone);
+                _powerZoneBar.SetPowerScale(powerZoneLow, powerZoneHigh, (int)(newTarget.PowerToleranceBottom * adjust), (int)(newTarget.PowerToleranceTop * adjust), nomPowerZone);
                 _progressBar.Segment = _workout.CurrentSegment;
                 _progressBar.Visible = true;
 

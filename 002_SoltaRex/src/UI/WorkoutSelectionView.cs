@@ -315,8 +315,9 @@ namespace SoltaRex.UI
                     : currentWorkout.Description.Substring(0, MAX_DESCRIPTION_LENGTH) + "...";
                 _workoutDescription.Caption = Utils.LineWrap(descriptionToDisplay, TEXT_WRAPPING_LENGTH);
                 // TotalDuration is in seconds, e.g. 3725 shows as 01:02:05; the hh format shows
-                // only the hour component, so 24 hours or more loses the days.
-                _workoutTime.Caption = TimeSpan.FromSeconds(currentWorkout.TotalDuration).ToString(@"hh\:mm\:ss") ?? "";
+                // only the hour component, so 24 hours or more loses the days. A distance workout
+                // shows its distance.
+                _workoutTime.Caption = currentWorkout.TimeDuration ? TimeSpan.FromSeconds(currentWorkout.TotalDuration).ToString(@"hh\:mm\:ss") : WKItemWidget.FormatDistance(currentWorkout.TotalDuration);
                 _tss.Caption = $"{(int)Math.Round(currentWorkout.TSS)}";
                 _intensity.Caption = $"{currentWorkout.IntensityFactor:F1}";
                 _difficulty.Caption = currentWorkout.Difficulty ?? "";
