@@ -368,7 +368,7 @@ namespace GTA
         public MaterialHash MaterialHash { get; internal set; }
     }
 
-    /// <summary>The player; its character exists from the start.</summary>
+    /// <summary>The player; its character exists from the start, its name comes from GTA_PLAYER_NAME ("Player" without it).</summary>
     public sealed class Player
     {
         internal Player(Ped character)
@@ -378,7 +378,7 @@ namespace GTA
 
         public int Handle => 0;
         public Ped Character { get; }
-        public string Name => "Player";
+        public string Name => Environment.GetEnvironmentVariable("GTA_PLAYER_NAME") ?? "Player";
 
         public bool ChangeModel(Model model)
         {

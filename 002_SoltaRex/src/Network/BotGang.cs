@@ -18,6 +18,7 @@ namespace SoltaRex.Network
         private static readonly Random random = new Random();
         private static readonly List<Bot> bots = new List<Bot>();
         private static readonly Dictionary<int, RemoteBot> remoteBots = new Dictionary<int, RemoteBot>();
+        private static int courseRiders;
 
         /// <summary>
         /// A bot of another client: its ranking entry, its last control message, and the last
@@ -58,11 +59,22 @@ namespace SoltaRex.Network
         }
 
         /// <summary>
-        /// One frame: a new sync of another client's bot moves its mirror, made at the first sync
-        /// where its position is known; every bot rides; the bots that left are removed.
+        /// One frame: when riders come onto the course the synced local bots are announced again,
+        /// for those who came after them; a new sync of another client's bot moves its mirror, made
+        /// at the first sync where its position is known; every bot rides; the bots that left are
+        /// removed.
         /// </summary>
         internal static void Update(float userWpKg, byte userCadence, Ped player)
         {
+            int riders = Multiplayer.CurrentCourse == null ? 0 : RemotePlayers.PlayerCount(Multiplayer.CurrentCourse.Id);
+            if (riders > courseRiders)
+            {
+                foreach (Bot bot in bots.Where(b => b.IsLocal && b.IsNetworkSync))
+                {
+                    Multiplayer.SendBotControlMessage(bot, false);
+                }
+            }
+            courseRiders = riders;
             foreach (KeyValuePair<int, RemoteBot> remote in remoteBots)
             {
                 if (remote.Value.Cyclist.Metrics is BotSyncMessage sync && sync != remote.Value.Sync && Multiplayer.CurrentCourse != null)

@@ -102,8 +102,8 @@ namespace RageCoop.Client.Scripting
         }
 
         /// <summary>
-        /// Connects to "host:port" in the background, as Settings.Username. OnLocalPlayerConnected follows, or
-        /// OnLocalPlayerDisconnected with the reason when it fails.
+        /// Connects to "host:port" in the background, as Settings.Username. OnLocalPlayerConnected follows, then
+        /// OnPlayerConnected for each player already there; or OnLocalPlayerDisconnected with the reason when it fails.
         /// </summary>
         public static void Connect(string address)
         {
@@ -234,6 +234,10 @@ namespace RageCoop.Client.Scripting
                     }
                     IsOnServer = true;
                     Events.LocalPlayer(true, null);
+                    foreach (Player other in players.Values.Where(p => p.ID != LocalPlayerID).ToArray())
+                    {
+                        Events.RemotePlayer(true, other);
+                    }
                     break;
                 case FrameKind.Join:
                     Player joined = new Player { ID = r.ReadInt32(), Username = r.ReadString() };
