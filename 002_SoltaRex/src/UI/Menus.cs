@@ -55,14 +55,16 @@ namespace SoltaRex.UI
             }
             set
             {
+                // Setting Checked below raises CheckboxChanged, which routes back into this setter
+                // with the same value; that call returns here, so the ticker is posted once.
+                if (_autoPilot == value)
+                    return;
                 _autoPilot = value;
 
                 // The null checks cover calls made before the static constructor has built the
                 // items.
                 if (autodriveMenuItem != null)
                 {
-                    // Setting Checked here raises CheckboxChanged, which routes back into this
-                    // setter with the same value; this is harmless because the value is unchanged.
                     autodriveMenuItem.Checked = AutoPilot;
                     if (AutoPilot == true)
                     {
