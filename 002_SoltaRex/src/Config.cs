@@ -32,6 +32,7 @@ namespace SoltaRex
         private const string DEFAULT_COURSE_LIBRARY_URL = DEFAULT_BASE_URL + "/courses/";
         private const string DEFAULT_WORKOUT_LIBRARY_URL = DEFAULT_BASE_URL + "/workouts/";
         private const string DEFAULT_VERSION_FILE_URL = DEFAULT_BASE_URL + "/LastSoftwareVersions.txt";
+        private const string DEFAULT_LOG_SERVER_URL = "https://www.logserver.example/wp-json/cyclelogs/v1/receive_logs";
         private const string DEFAULT_MULTIPLAYER_SERVER_URL = "multiplayer.ridemod.example:4499";
         private const string DEFAULT_STRAVA_URL = "https://www.strava.com";
         private const string DEFAULT_TELEMETRY_URL = "https://telemetry.example/api/LogTelemetryData";
@@ -381,8 +382,11 @@ namespace SoltaRex
         }
         public static string VersionFileURL
         {
-            // Always the built-in constant. This URL cannot be overridden from the file.
-            get { return WebUtility.UrlDecode(DEFAULT_VERSION_FILE_URL); }
+            get { return WebUtility.UrlDecode(_settings.GetValue<string>("network", "VersionFileURL", DEFAULT_VERSION_FILE_URL)); }
+        }
+        public static string LogServerURL
+        {
+            get { return WebUtility.UrlDecode(_settings.GetValue<string>("network", "LogServerURL", DEFAULT_LOG_SERVER_URL)); }
         }
         public static PointF InitialGPSPoint { get { return new PointF(_settings.GetValue<float>("main", "InitialGPSPointLat", DEFAULT_INITIAL_GPS_POINT.X), _settings.GetValue<float>("main", "InitialGPSPointLong", DEFAULT_INITIAL_GPS_POINT.Y)); } }
         public static float InitialGPSPointLat { get { return _settings.GetValue<float>("main", "InitialGPSPointLat", DEFAULT_INITIAL_GPS_POINT.X); } }
@@ -705,6 +709,8 @@ namespace SoltaRex
                 _settings.SetValue("network", "WorkoutLibraryURL", WebUtility.UrlEncode(DEFAULT_WORKOUT_LIBRARY_URL));
                 _settings.SetValue("network", "StravaURL", WebUtility.UrlEncode(DEFAULT_STRAVA_URL));
                 _settings.SetValue("network", "TelemetryURL", WebUtility.UrlEncode(DEFAULT_TELEMETRY_URL));
+                _settings.SetValue("network", "VersionFileURL", WebUtility.UrlEncode(DEFAULT_VERSION_FILE_URL));
+                _settings.SetValue("network", "LogServerURL", WebUtility.UrlEncode(DEFAULT_LOG_SERVER_URL));
 
                 /* Devices values */
                 _settings.SetValue("devices", "Resistance", "Auto");

@@ -67,7 +67,7 @@ namespace SoltaRex.Network
         /// file's timestamp prefix is deleted on the next check.
         /// </summary>
         const int MAX_LOG_FILES_IN_DIR = 50;
-        const string LOGREPORT_URL = "https://www.logserver.example/wp-json/cyclelogs/v1/receive_logs";
+        static readonly string LOGREPORT_URL = Config.LogServerURL;
         const string SOLTAREX_KEY = "?code=YOUR_LOG_UPLOAD_KEY";
         const string SCHV_LOG_FILE = "ScriptHookV.log";
         const string SCHVDN_LOG_FILE = "ScriptHookVDotNet.log";
@@ -115,7 +115,7 @@ namespace SoltaRex.Network
         {
             // Null until CheckReportNeeded's worker thread has finished building the list, so this
             // returns false before then.
-            return logFiles != null && logFiles.Count() > 0;
+            return logFiles != null && logFiles.Any(f => !f.Sent);
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace SoltaRex.Network
                         }
                     }
                     // Now refresh the list with the new log file from user data
-                    logFiles = Directory.GetFiles(Config.UserLogsPath).Where(f => File.GetCreationTime(f) < DateTime.Now.AddMinutes(-5)).OrderBy(s => s).Select(s => new LogFile(s)).ToArray();
+                    logFiles = Directory.GetFiles(Config.UserLogsPath).Where(f => File.GetCreationTime(f) < DateTime.Now.AddMinutes(-5) || f.EndsWith(GTA_CRASH_LOG_FILE)).OrderBy(s => s).Select(s => new LogFile(s)).ToArray();
                     // Set after the list has been assigned, so readers that test this flag see a
                     // complete list.
                     logReportGenerated = true;

@@ -86,7 +86,8 @@ namespace SoltaRex.UI
 
             this.Items.Add(panel);
 
-            // Any key closes the view.
+            // Select presses the send button while it is enabled, as the instructional buttons show;
+            // any other key closes the view.
             OnKeyPressed += MainPanel_OnKeyPress;
             _sendLogsButton.OnRelease += SendLogsButton_OnRelease;
         }
@@ -102,7 +103,10 @@ namespace SoltaRex.UI
 
         private void MainPanel_OnKeyPress(InteractiveContainerElement element, Keys keyPressed)
         {
-            this.Close();
+            if (keyPressed == Keys.Return && _sendLogsButton.Enabled)
+                SendLogsButton_OnRelease(_sendLogsButton, PointF.Empty, false);
+            else
+                this.Close();
         }
 
         public override bool Visible
