@@ -50,9 +50,9 @@ namespace SoltaRex
 
         public DateTime StartDateLocal { get; }
         /// <summary>
-        /// The workout ridden, or null for a free ride.
+        /// The workout ridden, or null for a free ride; set when one is chosen during the activity.
         /// </summary>
-        public Workouts.Workout Workout { get; }
+        public Workouts.Workout Workout { get; set; }
         public DataTransceiver.SportType SportType { get; }
         public string ActivityName { get; }
         /// <summary>
