@@ -42,7 +42,7 @@ namespace SoltaRex.Tests
             TestGame.Key(Keys.F5);
             TestGame.Frames(2);
             Assert.True(Main.Visible);
-            if (!Main.Items.First(i => i.Title == Utils.Format(Strings.SaveActivityMenuItem)).Enabled)
+            if (!DataTransceiver.IsDTOK)
             {
                 Choose(Main, Strings.ActivateModMenuItem);
                 Press(Control.FrontendAccept);

@@ -124,11 +124,10 @@ namespace SoltaRex.Network
         /// <param name="logFile">Source file</param>
         private static async void SendLogFile(LogFile logFile, string playerName)
         {
-            // Only one upload runs at a time, and nothing is sent before the file list has been
-            // built. A call made while another upload is running is dropped and is not queued.
-            if (!uploadInProgress && logReportGenerated)
+            // Only one upload runs at a time: SendNextPendingLogFile takes the upload flag before it
+            // starts the thread that calls this. Nothing is sent before the file list has been built.
+            if (logReportGenerated)
             {
-                uploadInProgress = true;
                 if (File.Exists(logFile.Path))
                 {
                     // The protocol is set process-wide on every send, before the request is made.
@@ -250,6 +249,7 @@ namespace SoltaRex.Network
         {
             if (logReportGenerated && LogSendingType != RequestType.NONE && !uploadInProgress)
             {
+                uploadInProgress = true;
                 Thread t = new Thread(() =>
                 {
                     // Get the first log file not yet sent
@@ -265,6 +265,7 @@ namespace SoltaRex.Network
                     }
                     // Once no unsent file remains, sending stops until something sets a new
                     // request type.
+                    uploadInProgress = false;
                     LogSendingType = RequestType.NONE;
                 });
                 t.Start();
