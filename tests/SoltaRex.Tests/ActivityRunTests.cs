@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Keys = System.Windows.Forms.Keys;
 using GTA;
 using LemonUI.Menus;
 using SoltaRex.Network;
@@ -35,7 +34,7 @@ namespace SoltaRex.Tests
             Assert.NotNull(TestGame.Script);
             TestGame.Sensors("K1, kickr, power=200, cadence=90, speed=8\n", 1);
             if (!DataTransceiver.IsDTOK)
-                Pick(Strings.ActivateModMenuItem);
+                TestGame.OpenMainMenu();
             TestGame.Frames(10);
         }
 
@@ -50,34 +49,6 @@ namespace SoltaRex.Tests
         }
 
         private string[] Received(string folder) => Directory.Exists(Path.Combine(root, "received", folder)) ? Directory.GetFiles(Path.Combine(root, "received", folder), "*.*").Where(f => !f.EndsWith("tokens.txt")).ToArray() : new string[0];
-
-        private static void Press(Control control)
-        {
-            // Dialogs take keys 250 ms after they open.
-            Thread.Sleep(300);
-            StandIn.PressControl(control);
-            TestGame.Frames(2);
-        }
-
-        /// <summary>
-        /// Picks an item of the main menu with the controls.
-        /// </summary>
-        private static void Pick(string title)
-        {
-            NativeMenu main = Menus.menuPool.OfType<NativeMenu>().First();
-            if (!main.Visible)
-            {
-                TestGame.Key(Keys.F5);
-                TestGame.Frames(2);
-            }
-            while (main.SelectedItem.Title != Utils.Format(title))
-            {
-                StandIn.PressControl(Control.FrontendDown);
-                TestGame.Frames(2);
-            }
-            StandIn.PressControl(Control.FrontendAccept);
-            TestGame.Frames(2);
-        }
 
         private static void WaitFor(Func<bool> condition)
         {
@@ -105,20 +76,22 @@ namespace SoltaRex.Tests
 
             // A summary without an activity posts nothing.
             Menus.SetCurrentActivityAndOpenSummary(null);
-            Press(Control.FrontendAccept);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.FrontendAccept);
 
             Activity activity = Multiplayer.CurrentActivity;
             Assert.NotNull(activity);
             string baseName = Path.ChangeExtension(activity.ActivityFilePath, null);
             try
             {
-                Pick(Strings.SaveActivityMenuItem);
+                TestGame.OpenMainMenu(Strings.SaveActivityMenuItem);
                 Assert.NotSame(activity, Multiplayer.CurrentActivity);
                 Assert.True(File.Exists(activity.ActivityFilePath));
                 Assert.True(File.Exists(baseName + "_ride_map.png"));
                 Assert.True(Menus.AnyPopUpVisible);
 
-                Press(Control.FrontendAccept);
+                TestGame.WaitForKeys();
+                TestGame.Press(Control.FrontendAccept);
                 WaitFor(() => Received("strava").Length > 0 && Received("telemetry").Length > 0);
                 Assert.Equal(File.ReadAllBytes(activity.ActivityFilePath), File.ReadAllBytes(Received("strava").Single()));
                 Assert.Single(Received("telemetry"));
@@ -135,12 +108,14 @@ namespace SoltaRex.Tests
         {
             settings.SetValue("network", "TelemetryReporting", false);
             Activity activity = Multiplayer.CurrentActivity;
-            Pick(Strings.SaveActivityMenuItem);
+            TestGame.OpenMainMenu(Strings.SaveActivityMenuItem);
             Assert.True(File.Exists(activity.ActivityFilePath));
 
-            Press(Control.PhoneCancel);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.PhoneCancel);
             Assert.True(File.Exists(activity.ActivityFilePath));
-            Press(Control.FrontendAccept);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.FrontendAccept);
             Assert.Empty(Directory.GetFiles(Config.UserActivitiesPath, Path.GetFileNameWithoutExtension(activity.ActivityFilePath) + "*"));
             Thread.Sleep(1000);
             Assert.Empty(Received("telemetry"));
@@ -157,15 +132,17 @@ namespace SoltaRex.Tests
             Activity activity = Multiplayer.CurrentActivity;
             try
             {
-                Pick(Strings.SaveActivityMenuItem);
+                TestGame.OpenMainMenu(Strings.SaveActivityMenuItem);
                 Assert.Same(activity, Multiplayer.CurrentActivity);
                 Assert.Same(workout, activity.Workout);
-                Press(Control.FrontendAccept);
+                TestGame.WaitForKeys();
+                TestGame.Press(Control.FrontendAccept);
                 Assert.True(workout.Finished);
 
-                Pick(Strings.SaveActivityMenuItem);
+                TestGame.OpenMainMenu(Strings.SaveActivityMenuItem);
                 Assert.True(File.Exists(activity.ActivityFilePath));
-                Press(Control.FrontendAccept);
+                TestGame.WaitForKeys();
+                TestGame.Press(Control.FrontendAccept);
             }
             finally
             {

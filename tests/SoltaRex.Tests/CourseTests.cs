@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GTA;
 using GTA.Math;
-using LemonUI.Menus;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SoltaRex.Network;
@@ -189,38 +188,15 @@ namespace SoltaRex.Tests
             Assert.Contains("\"CloseByRange\"", File.ReadAllText(local + "2-1.json"));
         }
 
-        private static void Press(GTA.Control control)
-        {
-            StandIn.PressControl(control);
-            TestGame.Frames(2);
-        }
-
-        private static void Choose(NativeMenu menu, string title)
-        {
-            for (int i = 0; menu.SelectedItem.Title != Utils.Format(title) && i < menu.Items.Count; i++)
-                Press(GTA.Control.FrontendDown);
-            Press(GTA.Control.FrontendAccept);
-        }
-
         /// <summary>
         /// Opens the course screen from the main menu, on the course at the given place in the list.
         /// </summary>
         private static void OpenCourseScreen(int index)
         {
-            NativeMenu main = Menus.menuPool.OfType<NativeMenu>().First();
-            Menus.CloseMenus();
-            TestGame.Key(Keys.F5);
-            TestGame.Frames(2);
-            if (!DataTransceiver.IsDTOK)
-            {
-                Choose(main, Strings.ActivateModMenuItem);
-                TestGame.Frames(30);
-            }
-            Choose(main, Strings.CourseSelectionMenuItem);
-            // The screen takes keys 250 ms after it opens.
-            Thread.Sleep(500);
+            TestGame.OpenMainMenu(Strings.CourseSelectionMenuItem);
+            TestGame.WaitForKeys();
             for (int i = 0; i < index; i++)
-                Press(GTA.Control.PhoneRight);
+                TestGame.Press(GTA.Control.PhoneRight);
         }
 
         [Fact]
@@ -241,10 +217,10 @@ namespace SoltaRex.Tests
                 OpenCourseScreen(2);
                 Assert.Contains("text \"Hill Road\"", string.Join("\n", StandIn.LastFrame));
                 Assert.Contains("text \"60\"", string.Join("\n", StandIn.LastFrame));
-                Press(GTA.Control.PhoneLeft);
+                TestGame.Press(GTA.Control.PhoneLeft);
                 Assert.Contains("text \"Harbour Loop\"", string.Join("\n", StandIn.LastFrame));
                 Assert.Contains("text \"0.8\"", string.Join("\n", StandIn.LastFrame));
-                Press(GTA.Control.FrontendAccept);
+                TestGame.Press(GTA.Control.FrontendAccept);
                 Course course = Multiplayer.CurrentCourse;
                 Assert.Equal("Harbour Loop", course.Name);
                 Assert.False(course.Reverse);
@@ -266,8 +242,8 @@ namespace SoltaRex.Tests
                 // The same course backwards: the Reverse box is clicked with the mouse.
                 OpenCourseScreen(0);
                 StandIn.Cursor = new PointF(590 / 1280f, 540 / 720f);
-                Press(GTA.Control.Attack);
-                Press(GTA.Control.FrontendAccept);
+                TestGame.Press(GTA.Control.Attack);
+                TestGame.Press(GTA.Control.FrontendAccept);
                 Assert.NotSame(course, Multiplayer.CurrentCourse);
                 course = Multiplayer.CurrentCourse;
                 Assert.True(course.Reverse);
@@ -284,8 +260,8 @@ namespace SoltaRex.Tests
 
                 // "No course" clears it.
                 OpenCourseScreen(0);
-                Press(GTA.Control.PhoneLeft);
-                Press(GTA.Control.FrontendAccept);
+                TestGame.Press(GTA.Control.PhoneLeft);
+                TestGame.Press(GTA.Control.FrontendAccept);
                 TestGame.Frames(2);
                 Assert.Null(Multiplayer.CurrentCourse);
                 Assert.False(Game.IsWaypointActive);

@@ -8,14 +8,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using GTA;
-using LemonUI.Menus;
 using SoltaRex.Network;
 using SoltaRex.Properties;
-using SoltaRex.UI;
 using Xunit;
-using Keys = System.Windows.Forms.Keys;
 
 namespace SoltaRex.Tests
 {
@@ -58,16 +54,10 @@ namespace SoltaRex.Tests
             CheckReport();
             Assert.True(LogReport.LogsAvailable());
 
-            NativeMenu main = Menus.menuPool.OfType<NativeMenu>().First();
-            Menus.CloseMenus();
-            TestGame.Key(Keys.F5);
-            TestGame.Frames(2);
-            while (main.SelectedItem.Title != Utils.Format(Strings.AboutMenuItem))
-                Press(Control.FrontendDown);
-            Press(Control.FrontendAccept);
-            Run(() => false, 400);
-            Press(Control.FrontendAccept);
-            Run(() => LogReport.LogSendingType == LogReport.RequestType.NONE, 20000);
+            TestGame.OpenMainMenu(Strings.AboutMenuItem);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.FrontendAccept);
+            TestGame.RunUntil(() => LogReport.LogSendingType == LogReport.RequestType.NONE, 20000);
 
             Assert.False(LogReport.LogsAvailable());
             Assert.All(pending, f => Assert.Equal("log of " + Path.GetFileName(f), File.ReadAllText(Received(f))));
@@ -85,7 +75,7 @@ namespace SoltaRex.Tests
                 EventLog.WriteEntry("Application Error", "Faulting application name: GTA5.exe", EventLogEntryType.Error);
                 string[] pending = Logs(DateTime.Now.AddMinutes(-6), "20000103-000000_SoltaRex.log");
                 CheckReport();
-                Run(() => LogReport.LogSendingType == LogReport.RequestType.NONE, 20000);
+                TestGame.RunUntil(() => LogReport.LogSendingType == LogReport.RequestType.NONE, 20000);
 
                 Assert.True(File.Exists(Received(pending[0])));
                 string extract = Directory.GetFiles(Path.Combine(root, "received", "logs"), "*_GTA5_crash.log").Single();
@@ -112,10 +102,10 @@ namespace SoltaRex.Tests
         private static void CheckReport()
         {
             FieldInfo generated = Static(typeof(LogReport), "logReportGenerated");
-            Run(() => (bool)generated.GetValue(null), 5000);
+            TestGame.RunUntil(() => (bool)generated.GetValue(null), 5000);
             generated.SetValue(null, false);
             LogReport.CheckReportNeeded();
-            Run(() => (bool)generated.GetValue(null), 5000);
+            TestGame.RunUntil(() => (bool)generated.GetValue(null), 5000);
         }
 
         /// <summary>
@@ -144,7 +134,7 @@ namespace SoltaRex.Tests
             try
             {
                 LatestVersions.Retrieve();
-                Run(() => LatestVersions.Ready, 5000);
+                TestGame.RunUntil(() => LatestVersions.Ready, 5000);
                 TestGame.Frames(2);
             }
             finally
@@ -152,25 +142,6 @@ namespace SoltaRex.Tests
                 Console.SetOut(console);
             }
             return output.ToString().Split('\n').Where(l => l.StartsWith("[ticker]")).Select(l => l.TrimEnd('\r')).ToList();
-        }
-
-        private static void Press(Control control)
-        {
-            StandIn.PressControl(control);
-            TestGame.Frames(2);
-        }
-
-        /// <summary>
-        /// Runs frames of the mod at the host's pace until done or the time is up.
-        /// </summary>
-        private static void Run(Func<bool> done, int milliseconds)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!done() && DateTime.Now < end)
-            {
-                TestGame.Frames(1);
-                Thread.Sleep(33);
-            }
         }
     }
 }

@@ -12,58 +12,27 @@ namespace SoltaRex.Tests
 {
     public class MenuTests
     {
-        private static NativeMenu Main => Menus.menuPool.OfType<NativeMenu>().First();
-        private static NativeMenu Sub(string title) => Menus.menuPool.OfType<NativeMenu>().First(m => m.Title == Utils.Format(title));
-
-        private static void Press(Control control)
-        {
-            StandIn.PressControl(control);
-            TestGame.Frames(2);
-        }
-
-        /// <summary>
-        /// Selects the item with the given title in the shown menu and accepts it, with the controls.
-        /// </summary>
-        private static NativeItem Choose(NativeMenu menu, string title)
-        {
-            for (int i = 0; menu.SelectedItem.Title != Utils.Format(title) && i < menu.Items.Count; i++)
-                Press(Control.FrontendDown);
-            Assert.Equal(Utils.Format(title), menu.SelectedItem.Title);
-            return menu.SelectedItem;
-        }
-
         /// <summary>
         /// Opens a submenu of the main menu, the mod being active so that its items are enabled.
         /// </summary>
         private static NativeMenu Open(string submenu)
         {
-            Assert.NotNull(TestGame.Script);
-            Menus.CloseMenus();
-            TestGame.Key(Keys.F5);
-            TestGame.Frames(2);
-            Assert.True(Main.Visible);
-            if (!DataTransceiver.IsDTOK)
-            {
-                Choose(Main, Strings.ActivateModMenuItem);
-                Press(Control.FrontendAccept);
-            }
-            Choose(Main, submenu);
-            Press(Control.FrontendAccept);
-            return Sub(submenu);
+            TestGame.OpenMainMenu(submenu);
+            return Menus.menuPool.OfType<NativeMenu>().First(m => m.Title == Utils.Format(submenu));
         }
 
         [Fact]
         public void FtpIsTakenBetween50And500Watts()
         {
             NativeMenu user = Open(Strings.UserSettingsMenuItem);
-            NativeItem ftp = Choose(user, Strings.UserFTPMenuItem);
+            NativeItem ftp = TestGame.Choose(user, Strings.UserFTPMenuItem);
             StandIn.QueueUserInput("250");
-            Press(Control.FrontendAccept);
+            TestGame.Press(Control.FrontendAccept);
             Assert.Equal(250, Config.UserFTP);
             Assert.Equal("250 W", ftp.AltTitle);
 
             StandIn.QueueUserInput("600");
-            Press(Control.FrontendAccept);
+            TestGame.Press(Control.FrontendAccept);
             Assert.Equal(250, Config.UserFTP);
         }
 
@@ -71,14 +40,14 @@ namespace SoltaRex.Tests
         public void WeightOutside40To150KgIsIgnored()
         {
             NativeMenu user = Open(Strings.UserSettingsMenuItem);
-            NativeItem weight = Choose(user, Strings.UserWeightMenuItem);
+            NativeItem weight = TestGame.Choose(user, Strings.UserWeightMenuItem);
             StandIn.QueueUserInput("80");
-            Press(Control.FrontendAccept);
+            TestGame.Press(Control.FrontendAccept);
             Assert.Equal(80, Config.UserWeight);
             Assert.Equal("80 Kg", weight.AltTitle);
 
             StandIn.QueueUserInput("20");
-            Press(Control.FrontendAccept);
+            TestGame.Press(Control.FrontendAccept);
             Assert.Equal(80, Config.UserWeight);
             Assert.Equal("80 Kg", weight.AltTitle);
         }
@@ -87,15 +56,15 @@ namespace SoltaRex.Tests
         public void CharacterAndBikeAreStoredAndRidden()
         {
             NativeMenu user = Open(Strings.UserSettingsMenuItem);
-            Choose(user, Strings.BikeSelectMenuItem);
+            TestGame.Choose(user, Strings.BikeSelectMenuItem);
             string bike = Config.SelectedBikeName;
-            Press(Control.FrontendRight);
+            TestGame.Press(Control.FrontendRight);
             Assert.NotEqual(bike, Config.SelectedBikeName);
             Assert.Equal(Config.SelectedBike.Model, Game.Player.Character.CurrentVehicle.Model);
 
-            Choose(user, Strings.CharacterSelectMenuItem);
+            TestGame.Choose(user, Strings.CharacterSelectMenuItem);
             string ped = Config.SelectedPedName;
-            Press(Control.FrontendRight);
+            TestGame.Press(Control.FrontendRight);
             Assert.NotEqual(ped, Config.SelectedPedName);
             Assert.Equal(new Model(Config.SelectedPed), Game.Player.Character.Model);
         }
@@ -104,23 +73,23 @@ namespace SoltaRex.Tests
         public void TrainerDifficultyGearsAndRoadFeelAreStored()
         {
             NativeMenu devices = Open(Strings.DeviceSettingsMenuItem);
-            Choose(devices, Strings.TrainerDifficultyMenuItem);
+            TestGame.Choose(devices, Strings.TrainerDifficultyMenuItem);
             byte difficulty = Config.TrainerDifficulty;
-            Press(Control.FrontendLeft);
+            TestGame.Press(Control.FrontendLeft);
             Assert.NotEqual(difficulty, Config.TrainerDifficulty);
             Assert.Contains(Config.TrainerDifficulty, new byte[] { 0, 25, 50, 75, 100, 255 });
 
-            Choose(devices, Strings.VirtualGearsMenuItem);
+            TestGame.Choose(devices, Strings.VirtualGearsMenuItem);
             while (Config.VirtualGears.CurrentGearingType != VirtualGearBox.GearingType.Auto)
-                Press(Control.FrontendRight);
-            Press(Control.FrontendRight);
+                TestGame.Press(Control.FrontendRight);
+            TestGame.Press(Control.FrontendRight);
             // Native gearing needs a trainer that has it: without one the gears fall back to None.
             Assert.Equal(VirtualGearBox.GearingType.None, Config.VirtualGears.CurrentGearingType);
             Assert.StartsWith("None,", GTA.ScriptSettings.Load(Config.UserSettingsPath + "SoltaRexConfig.ini").GetValue("devices", "VirtualGears", ""));
 
             bool roadFeel = Config.ActivateRoadFeel;
-            Choose(devices, Strings.RoadFeelMenuItem);
-            Press(Control.FrontendAccept);
+            TestGame.Choose(devices, Strings.RoadFeelMenuItem);
+            TestGame.Press(Control.FrontendAccept);
             Assert.Equal(!roadFeel, Config.ActivateRoadFeel);
             Config.TrainerDifficulty = 100;
         }

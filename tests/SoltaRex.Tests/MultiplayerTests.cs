@@ -89,10 +89,10 @@ namespace SoltaRex.Tests
             try
             {
                 API.Connect("127.0.0.1:" + port);
-                Run(() => Multiplayer.IsConnected && received.Count > 0, 5000);
+                TestGame.RunUntil(() => Multiplayer.IsConnected && received.Count > 0, 5000, API.ProcessFrame);
                 received.Clear();
 
-                Run(() => false, 2500);
+                TestGame.RunUntil(() => false, 2500, API.ProcessFrame);
                 Assert.InRange(received.Count(m => m.CyclistId == Multiplayer.LocalId), 2, 3);
             }
             finally
@@ -100,20 +100,6 @@ namespace SoltaRex.Tests
                 Multiplayer.Disconnect();
                 API.ProcessFrame();
                 DataTransceiver.Stop();
-            }
-        }
-
-        /// <summary>
-        /// Runs frames of the mod and of the coop client until done or the time is up.
-        /// </summary>
-        private static void Run(Func<bool> done, int milliseconds)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            while (!done() && DateTime.Now < end)
-            {
-                TestGame.Frames(1);
-                API.ProcessFrame();
-                Thread.Sleep(33);
             }
         }
     }

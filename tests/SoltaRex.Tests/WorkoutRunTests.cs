@@ -11,7 +11,6 @@ using SoltaRex.Properties;
 using SoltaRex.UI;
 using SoltaRex.Workouts;
 using Xunit;
-using Keys = System.Windows.Forms.Keys;
 
 namespace SoltaRex.Tests
 {
@@ -22,7 +21,6 @@ namespace SoltaRex.Tests
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter console = Console.Out;
 
-        private static NativeMenu Main => Menus.menuPool.OfType<NativeMenu>().First();
         private static NativeMenu Workouts => Menus.menuPool.OfType<NativeMenu>().First(m => m.Title == Utils.Format(Strings.WorkoutSelectionMenuItem));
 
         public WorkoutRunTests()
@@ -62,42 +60,19 @@ namespace SoltaRex.Tests
             return $"<workout_file><name>{name}</name><sportType>bike</sportType><workout><SteadyState Duration=\"4\" Power=\"{power}\">{textEvent}</SteadyState><FreeRide Duration=\"3\"/></workout></workout_file>";
         }
 
-        private static void Press(Control control)
-        {
-            StandIn.PressControl(control);
-            TestGame.Frames(2);
-        }
-
-        private static void Choose(NativeMenu menu, string title)
-        {
-            for (int i = 0; menu.SelectedItem.Title != title && i < menu.Items.Count; i++)
-                Press(Control.FrontendDown);
-            Assert.Equal(title, menu.SelectedItem.Title);
-        }
-
         /// <summary>
         /// Picks the plan's workout at the index on the workout screen, through the menu of the
         /// active mod.
         /// </summary>
         private static void Pick(int index)
         {
-            Menus.CloseMenus();
-            TestGame.Key(Keys.F5);
-            TestGame.Frames(2);
-            if (!DataTransceiver.IsDTOK)
-            {
-                Choose(Main, Utils.Format(Strings.ActivateModMenuItem));
-                Press(Control.FrontendAccept);
-            }
-            Choose(Main, Utils.Format(Strings.WorkoutSelectionMenuItem));
-            Press(Control.FrontendAccept);
-            Choose(Workouts, Plan);
-            Press(Control.FrontendAccept);
-            // Views and dialogs take keys 250 ms after they open.
-            Thread.Sleep(300);
+            TestGame.OpenMainMenu(Strings.WorkoutSelectionMenuItem);
+            TestGame.Choose(Workouts, Plan);
+            TestGame.Press(Control.FrontendAccept);
+            TestGame.WaitForKeys();
             for (int i = 0; i < index; i++)
-                Press(Control.PhoneRight);
-            Press(Control.FrontendAccept);
+                TestGame.Press(Control.PhoneRight);
+            TestGame.Press(Control.FrontendAccept);
         }
 
         private static bool Shows(string text)
@@ -129,8 +104,8 @@ namespace SoltaRex.Tests
             Pick(0);
             Pick(1);
             Assert.True(Shows(Utils.Format(Strings.FinishWorkoutDialog, "A")));
-            Thread.Sleep(300);
-            Press(Control.FrontendAccept);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.FrontendAccept);
             TestGame.Frames(40);
             Assert.Equal(100, DataTransceiver.WorkoutTargetPower);
         }
@@ -140,8 +115,8 @@ namespace SoltaRex.Tests
         {
             Pick(0);
             Pick(1);
-            Thread.Sleep(300);
-            Press(Control.PhoneCancel);
+            TestGame.WaitForKeys();
+            TestGame.Press(Control.PhoneCancel);
             TestGame.Frames(20);
             Assert.Equal(150, DataTransceiver.WorkoutTargetPower);
             TestGame.Frames(210);
