@@ -35,7 +35,9 @@ namespace SHVDN
             lock (logFile)
             {
                 System.Console.WriteLine(line);
-                File.AppendAllText(logFile, $"[{DateTime.Now:HH:mm:ss}] {line}{Environment.NewLine}");
+                // Shared, so that a second host in the same game folder and the mod's log copy can open it too.
+                using (var writer = new StreamWriter(new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    writer.WriteLine($"[{DateTime.Now:HH:mm:ss}] {line}");
             }
         }
     }
