@@ -56,7 +56,6 @@ namespace SoltaRex
 
             CourseStarted += startedCourse =>
             {
-                Multiplayer.CurrentCourse = startedCourse;
                 if (joiningRide && RemotePlayers.GetLastPlayerPosition(startedCourse.Id, out Vector3 position, out int waypointCount))
                 {
                     TeleportRider(position, Game.Player.Character.Heading);
@@ -66,11 +65,7 @@ namespace SoltaRex
                 joiningRide = false;
                 BotGang.CreateBots(startedCourse);
             };
-            CourseEnded += () =>
-            {
-                BotGang.RemoveAllBots();
-                Multiplayer.CurrentCourse = null;
-            };
+            CourseEnded += BotGang.RemoveAllBots;
         }
 
         partial void TickMultiplayer()

@@ -34,7 +34,7 @@ namespace SoltaRex
                 {
                     pendingWorkout = selected;
                     view.Close();
-                    ConfirmEndOfRunningWorkout();
+                    Menus.ConfirmWorkoutFinished(workout);
                     return;
                 }
                 Menus.SetWorkout(selected);
@@ -42,17 +42,6 @@ namespace SoltaRex
                 StartWorkout(selected);
             });
             WorkoutLibrary.Download();
-        }
-
-        /// <summary>
-        /// Asks the user to confirm the end of the running workout; false when none runs.
-        /// </summary>
-        private bool ConfirmEndOfRunningWorkout()
-        {
-            if (workout == null)
-                return false;
-            Menus.ConfirmWorkoutFinished(workout);
-            return true;
         }
 
         private void StartWorkout(Workout selected)
