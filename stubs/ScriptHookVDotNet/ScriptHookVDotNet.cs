@@ -36,8 +36,21 @@ namespace SHVDN
             {
                 System.Console.WriteLine(line);
                 // Shared, so that a second host in the same game folder and the mod's log copy can open it too.
-                using (var writer = new StreamWriter(new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
-                    writer.WriteLine($"[{DateTime.Now:HH:mm:ss}] {line}");
+                // Under Mono a copy of the file blocks writers while it runs: wait for it, and after a second
+                // leave the line out of the file rather than fail.
+                for (int attempt = 0; attempt < 100; attempt++)
+                {
+                    try
+                    {
+                        using (var writer = new StreamWriter(new FileStream(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                            writer.WriteLine($"[{DateTime.Now:HH:mm:ss}] {line}");
+                        break;
+                    }
+                    catch (IOException)
+                    {
+                        Thread.Sleep(10);
+                    }
+                }
             }
         }
     }
