@@ -71,7 +71,7 @@ namespace BLE_Receiver
         /// <summary>
         /// Hold time after which a key counts as a long press.
         /// </summary>
-        public int LongPressTime_ms { get; set; } = 1000;
+        private const int LongPressTime_ms = 1000;
 
         /// <summary>
         /// Raised on press with longPress false, and again with true once held for LongPressTime_ms.

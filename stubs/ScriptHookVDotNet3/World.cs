@@ -398,7 +398,6 @@ namespace GTA
         public static Ped CreateRandomPed(Vector3 position) => new Ped(StandIn.RandomPed, position, 0);
         public static Prop CreateProp(Model model, Vector3 position, Vector3 rotation, bool dynamic, bool placeOnGround) => new Prop(model, placeOnGround ? new Vector3(position.X, position.Y, StandIn.Ground(position.Y)) : position);
         public static Checkpoint CreateCheckpoint(CheckpointIcon icon, Vector3 position, Vector3 pointTo, float radius, Color color) => new Checkpoint(position);
-        public static Vehicle[] GetAllVehicles() => All<Vehicle>(v => true);
         public static Vehicle[] GetNearbyVehicles(Vector3 position, float radius) => All<Vehicle>(v => v.IsInRange(position, radius));
         public static Ped[] GetNearbyPeds(Ped ped, float radius) => All<Ped>(p => p != ped && p.IsInRange(ped.Position, radius));
         public static float GetGroundHeight(Vector2 position) => StandIn.Ground(position.Y);

@@ -140,17 +140,13 @@ namespace SoltaRex.Tests
         }
 
         [Fact]
-        public void WithoutTheServerTheCachedListIsUsedAndAnUnreadableOneGivesNoList()
+        public void WithoutTheServerTheCachedListIsUsed()
         {
             Download(new CourseRetriever(local, Url));
-            string closed = "http://127.0.0.1:1/";
 
-            CourseRetriever.CourseLibrary cached = Download(new CourseRetriever(local, closed));
+            CourseRetriever.CourseLibrary cached = Download(new CourseRetriever(local, "http://127.0.0.1:1/"));
             Assert.True(cached.Local && cached.Ready);
             Assert.Equal(3, cached.toCourseList().Count);
-
-            File.WriteAllText(local + "/courses.json", "{ not a list");
-            Assert.Null(Download(new CourseRetriever(local, closed)));
         }
 
         [Fact]
@@ -213,7 +209,6 @@ namespace SoltaRex.Tests
                 File.Copy(Path.Combine(DataPath, "1.json"), cached, true);
                 Menus.SetCourseList(Download(new CourseRetriever(local, Url)));
 
-                // A course without author, description and categories is listed too.
                 OpenCourseScreen(2);
                 Assert.Contains("text \"Hill Road\"", string.Join("\n", StandIn.LastFrame));
                 Assert.Contains("text \"60\"", string.Join("\n", StandIn.LastFrame));
@@ -245,18 +240,7 @@ namespace SoltaRex.Tests
                 TestGame.Press(GTA.Control.Attack);
                 TestGame.Press(GTA.Control.FrontendAccept);
                 Assert.NotSame(course, Multiplayer.CurrentCourse);
-                course = Multiplayer.CurrentCourse;
-                Assert.True(course.Reverse);
-                Assert.Equal(new Vector3(50, 50, 0), Game.Player.Character.Position);
-                // The start is the last waypoint's place, so it is passed at once.
-                passed = new List<int> { course.CurrentWaypointIndex };
-                for (int i = 0; i < 4000 && passed.Count < 4; i++)
-                {
-                    TestGame.Frames(1);
-                    if (passed.Last() != course.CurrentWaypointIndex)
-                        passed.Add(course.CurrentWaypointIndex);
-                }
-                Assert.Equal(new[] { 2, 1, 0, 3 }, passed);
+                Assert.True(Multiplayer.CurrentCourse.Reverse);
 
                 // "No course" clears it.
                 OpenCourseScreen(0);

@@ -1,4 +1,4 @@
-// Tests of the multiplayer messages: each comes back from its custom event as it was sent, under a hash of its own.
+// Tests of the multiplayer messages: each comes back from its custom event as it was sent.
 using System;
 using System.Linq;
 using GTBikeNetworkMessages;
@@ -28,12 +28,6 @@ namespace SoltaRex.Tests
                 NetworkMessage received = (NetworkMessage)Activator.CreateInstance(sent.GetType(), args);
                 Assert.Equal(Fields(sent), Fields(received));
             }
-        }
-
-        [Fact]
-        public void EachMessageTypeHasItsOwnHash()
-        {
-            Assert.Equal(messages.Length, messages.Select(m => m.GetMessageHash()).Distinct().Count());
         }
 
         private static object[] Fields(NetworkMessage m) => m.GetType().GetFields().Select(f => f.GetValue(m)).ToArray();

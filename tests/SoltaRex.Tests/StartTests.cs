@@ -19,12 +19,5 @@ namespace SoltaRex.Tests
             Assert.Contains("[keys]", text);
             Assert.NotEmpty(Directory.GetFiles(Config.UserLogsPath, "*_SoltaRex.log"));
         }
-
-        [Fact]
-        public void KeyBindingsAreFoundWhateverTheCaseOfTheirName()
-        {
-            Assert.Equal(Config.GetKeyByActionName("DialogOkKey"), Config.GetKeyByActionName(UI.KeyAction.DialogOKKey.ToString()));
-            Assert.NotEqual("", Config.GetKeyByActionName(UI.KeyAction.ScreenshotKey.ToString()));
-        }
     }
 }

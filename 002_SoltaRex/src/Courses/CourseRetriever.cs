@@ -145,11 +145,8 @@ namespace SoltaRex.Courses
                     // If an error occurs loading the course library from remote URL
                     // fallback onto the local file.
                     CourseLib = DeserializeCourseLibrary();
-                    if (CourseLib != null)
-                    {
-                        CourseLib.Local = true;
-                        CourseLib.Ready = true;
-                    }
+                    CourseLib.Local = true;
+                    CourseLib.Ready = true;
                 }
 
                 if (CourseLib != null)

@@ -331,7 +331,7 @@ namespace SoltaRex.UI
                 // plus 12 courses and the third course selected, Index is 3 and Count is 13, so
                 // the caption reads "3/12".
                 _courseCount.Caption = string.Format("{0}/{1}", Index, ItemList.Count - 1);
-                _courseDescription.Caption = SoltaRex.Utils.LineWrap(course.Description ?? "", TEXT_WRAPPING_LENGTH);
+                _courseDescription.Caption = SoltaRex.Utils.LineWrap(course.Description, TEXT_WRAPPING_LENGTH);
                 
                 _profileBkg.Enabled = true;
                 _distanceLabel.Enabled = true;
@@ -344,7 +344,7 @@ namespace SoltaRex.UI
 
                 SetDynamicCaptions(course);
 
-                _courseAuthor.Caption = SoltaRex.Utils.LineCrop(SoltaRex.Utils.Format(Strings.Author, course.Author?.Name), TEXT_WRAPPING_LENGTH);
+                _courseAuthor.Caption = SoltaRex.Utils.LineCrop(SoltaRex.Utils.Format(Strings.Author, course.Author.Name), TEXT_WRAPPING_LENGTH);
                 // The loop and reverse options only appear for courses that can be looped. The
                 // reverse option is cleared every time the selection changes, while the loop
                 // option follows the course's own LoopActive value.
@@ -445,7 +445,7 @@ namespace SoltaRex.UI
             
             // Categories are joined with commas and cut to the wrapping length, so a long list
             // cannot run past the stats area.
-            _courseCategory.Caption = SoltaRex.Utils.LineCrop(string.Join(", ", course.Category ?? new List<string>()), TEXT_WRAPPING_LENGTH);
+            _courseCategory.Caption = SoltaRex.Utils.LineCrop(string.Join(", ", course.Category) ?? "", TEXT_WRAPPING_LENGTH);
         }
 
         public void ShowInstructionalButtons()

@@ -69,10 +69,6 @@ namespace SoltaRex.Workouts
             bool refresh = workoutLib != null && (localLib == null || localLib.ListVersion < workoutLib.ListVersion);
             if (refresh)
             {
-                if (localLib != null)
-                {
-                    workoutLib.PlanList.AddRange(localLib.PlanList.FindAll(p => !workoutLib.PlanList.Exists(r => r.DirectoryName == p.DirectoryName)));
-                }
                 try
                 {
                     File.WriteAllText(localLibraryFileName, JsonConvert.SerializeObject(workoutLib, Formatting.Indented));
