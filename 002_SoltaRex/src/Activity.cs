@@ -11,8 +11,8 @@ using GTA.Math;
 namespace SoltaRex
 {
     /// <summary>
-    /// Made when the rider starts; Update is called every tick and End when the ride is over. Each record
-    /// stands for one second of the ride.
+    /// Made when the rider starts; Update is called every tick and End when the ride is over. Records are
+    /// one second apart: each record after the first closes one second of the ride.
     /// </summary>
     public class Activity
     {
@@ -68,7 +68,7 @@ namespace SoltaRex
         public float ElevationGain { get; private set; }
         public float ElevationLoss { get; private set; }
         /// <summary>
-        /// Milliseconds with a speed above zero.
+        /// Milliseconds with a speed above zero: the seconds closed by a moving record.
         /// </summary>
         public long TotalMovingTime { get; private set; }
         public float AveragePower { get; private set; }
@@ -159,7 +159,7 @@ namespace SoltaRex
                 return false;
 
             TotalDistance = samples.Last().Distance;
-            TotalMovingTime = samples.Count(s => s.Speed > 0) * 1000L;
+            TotalMovingTime = samples.Skip(1).Count(s => s.Speed > 0) * 1000L;
             AverageSpeed = TotalMovingTime > 0 ? TotalDistance * 1000 / TotalMovingTime : 0;
             for (int i = 1; i < samples.Count; i++)
             {
@@ -195,7 +195,8 @@ namespace SoltaRex
         }
 
         /// <summary>
-        /// Writes a file_id, a device_info for each present sensor and the records.
+        /// Writes a file_id, a device_info for each present sensor, the timer start event, the records, the
+        /// timer stop event, one lap, one session with the summary's totals and the activity.
         /// </summary>
         private bool WriteFile()
         {
@@ -230,6 +231,12 @@ namespace SoltaRex
                         encoder.Write(deviceInfo);
                     }
 
+                    Dynastream.Fit.EventMesg timerStart = new Dynastream.Fit.EventMesg();
+                    timerStart.SetTimestamp(start);
+                    timerStart.SetEvent(Dynastream.Fit.Event.Timer);
+                    timerStart.SetEventType(Dynastream.Fit.EventType.Start);
+                    encoder.Write(timerStart);
+
                     foreach (Sample s in samples)
                     {
                         Dynastream.Fit.RecordMesg record = new Dynastream.Fit.RecordMesg();
@@ -245,6 +252,47 @@ namespace SoltaRex
                         record.SetHeartRate(s.HeartRate);
                         encoder.Write(record);
                     }
+
+                    Dynastream.Fit.DateTime end = new Dynastream.Fit.DateTime(StartDateLocal.AddSeconds(samples.Last().Seconds));
+                    Dynastream.Fit.EventMesg timerStop = new Dynastream.Fit.EventMesg();
+                    timerStop.SetTimestamp(end);
+                    timerStop.SetEvent(Dynastream.Fit.Event.Timer);
+                    timerStop.SetEventType(Dynastream.Fit.EventType.StopAll);
+                    encoder.Write(timerStop);
+
+                    // The timer counts the moving time, the time that the summary shows.
+                    Dynastream.Fit.LapMesg lap = new Dynastream.Fit.LapMesg();
+                    lap.SetTimestamp(end);
+                    lap.SetStartTime(start);
+                    lap.SetTotalElapsedTime((float)samples.Last().Seconds);
+                    lap.SetTotalTimerTime(TotalMovingTime / 1000f);
+                    lap.SetTotalDistance(TotalDistance);
+                    encoder.Write(lap);
+
+                    int maxPower = samples.Max(s => s.Power);
+                    Dynastream.Fit.SessionMesg session = new Dynastream.Fit.SessionMesg();
+                    session.SetTimestamp(end);
+                    session.SetStartTime(start);
+                    session.SetSport(SportType == DataTransceiver.SportType.SPORT_TYPE_RUNNING ? Dynastream.Fit.Sport.Running : Dynastream.Fit.Sport.Cycling);
+                    session.SetTotalElapsedTime((float)samples.Last().Seconds);
+                    session.SetTotalTimerTime(TotalMovingTime / 1000f);
+                    session.SetTotalDistance(TotalDistance);
+                    session.SetTotalCalories((ushort)Calories);
+                    session.SetAvgSpeed(AverageSpeed);
+                    session.SetAvgPower((ushort)AveragePower);
+                    session.SetMaxPower(maxPower >= 0 ? (ushort?)maxPower : null);
+                    // 255, no heart rate, is also FIT's "no value".
+                    session.SetAvgHeartRate((byte)Math.Round(AverageHeartRate));
+                    session.SetMaxHeartRate(MaxHeartRate);
+                    session.SetAvgCadence((byte)Math.Round(AverageCadence));
+                    session.SetTotalAscent((ushort)ElevationGain);
+                    encoder.Write(session);
+
+                    Dynastream.Fit.ActivityMesg activityMesg = new Dynastream.Fit.ActivityMesg();
+                    activityMesg.SetTimestamp(end);
+                    activityMesg.SetTotalTimerTime(TotalMovingTime / 1000f);
+                    activityMesg.SetNumSessions(1);
+                    encoder.Write(activityMesg);
                     encoder.Close();
                 }
                 Log.Information($"Activity written to {ActivityFilePath}");

@@ -42,7 +42,7 @@ namespace SoltaRex
             if (activity.Workout == null)
                 activity.Workout = workout;
             activity.Update(bike.Position);
-            if (DataTransceiver.TotalDistance_m >= nextScreenshotDistance)
+            if (Config.ScreenshotIntervalKm > 0 && DataTransceiver.TotalDistance_m >= nextScreenshotDistance)
             {
                 nextScreenshotDistance += Config.ScreenshotIntervalKm * 1000;
                 Utils.ScreenShot(activity.StartDateLocal, Config.ScreenshotXOffset, ++screenshotSequence);

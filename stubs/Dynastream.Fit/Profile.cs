@@ -210,6 +210,130 @@ namespace Dynastream.Fit
         public void SetHeartRate(byte? heartRate) => Set(3, 0x02, heartRate);
     }
 
+    /// <summary>FIT event (event.event).</summary>
+    public enum Event : byte
+    {
+        Timer = 0
+    }
+
+    /// <summary>FIT event type (event.event_type).</summary>
+    public enum EventType : byte
+    {
+        Start = 0,
+        StopAll = 4
+    }
+
+    /// <summary>event (message 21).</summary>
+    public class EventMesg : Mesg
+    {
+        /// <summary>Creates an empty event message.</summary>
+        public EventMesg() : base("Event", 21)
+        {
+        }
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>Sets event (field 0).</summary>
+        public void SetEvent(Event? value) => Set(0, 0x00, (double?)value);
+
+        /// <summary>Sets event_type (field 1).</summary>
+        public void SetEventType(EventType? eventType) => Set(1, 0x00, (double?)eventType);
+    }
+
+    /// <summary>lap (message 19).</summary>
+    public class LapMesg : Mesg
+    {
+        /// <summary>Creates an empty lap message.</summary>
+        public LapMesg() : base("Lap", 19)
+        {
+        }
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>Sets start_time (field 2).</summary>
+        public void SetStartTime(DateTime startTime) => Set(2, 0x86, startTime?.GetTimeStamp());
+
+        /// <summary>Sets total_elapsed_time in s (field 7, scale 1000).</summary>
+        public void SetTotalElapsedTime(float? totalElapsedTime) => Set(7, 0x86, totalElapsedTime, 1000);
+
+        /// <summary>Sets total_timer_time in s (field 8, scale 1000).</summary>
+        public void SetTotalTimerTime(float? totalTimerTime) => Set(8, 0x86, totalTimerTime, 1000);
+
+        /// <summary>Sets total_distance in m (field 9, scale 100).</summary>
+        public void SetTotalDistance(float? totalDistance) => Set(9, 0x86, totalDistance, 100);
+    }
+
+    /// <summary>session (message 18).</summary>
+    public class SessionMesg : Mesg
+    {
+        /// <summary>Creates an empty session message.</summary>
+        public SessionMesg() : base("Session", 18)
+        {
+        }
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>Sets start_time (field 2).</summary>
+        public void SetStartTime(DateTime startTime) => Set(2, 0x86, startTime?.GetTimeStamp());
+
+        /// <summary>Sets sport (field 5).</summary>
+        public void SetSport(Sport? sport) => Set(5, 0x00, (double?)sport);
+
+        /// <summary>Sets total_elapsed_time in s (field 7, scale 1000).</summary>
+        public void SetTotalElapsedTime(float? totalElapsedTime) => Set(7, 0x86, totalElapsedTime, 1000);
+
+        /// <summary>Sets total_timer_time in s (field 8, scale 1000).</summary>
+        public void SetTotalTimerTime(float? totalTimerTime) => Set(8, 0x86, totalTimerTime, 1000);
+
+        /// <summary>Sets total_distance in m (field 9, scale 100).</summary>
+        public void SetTotalDistance(float? totalDistance) => Set(9, 0x86, totalDistance, 100);
+
+        /// <summary>Sets total_calories in kcal (field 11).</summary>
+        public void SetTotalCalories(ushort? totalCalories) => Set(11, 0x84, totalCalories);
+
+        /// <summary>Sets avg_speed in m/s (field 14, scale 1000).</summary>
+        public void SetAvgSpeed(float? avgSpeed) => Set(14, 0x84, avgSpeed, 1000);
+
+        /// <summary>Sets avg_heart_rate in bpm (field 16).</summary>
+        public void SetAvgHeartRate(byte? avgHeartRate) => Set(16, 0x02, avgHeartRate);
+
+        /// <summary>Sets max_heart_rate in bpm (field 17).</summary>
+        public void SetMaxHeartRate(byte? maxHeartRate) => Set(17, 0x02, maxHeartRate);
+
+        /// <summary>Sets avg_cadence in rpm (field 18).</summary>
+        public void SetAvgCadence(byte? avgCadence) => Set(18, 0x02, avgCadence);
+
+        /// <summary>Sets avg_power in W (field 20).</summary>
+        public void SetAvgPower(ushort? avgPower) => Set(20, 0x84, avgPower);
+
+        /// <summary>Sets max_power in W (field 21).</summary>
+        public void SetMaxPower(ushort? maxPower) => Set(21, 0x84, maxPower);
+
+        /// <summary>Sets total_ascent in m (field 22).</summary>
+        public void SetTotalAscent(ushort? totalAscent) => Set(22, 0x84, totalAscent);
+    }
+
+    /// <summary>activity (message 34).</summary>
+    public class ActivityMesg : Mesg
+    {
+        /// <summary>Creates an empty activity message.</summary>
+        public ActivityMesg() : base("Activity", 34)
+        {
+        }
+
+        /// <summary>Sets timestamp (field 253).</summary>
+        public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
+
+        /// <summary>Sets total_timer_time in s (field 0, scale 1000).</summary>
+        public void SetTotalTimerTime(float? totalTimerTime) => Set(0, 0x86, totalTimerTime, 1000);
+
+        /// <summary>Sets num_sessions (field 1).</summary>
+        public void SetNumSessions(ushort? numSessions) => Set(1, 0x84, numSessions);
+    }
+
     /// <summary>workout (message 26).</summary>
     public class WorkoutMesg : Mesg
     {

@@ -1,8 +1,11 @@
 // Tests of the activity: a ride recorded from given readings is written to a FIT file that the summary
-// screen's decoder reads back and draws on the map, and it is summarised.
+// screen's decoder reads back and draws on the map, and it is summarised; the file also holds the timer
+// events, a lap, the session with the totals and the activity.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using GTA.Math;
 using Xunit;
 
@@ -49,8 +52,8 @@ namespace SoltaRex.Tests
                     Assert.Equal(Color.Red.ToArgb(), map.GetPixel(443, 605 - (int)(1000 * 0.081f)).ToArgb());
                 }
 
-                Assert.Equal(600000, activity.TotalMovingTime);
-                Assert.Equal(2995 / 600f, activity.AverageSpeed, 3);
+                Assert.Equal(599000, activity.TotalMovingTime);
+                Assert.Equal(5, activity.AverageSpeed, 3);
                 Assert.Equal(310, activity.AveragePower);
                 Assert.Equal(310, activity.NormPower, 1);
                 Assert.Equal(600 * 310 * 1.55 / (200 * 36), activity.TSS, 1);
@@ -68,6 +71,32 @@ namespace SoltaRex.Tests
                 foreach (string file in Directory.GetFiles(Config.UserActivitiesPath, Path.GetFileName(baseName) + "*"))
                     File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void TheFileHoldsTimerEventsLapSessionAndActivity()
+        {
+            Activity activity = new Activity(DataTransceiver.SportType.SPORT_TYPE_CYCLING, null);
+            for (int i = 0; i < 60; i++)
+                activity.Record(i, new Vector3(i * 8, 0, 0), 200, 90, 140, 8, i * 8);
+            Assert.True(activity.End());
+            List<Dynastream.Fit.Mesg> messages = new List<Dynastream.Fit.Mesg>();
+            using (FileStream stream = File.OpenRead(activity.ActivityFilePath))
+            {
+                Dynastream.Fit.Decode decode = new Dynastream.Fit.Decode();
+                decode.MesgEvent += (sender, e) => messages.Add(e.mesg);
+                decode.Read(stream);
+            }
+            File.Delete(activity.ActivityFilePath);
+
+            // file_id, timer start, the records, timer stop, lap, session, activity (device_info left out).
+            Assert.Equal(new ushort[] { 0, 21, 21, 19, 18, 34 }, messages.Select(m => m.Num).Where(n => n != 20 && n != 23));
+            var session = messages.Single(m => m.Num == 18).Fields;
+            // Raw values: total_distance in cm, total_timer_time in ms, avg_speed in mm/s, avg_power in W.
+            Assert.Equal(59 * 8 * 100.0, session[9].Values[0]);
+            Assert.Equal(59 * 1000.0, session[8].Values[0]);
+            Assert.Equal(8 * 1000.0, session[14].Values[0]);
+            Assert.Equal(200.0, session[20].Values[0]);
         }
 
         [Fact]
