@@ -1,5 +1,6 @@
-// Tests of workouts: the ZWO and FIT files of a plan folder read to segments, a workout run to its
-// finish with its events and compliance, targets along the segments and the power zones.
+// Tests of workouts: the ZWO and FIT files of a plan folder read to segments, a FIT repeat step
+// read to its passes, a workout run to its finish with its events and compliance, targets along the
+// segments and the power zones.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -63,6 +64,17 @@ namespace SoltaRex.Tests
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void AFitRepeatStepRepeatsItsStepsTheTimesItSays()
+        {
+            // Warm-up, Hard and Easy, a repeat back to Hard for three times in all, cool-down.
+            Workout workout = new FitWorkout(Path.Combine(DataPath, "repeat.fit")).Workout;
+            Assert.Equal(new[] { "Warm up", "Hard", "Easy", "Hard", "Easy", "Hard", "Easy", "Cool down" }, workout.SegmentList.Select(s => s.Name));
+            Assert.Equal(new long[] { 0, 2400, 4200, 6000, 7800, 9600, 11400, 13200 }, workout.SegmentList.Select(s => s.StartDurationValue));
+            Assert.Equal(new[] { "120-180", "280-280", "150-150", "280-280", "150-150", "280-280", "150-150", "150-100" }, Watts(workout));
+            Assert.Equal(15600, workout.TotalDuration);
         }
 
         [Fact]

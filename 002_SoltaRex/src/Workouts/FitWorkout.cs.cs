@@ -1,5 +1,6 @@
 using Dynastream.Fit;
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace SoltaRex.Workouts
@@ -12,6 +13,7 @@ namespace SoltaRex.Workouts
         public bool ReadingSuccess { get; private set; }
         public Workout Workout { get; private set; }
         private long LastStartDuration;
+        private readonly List<WorkoutStepMesg> Steps = new List<WorkoutStepMesg>();
 
         public FitWorkout(string file) 
         {
@@ -71,6 +73,12 @@ namespace SoltaRex.Workouts
         private void OnWorkoutSegmentMessage(object sender, MesgEventArgs e)
         {
             WorkoutStepMesg mesg = (WorkoutStepMesg)e.mesg;
+            Steps.Add(mesg);
+            AddStep(mesg);
+        }
+
+        private void AddStep(WorkoutStepMesg mesg)
+        {
             // The last step that has a duration decides whether the whole workout is timed or
             // measured by distance.
             if (mesg.GetDurationTime() != null)
@@ -82,7 +90,7 @@ namespace SoltaRex.Workouts
                 this.Workout.TimeDuration = false;
             }
             // Steps with neither a time nor a distance duration produce no segment and do not move
-            // the start offset.
+            // the start offset; a repeat step adds its steps again below.
             if (mesg.GetDurationTime() != null || mesg.GetDurationDistance() != null)
             {
                 WorkoutSegment ws = new WorkoutSegment();
@@ -115,6 +123,14 @@ namespace SoltaRex.Workouts
                 this.Workout.AddSegment(ws);
             }
             Log.Debug($"Workout segment read: time {mesg.GetDurationTime()} - {mesg.GetTargetType()} - {mesg.GetDurationReps()}x {mesg.GetTargetPowerZone()} - {mesg.GetCustomTargetPowerHigh()} - {mesg.GetCustomTargetPowerLow()} - {mesg.GetNotesAsString()}");
+            // A repeat step rides the steps from the one its duration value names up to itself
+            // again, until they have run its target value of times in all.
+            if (mesg.GetDurationType() == WktStepDuration.RepeatUntilStepsCmplt)
+            {
+                int first = (int)mesg.GetDurationValue();
+                for (uint pass = 1; pass < mesg.GetTargetValue(); pass++)
+                    Steps.GetRange(first, Steps.IndexOf(mesg) - first).ForEach(AddStep);
+            }
         }
 
         /// <summary>
