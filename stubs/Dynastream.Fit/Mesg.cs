@@ -148,16 +148,7 @@ namespace Dynastream.Fit
             timeStamp = (uint)(dateTime.ToUniversalTime() - epoch).TotalSeconds;
         }
 
-        /// <summary>Wraps a FIT timestamp.</summary>
-        public DateTime(uint timeStamp)
-        {
-            this.timeStamp = timeStamp;
-        }
-
         /// <summary>Seconds since the FIT epoch.</summary>
         public uint GetTimeStamp() => timeStamp;
-
-        /// <summary>The time in UTC.</summary>
-        public System.DateTime GetDateTime() => epoch.AddSeconds(timeStamp);
     }
 }

@@ -155,9 +155,6 @@ namespace Dynastream.Fit
         {
         }
 
-        /// <summary>timestamp (field 253).</summary>
-        public DateTime GetTimestamp() => Get(253) is double t ? new DateTime((uint)t) : null;
-
         /// <summary>Sets timestamp (field 253).</summary>
         public void SetTimestamp(DateTime timestamp) => Set(253, 0x86, timestamp?.GetTimeStamp());
 
@@ -173,8 +170,8 @@ namespace Dynastream.Fit
         /// <summary>Sets position_long in semicircles (field 1).</summary>
         public void SetPositionLong(int? positionLong) => Set(1, 0x85, positionLong);
 
-        /// <summary>altitude in m (field 2, scale 5, offset 500), else enhanced_altitude (field 78).</summary>
-        public float? GetAltitude() => Get(2, 5, 500) ?? Get(78, 5, 500);
+        /// <summary>altitude in m (field 2, scale 5, offset 500).</summary>
+        public float? GetAltitude() => Get(2, 5, 500);
 
         /// <summary>Sets altitude in m (field 2).</summary>
         public void SetAltitude(float? altitude) => Set(2, 0x84, altitude, 5, 500);
@@ -191,20 +188,11 @@ namespace Dynastream.Fit
         /// <summary>Sets speed in m/s (field 6).</summary>
         public void SetSpeed(float? speed) => Set(6, 0x84, speed, 1000);
 
-        /// <summary>power in W (field 7).</summary>
-        public ushort? GetPower() => (ushort?)Get(7);
-
         /// <summary>Sets power in W (field 7).</summary>
         public void SetPower(ushort? power) => Set(7, 0x84, power);
 
-        /// <summary>cadence in rpm (field 4).</summary>
-        public byte? GetCadence() => (byte?)Get(4);
-
         /// <summary>Sets cadence in rpm (field 4).</summary>
         public void SetCadence(byte? cadence) => Set(4, 0x02, cadence);
-
-        /// <summary>heart_rate in bpm (field 3).</summary>
-        public byte? GetHeartRate() => (byte?)Get(3);
 
         /// <summary>Sets heart_rate in bpm (field 3).</summary>
         public void SetHeartRate(byte? heartRate) => Set(3, 0x02, heartRate);
