@@ -72,6 +72,27 @@ namespace SoltaRex.Tests
         }
 
         [Fact]
+        public void OnAReversedCourseTheGapRunsAlongTheLegsInReverse()
+        {
+            // Waypoints north of the player with uneven legs, ridden in reverse: 50, 250, 330 and 600 m ahead.
+            Vector3 p = Game.Player.Character.Position;
+            Func<float, string> point = y => string.Format(CultureInfo.InvariantCulture, "{{\"X\":{0},\"Y\":{1},\"Z\":{2}}}", p.X, p.Y + y, p.Z);
+            Course course = Course.CreateCourseFromJson($"{{\"Name\":\"Test\",\"StartPoint\":{point(0)},\"Props\":[],\"WayPointList\":[{string.Join(",", new[] { 600f, 330, 250, 50 }.Select(point))}]}}", "test.json", 44);
+            course.Reverse = true;
+            course.InitializeCourse();
+            try
+            {
+                // Past the first two waypoints and 40 m on: 50 + 200 + 40 m ahead along the course.
+                Assert.Equal(-290f, (float)Math.Round(Rider(105, course, 2, 290).DistanceToPlayer(), 1));
+            }
+            finally
+            {
+                RemotePlayers.Clear();
+                course.Deinitialize();
+            }
+        }
+
+        [Fact]
         public void TheTimersSendTheRidersFiguresOnceASecond()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);

@@ -395,6 +395,11 @@ namespace SoltaRex.Network
                 }
             }
         }
+        /// <summary>
+        /// The waypoint of a visited count, mapped as courseWaypointIndex maps
+        /// AbsoluteVisitedWaypointCount.
+        /// </summary>
+        private Vector3 waypointAt(int count) => _course.GetWaypointAt(_course.Reverse ? _course.WaypointCount - 1 - count % _course.WaypointCount : count);
         public bool Retired { get; protected set; }
         public Cyclist(int id, Course course)
         {
@@ -453,15 +458,14 @@ namespace SoltaRex.Network
                 Vector3 playerWaypoint = _course.GetWaypointAt(_course.CurrentWaypointIndex);
                 distanceFromPlayerToWaypoint = World.CalculateTravelDistance(targetPosition, playerWaypoint);
                 distanceFromWaypointToCyclist = 0;
-                // This sums the waypoint-to-waypoint legs between the two counts. The indices are
-                // not wrapped with %WaypointCount, so it relies on GetWaypointAt handling indices
-                // beyond the waypoint count.
+                // This sums the waypoint-to-waypoint legs between the two counts, each count mapped
+                // to its waypoint by waypointAt.
                 for (int i = _course.AbsoluteVisitedWaypointCount; i < AbsoluteVisitedWaypointCount - 1; i++)
                 {
-                    distanceFromWaypointToCyclist += World.CalculateTravelDistance(_course.GetWaypointAt(i), _course.GetWaypointAt(i + 1));
+                    distanceFromWaypointToCyclist += World.CalculateTravelDistance(waypointAt(i), waypointAt(i + 1));
                 }
                 // from the last waypoint the cyclist passed
-                distanceToWaypoint = World.CalculateTravelDistance(_course.GetWaypointAt(AbsoluteVisitedWaypointCount - 1), Position);
+                distanceToWaypoint = World.CalculateTravelDistance(waypointAt(AbsoluteVisitedWaypointCount - 1), Position);
                 // player side
                 distanceToGo = -1 * (distanceFromPlayerToWaypoint + distanceFromWaypointToCyclist + distanceToWaypoint);
             }
@@ -473,9 +477,9 @@ namespace SoltaRex.Network
                 distanceFromWaypointToCyclist = 0;
                 for (int i = AbsoluteVisitedWaypointCount; i < _course.AbsoluteVisitedWaypointCount - 1; i++)
                 {
-                    distanceFromWaypointToCyclist += World.CalculateTravelDistance(_course.GetWaypointAt(i), _course.GetWaypointAt(i + 1));
+                    distanceFromWaypointToCyclist += World.CalculateTravelDistance(waypointAt(i), waypointAt(i + 1));
                 }
-                distanceFromPlayerToWaypoint = World.CalculateTravelDistance(_course.GetWaypointAt(_course.AbsoluteVisitedWaypointCount - 1), targetPosition);
+                distanceFromPlayerToWaypoint = World.CalculateTravelDistance(waypointAt(_course.AbsoluteVisitedWaypointCount - 1), targetPosition);
                 distanceToGo = distanceFromPlayerToWaypoint + distanceFromWaypointToCyclist + distanceToWaypoint;
             }
             // distance is effectively zero, but check for player and cyclist position / heading

@@ -1,4 +1,6 @@
-// Stand-in for RageCoop's client-side players and the script that runs the client on the game thread.
+// Stand-in for RageCoop's client-side players and the script that runs the client on the game thread and closes
+// its chat.
+using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 using RageCoop.Client.Scripting;
@@ -44,13 +46,21 @@ namespace RageCoop.Client
     }
 
     /// <summary>
-    /// Runs the client: the host ticks it like the mod's script.
+    /// Runs the client: the host ticks it like the mod's script and gives it the keys, and Enter or Escape closes
+    /// an open chat, as a chat box does.
     /// </summary>
     public class CoopClientScript : Script
     {
         public CoopClientScript()
         {
             Tick += (sender, e) => API.ProcessFrame();
+            KeyDown += (sender, e) =>
+            {
+                if (API.IsChatFocused && (e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape))
+                {
+                    API.ShowChatInterface(false);
+                }
+            };
         }
     }
 }

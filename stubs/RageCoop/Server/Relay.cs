@@ -1,5 +1,7 @@
 // Stand-in for the RageCoop multiplayer server: a relay on 127.0.0.1 that numbers its clients, tells them who joins
-// and leaves, relays player positions and forwards every custom event to all clients, the sender included.
+// and leaves, relays player positions and forwards every custom event to all clients, the sender included. It stands
+// in for the game's server too: a line "stats NAME MONEY RANK" on its standard input sends that player a
+// PlayerStatsMessage.
 // Usage: mono RageCoop.Server.exe [port], default 4499.
 using System;
 using System.Collections.Generic;
@@ -8,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using GTBikeNetworkMessages;
 using RageCoop.Core;
 
 namespace RageCoop.Server
@@ -32,10 +35,45 @@ namespace RageCoop.Server
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine($"[coop] relay listening on 127.0.0.1:{port}");
+            new Thread(ReadCommands) { IsBackground = true }.Start();
             while (true)
             {
                 TcpClient tcp = listener.AcceptTcpClient();
                 new Thread(() => Serve(tcp)) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>
+        /// Reads "stats NAME MONEY RANK" lines from standard input and sends the player of that name a
+        /// PlayerStatsMessage with its id, as the game's server does.
+        /// </summary>
+        private static void ReadCommands()
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] words = line.Split(' ');
+                if (words.Length != 4 || words[0] != "stats" || !int.TryParse(words[2], out int money) || !ushort.TryParse(words[3], out ushort rank))
+                {
+                    Console.WriteLine("[coop] usage: stats NAME MONEY RANK");
+                    continue;
+                }
+                lock (clients)
+                {
+                    Client player = clients.Values.FirstOrDefault(c => c.Name == words[1]);
+                    if (player == null)
+                    {
+                        Console.WriteLine($"[coop] no player {words[1]}");
+                        continue;
+                    }
+                    PlayerStatsMessage m = new PlayerStatsMessage { Id = player.Id, Money = money, Rank = rank };
+                    Send(new[] { player }, Wire.Frame(FrameKind.CustomEvent, w =>
+                    {
+                        w.Write(m.GetMessageHash());
+                        Wire.WriteArgs(w, m.ToCustomEventArgs());
+                    }));
+                    Console.WriteLine($"[coop] stats sent to {player.Name} (id {player.Id}): money {money}, rank {rank}");
+                }
             }
         }
 
