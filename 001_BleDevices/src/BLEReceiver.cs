@@ -15,7 +15,7 @@ namespace BLE_Receiver
     public delegate void KeyPadKeyDownHandler(BLE_Receiver.BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, bool longPress);
 
     /// <summary>
-    /// A controller key went up after a short press; timePressed in ms.
+    /// A controller key went up, after a short or a long press; timePressed in ms.
     /// </summary>
     public delegate void KeyPadKeyUpHandler(BLE_Receiver.BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, long timePressed);
 
@@ -78,7 +78,7 @@ namespace BLE_Receiver
         /// </summary>
         public event KeyPadKeyDownHandler KeyPadKeyDown;
         /// <summary>
-        /// Raised on release, except after a long press.
+        /// Raised on release, after a long press too.
         /// </summary>
         public event KeyPadKeyUpHandler KeyPadKeyUp;
 
@@ -135,7 +135,7 @@ namespace BLE_Receiver
             }
             if (down)
                 KeyPadKeyDown?.Invoke(info, ServiceFactory.GamePadService_UUID, key, false);
-            else if (!h.Long)
+            else
                 KeyPadKeyUp?.Invoke(info, ServiceFactory.GamePadService_UUID, h.Key, h.Time.ElapsedMilliseconds);
         }
 

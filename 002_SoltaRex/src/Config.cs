@@ -86,7 +86,7 @@ namespace SoltaRex
         private const string DEFAULT_EXTRA_BRAKE_KEY = "ZP_Left_Joy(D), ZR_Left_Joy(D)";
         private const string DEFAULT_MULTI_GEAR_DOWN_KEY = "ZP_Left_Shift(L), ZR_Left_Shift_Down(U), ZC_Left_Shift(L)";
         private const string DEFAULT_MULTI_GEAR_UP_KEY = "ZR_Left_Shift_Up(U), ZC_Right_Shift(L)";
-        private const string DEFAULT_SELECT_NEXT_BIKE_KEY = "ZR_UpArrow,ZR_UpArrow, WH_Left_Shift_Up(L)";
+        private const string DEFAULT_SELECT_NEXT_BIKE_KEY = "ZR_UpArrow, WH_Left_Shift_Up(L)";
         private const string DEFAULT_CHAT_KEY = "MpTextChatAll";
         private const string DEFAULT_BOT_DEFINITION = "1,0,0";
         /// <summary>

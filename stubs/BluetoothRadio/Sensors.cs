@@ -31,12 +31,14 @@ namespace BluetoothRadio
             {
                 case "trainer":
                 case "kickr":
-                    // Fitness Machine: Indoor Bike Data with speed (0.01 km/h), cadence (0.5 rpm) and power (W).
+                    // Fitness Machine: Indoor Bike Data with speed (0.01 km/h) when the line gives one (flag bit 0 clear),
+                    // cadence (0.5 rpm) and power (W).
                     p.Add(Sig(0x1826),
                         Notified(Sig(0x2AD2), () => Pack(w =>
                         {
-                            w.Write((ushort)0x0044);
-                            w.Write((ushort)Math.Round(p.Get("speed") * 360));
+                            w.Write((ushort)(p.Values.ContainsKey("speed") ? 0x0044 : 0x0045));
+                            if (p.Values.ContainsKey("speed"))
+                                w.Write((ushort)Math.Round(p.Get("speed") * 360));
                             w.Write((ushort)Math.Round(p.Get("cadence") * 2));
                             w.Write((short)Math.Round(p.Get("power")));
                         })),

@@ -1,5 +1,6 @@
 // Stand-in for the ScriptHookVDotNet v3 GTA.Native calls: each native the mod names returns a plain value
-// and changes the stand-in world where its name says so; any other native does nothing.
+// and changes the stand-in world where its name says so (skipping the radio station prints
+// "[game] radio: next station"); any other native does nothing.
 using System;
 using System.Drawing;
 using System.Globalization;
@@ -126,6 +127,9 @@ namespace GTA.Native
                     return null;
                 case Hash.GET_FOLLOW_PED_CAM_VIEW_MODE:
                     return StandIn.CamViewMode;
+                case Hash.SKIP_RADIO_FORWARD:
+                    Console.WriteLine("[game] radio: next station");
+                    return null;
                 default:
                     return null;
             }

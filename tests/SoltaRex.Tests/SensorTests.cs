@@ -1,7 +1,8 @@
 // Tests of riding with sensors: readings from the simulated sensors' bytes to the sensor hub, the
-// trainer's load (grade, ERG from the gears), the device choice kept in the ini, and a key binding.
+// trainer's load (grade, ERG from the gears), the device choice kept in the ini, and key bindings.
 using System;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Ble.Devices.Services;
 using SoltaRex.Devices;
@@ -48,6 +49,14 @@ namespace SoltaRex.Tests
         }
 
         [Fact]
+        public void ATrainerWithoutSpeedRidesAtTheSpeedOfItsPower()
+        {
+            TestGame.Sensors("T1, trainer, power=250\n", 1);
+            TestGame.RunUntil(() => false, 1000, () => Ride(0));
+            Assert.True(DataTransceiver.Speed_ms > 1);
+        }
+
+        [Fact]
         public void ASpeedSensorAloneGivesPowerFromThePowerCurve()
         {
             TestGame.Sensors("S1, csc, speed=8.33\n", 1);
@@ -83,6 +92,18 @@ namespace SoltaRex.Tests
             TestGame.Key(Keys.NumPad9);
             TestGame.Frames(1);
             Assert.Equal(gear + 1, DataTransceiver.VirtualGearBox.GearIndex);
+        }
+
+        [Fact]
+        public void ABrakeHeldLongLetsGoOnRelease()
+        {
+            TestGame.Sensors("C1, controller, pressed=ZP_Left_Joy\n", 1);
+            Thread.Sleep(1500);
+            TestGame.Frames(1);
+            Assert.True(DataTransceiver.VirtualGearBox.BrakesApplied);
+            TestGame.Sensors("C1, controller, pressed=\n", 1);
+            TestGame.Frames(1);
+            Assert.False(DataTransceiver.VirtualGearBox.BrakesApplied);
         }
 
         [Fact]

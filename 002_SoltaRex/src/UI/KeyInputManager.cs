@@ -74,6 +74,7 @@ namespace SoltaRex.UI
             public int Parameter;
         }
         private static ConcurrentQueue<ActionAndParameter> PendingActions;
+        private static ConcurrentDictionary<string, bool> LongPressedKeys = new ConcurrentDictionary<string, bool>();
 
         static KeyInputManager()
         {
@@ -159,6 +160,8 @@ namespace SoltaRex.UI
             }
             else
             {
+                if (longPress)
+                    LongPressedKeys[gpkey.Name] = true;
 
                 if (ActionsByKeyName[pressType].ContainsKey(gpkey.Name))
                 {
@@ -179,6 +182,9 @@ namespace SoltaRex.UI
             }
             else
             {
+                // After a long press, a key with a Long binding has had its action: its Up ones don't fire.
+                if (LongPressedKeys.TryRemove(gpkey.Name, out _) && ActionsByKeyName[KeyPressType.Long].ContainsKey(gpkey.Name))
+                    return;
 
                 if (ActionsByKeyName[KeyPressType.Up].ContainsKey(gpkey.Name))
                 {
