@@ -218,13 +218,15 @@ namespace SoltaRex
             virtualTrainer.Cadence = Cadence_rpm;
             virtualTrainer.Update(IsUsingVirtualGears);
 
+            // Read once: a trainer may connect or go while this frame runs.
             TrainerDevice trainer = Trainer;
+            bool trainerControlled = trainer != null && TrainerControlled;
             FootpodDevice footpod = DeviceInfo.GetDevice<FootpodDevice>(DeviceFunctionType.RunningSpeed);
             if (Sport == SportType.SPORT_TYPE_RUNNING)
                 Speed_ms = footpod?.Speed ?? 0;
             else if (IsUsingVirtualGears && VirtualGearBox.CurrentGearingType != VirtualGearBox.GearingType.Native)
                 Speed_ms = VirtualGearBox.GearedSpeed;
-            else if (!TrainerControlled || !trainer.HasSpeed || ERGMode == ERGStatus.Engaged)
+            else if (!trainerControlled || !trainer.HasSpeed || ERGMode == ERGStatus.Engaged)
                 Speed_ms = virtualTrainer.GetSpeed();
             else
                 Speed_ms = trainer.Speed;
@@ -235,7 +237,7 @@ namespace SoltaRex
                 RidingTime_ms += (long)(dt * 1000);
             }
 
-            if (TrainerControlled)
+            if (trainerControlled)
             {
                 if (ERGMode == ERGStatus.Engaged)
                 {
