@@ -1,7 +1,9 @@
 // SoltaRexScript, activities: joined to the start. An activity starts when the rider starts to ride with
 // the mod active; "Save activity" ends it, writes its FIT file, sends the telemetry and opens the summary.
 // Screenshots are taken every ScreenshotIntervalKm, and the Strava link is checked at start.
+using GTA.UI;
 using SoltaRex.Network;
+using SoltaRex.Properties;
 using SoltaRex.UI;
 
 namespace SoltaRex
@@ -56,7 +58,9 @@ namespace SoltaRex
         {
             Activity ended = activity;
             activity = Multiplayer.CurrentActivity = null;
-            if (ended == null || !ended.End())
+            bool saved = ended != null && ended.End();
+            Notification.PostTicker(Utils.Format(saved ? Strings.ActivitySaved : Strings.ActivityNotSaved), true, true);
+            if (!saved)
                 return;
             if (Config.TelemetryReporting)
                 Telemetry.SendData((int)ended.TotalDistance, (int)(ended.TotalMovingTime / 1000));

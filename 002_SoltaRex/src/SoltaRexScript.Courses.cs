@@ -31,6 +31,8 @@ namespace SoltaRex
             {
                 if (library != null)
                     Menus.SetCourseList(library);
+                else
+                    Notification.PostTicker(Utils.Format(Strings.CourseLibNotFound), true, true);
             });
             courseRetriever.OnLoadCourse += loaded => RunOnNextTick(() => StartCourse(loaded));
             courseRetriever.OnLoadCourseFailed += info => RunOnNextTick(() => Notification.PostTicker(Utils.Format(Strings.FailToLoadCourse), true, true));
@@ -41,7 +43,10 @@ namespace SoltaRex
                 if (info != null)
                     courseRetriever.LoadCourse(info);
                 else
+                {
                     EndCourse();
+                    Notification.PostTicker(Utils.Format(Strings.ClearCourseSelected), true, true);
+                }
             });
 
             KeyInputManager.AddKeyAction(KeyAction.AutoPilotKey, p => Menus.AutoPilot = !Menus.AutoPilot);
@@ -52,6 +57,7 @@ namespace SoltaRex
                 {
                     World.WaypointPosition = destination.toVector3();
                     Log.Information($"Destination {destination.Name}");
+                    Notification.PostTicker(Utils.Format(Strings.RandomDestination), true, true);
                 }
             });
             ScriptStopping += EndCourse;
@@ -73,6 +79,7 @@ namespace SoltaRex
             Multiplayer.CurrentCourse = course;
             Menus.SetSelectedCourseName(course.Name);
             Log.Information($"Course {course.Name} started at {start}, loop {course.Loop}, reverse {course.Reverse}");
+            Notification.PostTicker(Utils.Format(Strings.SucceedToLoadCourse), true, true);
             CourseStarted?.Invoke(course);
         }
 

@@ -3,9 +3,12 @@
 // the defensive behaviour while riding.
 using System;
 using System.Drawing;
+using System.Linq;
 using GTA;
 using GTA.Math;
+using GTA.UI;
 using SoltaRex.Network;
+using SoltaRex.Properties;
 using SoltaRex.UI;
 
 namespace SoltaRex
@@ -49,8 +52,14 @@ namespace SoltaRex
 
             Menus.SetJoinMultiplayerHandler((sender, args) =>
             {
+                ushort courseId = RemotePlayers.CourseIdWithMostPlayers();
+                if (!RemotePlayers.AreRemoteUsersInCourses() || RemotePlayers.IsPlayerAloneInCourse(Multiplayer.LocalId, courseId))
+                {
+                    Notification.PostTicker(Utils.Format(Strings.NoRidersPresent), true, true);
+                    return;
+                }
                 joiningRide = true;
-                courseRetriever.LoadCourse(RemotePlayers.CourseIdWithMostPlayers());
+                courseRetriever.LoadCourse(courseId);
             });
             KeyInputManager.AddKeyAction(KeyAction.ChatKey, p => Multiplayer.ShowChatInterface(true));
 
@@ -64,6 +73,8 @@ namespace SoltaRex
                 }
                 joiningRide = false;
                 BotGang.CreateBots(startedCourse);
+                if (BotGang.GetLocalBots().Any())
+                    Notification.PostTicker(Utils.Format(Strings.BotsAdded), true, true);
             };
             CourseEnded += BotGang.RemoveAllBots;
         }

@@ -1,6 +1,9 @@
 // SoltaRexScript, workouts: joined to the start. The workout library fills the Workouts menu, the
-// selected workout runs on the sensor readings every tick and gives the trainer its ERG target, and
-// ending a running workout early goes through the confirmation dialog.
+// selected workout starts when the banner's countdown ends, runs on the sensor readings every tick and
+// gives the trainer its ERG target, and ending a running workout early goes through the confirmation
+// dialog.
+using GTA.UI;
+using SoltaRex.Properties;
 using SoltaRex.UI;
 using SoltaRex.Workouts;
 
@@ -8,6 +11,11 @@ namespace SoltaRex
 {
     public partial class SoltaRexScript
     {
+        /// <summary>
+        /// Seconds of the banner's countdown before a picked workout starts.
+        /// </summary>
+        private const byte WORKOUT_COUNTDOWN_S = 3;
+
         private bool workoutLibraryLoaded;
         /// <summary>
         /// Picked while another workout ran; it starts once the user confirms the end of that one.
@@ -20,6 +28,8 @@ namespace SoltaRex
             {
                 Menus.SetWorkoutPlanList(library);
                 workoutLibraryLoaded = library != null;
+                if (!workoutLibraryLoaded)
+                    Notification.PostTicker(Utils.Format(Strings.WorkoutLibNotFound), true, true);
                 if (workoutLibraryLoaded && DataTransceiver.IsDTOK)
                     Menus.EnableWorkoutMenu();
             });
@@ -39,7 +49,7 @@ namespace SoltaRex
                 }
                 Menus.SetWorkout(selected);
                 view.Close();
-                StartWorkout(selected);
+                Banner.ShowCountDown(WORKOUT_COUNTDOWN_S, Utils.Format(Strings.CountdownToStartWorkout, WORKOUT_COUNTDOWN_S), () => RunOnNextTick(() => StartWorkout(selected)));
             });
             WorkoutLibrary.Download();
         }
@@ -59,7 +69,7 @@ namespace SoltaRex
                     Workout next = pendingWorkout;
                     pendingWorkout = null;
                     Menus.SetWorkout(next);
-                    StartWorkout(next);
+                    Banner.ShowCountDown(WORKOUT_COUNTDOWN_S, Utils.Format(Strings.CountdownToStartWorkout, WORKOUT_COUNTDOWN_S), () => RunOnNextTick(() => StartWorkout(next)));
                 }
             };
             Log.Information($"Workout {selected.Name} started");

@@ -164,7 +164,7 @@ namespace SoltaRex
             KeyInputManager.AddKeyAction(KeyAction.HUDKey, p => { hudVisible = !hudVisible; if (hudVisible) HUD.Show(); else HUD.Hide(); });
             KeyInputManager.AddKeyAction(KeyAction.DebugKey, p => Debug.Toggle());
             KeyInputManager.AddKeyAction(KeyAction.ScreenshotKey, p => Utils.ScreenShot(activity?.StartDateLocal ?? DateTime.Now, Config.ScreenshotXOffset, ++screenshotSequence));
-            KeyInputManager.AddKeyAction(KeyAction.RadioKey, p => Function.Call(Hash.SKIP_RADIO_FORWARD));
+            KeyInputManager.AddKeyAction(KeyAction.RadioKey, p => { Function.Call(Hash.SKIP_RADIO_FORWARD); GTA.UI.Notification.PostTicker(Utils.Format(Properties.Strings.RadioStationChanged), true, true); });
             KeyInputManager.AddKeyAction(KeyAction.LookBehindKey, p => { lookingBehind = !lookingBehind; GameplayCamera.RelativeHeading = lookingBehind ? 180 : 0; });
             KeyInputManager.AddKeyAction(KeyAction.NextCamKey, p => Function.Call(Hash.SET_FOLLOW_PED_CAM_VIEW_MODE, (Function.Call<int>(Hash.GET_FOLLOW_PED_CAM_VIEW_MODE) + 1) % CAMERA_VIEW_MODES));
             KeyInputManager.AddKeyAction(KeyAction.SelectNextBikeKey, p =>

@@ -1,6 +1,6 @@
 // Tests of the workouts joined to the start: the library's plan in the Workouts menu, the picked
-// workout run on the ride with the trainer's ERG target, and the confirmation asked before a running
-// workout is ended by picking another one.
+// workout run on the ride with the trainer's ERG target after the banner's countdown, and the
+// confirmation asked before a running workout is ended by picking another one.
 using System;
 using System.IO;
 using System.Linq;
@@ -84,6 +84,8 @@ namespace SoltaRex.Tests
         public void ThePickedWorkoutRunsWithTheTrainersErgTarget()
         {
             Pick(0);
+            Assert.True(Shows(Utils.Format(Strings.CountdownToStartWorkout, 3)));
+            TestGame.RunUntil(() => DataTransceiver.WorkoutTargetPower == 150, 5000);
             TestGame.Frames(45);
             Assert.Contains("K1 <- target power 150 W", output.ToString());
             Assert.Equal(DataTransceiver.ERGStatus.Engaged, DataTransceiver.ERGMode);
@@ -102,11 +104,12 @@ namespace SoltaRex.Tests
         public void PickingAnotherWorkoutAsksToEndTheRunningOne()
         {
             Pick(0);
+            TestGame.RunUntil(() => DataTransceiver.WorkoutTargetPower == 150, 5000);
             Pick(1);
             Assert.True(Shows(Utils.Format(Strings.FinishWorkoutDialog, "A")));
             TestGame.WaitForKeys();
             TestGame.Press(Control.FrontendAccept);
-            TestGame.Frames(40);
+            TestGame.RunUntil(() => DataTransceiver.WorkoutTargetPower == 100, 5000);
             Assert.Equal(100, DataTransceiver.WorkoutTargetPower);
         }
 
@@ -114,6 +117,7 @@ namespace SoltaRex.Tests
         public void TheRunningWorkoutGoesOnWhenTheUserKeepsIt()
         {
             Pick(0);
+            TestGame.RunUntil(() => DataTransceiver.WorkoutTargetPower == 150, 5000);
             Pick(1);
             TestGame.WaitForKeys();
             TestGame.Press(Control.PhoneCancel);
