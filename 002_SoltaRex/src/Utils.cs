@@ -145,7 +145,7 @@ namespace SoltaRex
                 }
                 string fileName = Config.UserActivitiesPath + String.Format("SoltaRex_{0}_{1:D2}.jpg", dateTimeString, sequence);
                 bmp.Save(fileName, ImageFormat.Jpeg);
-                GTA.UI.Notification.PostTicker(Utils.Format(Properties.Strings.ScreenshotSaved), true, true);
+                Notification.PostTicker(Format(Properties.Strings.ScreenshotSaved), true, true);
             }
         }
         /// <summary>
