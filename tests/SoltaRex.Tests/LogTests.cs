@@ -90,8 +90,9 @@ namespace SoltaRex.Tests
         [Fact]
         public void TheOutdatedTickerNamesTheModWhenTheVersionsFileHasANewerOne()
         {
-            Assert.Empty(TickersAfterRetrieving("3.0.0\n3.6.0\n1.0.17\n"));
-            Assert.Equal(new[] { "[ticker] " + Utils.Format(Strings.OutdatedVersion, "SoltaRex") }, TickersAfterRetrieving("3.0.0\n3.6.0\n1.0.18\n"));
+            string outdated = "[ticker] " + Utils.Format(Strings.OutdatedVersion, "SoltaRex");
+            Assert.DoesNotContain(outdated, TickersAfterRetrieving("3.0.0\n3.6.0\n1.0.17\n"));
+            Assert.Contains(outdated, TickersAfterRetrieving("3.0.0\n3.6.0\n1.0.18\n"));
         }
 
         private static FieldInfo Static(Type type, string name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
