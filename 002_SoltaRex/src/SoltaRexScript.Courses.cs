@@ -88,6 +88,7 @@ namespace SoltaRex
             if (course == null)
                 return;
             Log.Information($"Course {course.Name} left");
+            RemotePlayers.ClearCourse(course);
             course.Deinitialize();
             course = null;
             Multiplayer.CurrentCourse = null;

@@ -196,6 +196,34 @@ namespace SoltaRex.Tests
         }
 
         [Fact]
+        public void ACourseStartedAgainStillRanksAnotherClientsRiderOnIt()
+        {
+            string cached = Config.UserSettingsPath + "Courses/1-1.json";
+            try
+            {
+                Assert.NotNull(TestGame.Script);
+                File.Copy(Path.Combine(DataPath, "1.json"), cached, true);
+                Menus.SetCourseList(Download(new CourseRetriever(local, Url)));
+                OpenCourseScreen(1);
+                TestGame.Press(GTA.Control.FrontendAccept);
+                MultiplayerTests.Rider(301, Multiplayer.CurrentCourse, 1, 20);
+
+                // The screen opens on the course just ridden, which starts again.
+                OpenCourseScreen(0);
+                TestGame.Press(GTA.Control.FrontendAccept);
+                Assert.Contains(301, RemotePlayers.GetSortedRankingCyclistList(Multiplayer.CurrentCourse.Id).Select(c => c.Id));
+            }
+            finally
+            {
+                OpenCourseScreen(0);
+                TestGame.Press(GTA.Control.PhoneLeft);
+                TestGame.Press(GTA.Control.FrontendAccept);
+                RemotePlayers.Clear();
+                File.Delete(cached);
+            }
+        }
+
+        [Fact]
         public void ACourseChosenOnTheScreenTakesTheRiderToItsStartAndTheAutopilotRidesItsWaypoints()
         {
             TextWriter console = Console.Out;

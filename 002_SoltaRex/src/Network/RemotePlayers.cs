@@ -323,6 +323,17 @@ namespace SoltaRex.Network
             }
         }
 
+        /// <summary>
+        /// Takes the ended course from every cyclist that holds it.
+        /// </summary>
+        internal static void ClearCourse(Course course)
+        {
+            foreach (Cyclist cyclist in GetAllRemoteCyclists().Where(c => c.Course == course))
+            {
+                cyclist.ClearCourse();
+            }
+        }
+
         internal static void VisualUpdate()
         {
             foreach (Cyclist cyclist in GetAllRemoteCyclists())
