@@ -88,12 +88,13 @@ namespace SoltaRex
             if (course == null)
                 return;
             Log.Information($"Course {course.Name} left");
-            RemotePlayers.ClearCourse(course);
             course.Deinitialize();
-            course = null;
             Multiplayer.CurrentCourse = null;
             Menus.SetSelectedCourseName("");
             CourseEnded?.Invoke();
+            // After the local bots have sent their retirement from it, no rider keeps the course.
+            RemotePlayers.ClearCourse(course);
+            course = null;
         }
 
         partial void TickCourses()
