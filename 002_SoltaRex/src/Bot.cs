@@ -685,6 +685,7 @@ namespace SoltaRex.Network
                 }
                 else
                 {
+                    pedModel.Request(250);
                     while (!pedModel.IsLoaded) Script.Yield();
                     Ped = _botVehicle.CreatePedOnSeat(VehicleSeat.Driver, pedModel);
                     pedModel.MarkAsNoLongerNeeded();
@@ -756,7 +757,9 @@ namespace SoltaRex.Network
             Vector3 pos = new Vector3();
             pos.X = botm.PositionX;
             pos.Y = botm.PositionY;
-            // Only X and Y are synced; height comes from the local ground.
+            // Only X and Y are synced; height comes from the local ground, looked up from above
+            // the highest terrain.
+            pos.Z = 1000f;
             World.GetGroundHeight(pos, out pos.Z, GetGroundHeightMode.Normal);
 
             float dist = DistanceToPosition(pos, _botVehicle.Heading);

@@ -320,11 +320,10 @@ namespace SoltaRex
         public static bool MenuAutoOpen
         {
             get { return _settings.GetValue<bool>("main", "MenuAutoOpen", true); }
-            // Unlike the other setters, this one does not call Save. The change reaches disk only
-            // when some later Save runs.
             set
             {
                 _settings.SetValue("main", "MenuAutoOpen", value);
+                _settings.Save();
             }
         }
         public static string ChangeCarsForBikes

@@ -310,7 +310,7 @@ namespace SoltaRex
 
         public bool IsCloseToWaypoint(int waypointIndex, GTA.Math.Vector3 position, float speed)
         {
-            if (GTA.World.GetDistance(position, this.GetWaypointAt(waypointIndex)) < this.WaypointCloseByRange(waypointIndex, speed))
+            if (GTA.World.GetDistance(position, this.GetWaypointAt(waypointIndex)) < this.WaypointCloseByRange(waypointIndex % this.WaypointCount, speed))
             {
                 return true;
             }
@@ -360,13 +360,16 @@ namespace SoltaRex
             this.courseDefinition.WayPointList.Insert(this.CurrentWaypointIndex, new SerializableVector3(newWayPoint));
             this.SerializeCourse();
 
-            // Set the ID back to the old one.
-            this.AbsoluteCurrentWaypointIndex++;
+            // Set the ID back to the old one: one more, and one more for each lap already ridden,
+            // since each now holds one more point.
+            this.AbsoluteCurrentWaypointIndex += 1 + this.AbsoluteCurrentWaypointIndex / (this.WaypointCount - 1);
         }
 
         public void EditCurrentWayPoint(GTA.Math.Vector3 newWayPoint)
         {
-            this.courseDefinition.WayPointList[this.CurrentWaypointIndex] = new SerializableVector3(newWayPoint);
+            // Only the position changes; the waypoint keeps its close-by range and routing.
+            var stored = this.courseDefinition.WayPointList[this.CurrentWaypointIndex];
+            this.courseDefinition.WayPointList[this.CurrentWaypointIndex] = new SerializableVector3(newWayPoint, stored.CloseByRange, stored.Routed.ToString());
             
             this.SerializeCourse();
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using GTA.Math;
 using GTA.UI;
@@ -146,7 +147,7 @@ namespace SoltaRex
                         {
                             foreach (CourseInfo cInfoRemote in CourseLib.CourseList)
                             {
-                                CourseInfo cInfoLocal = localCourseLib.CourseList.Find((CourseInfo ci) => { return ci.Id == cInfoRemote.Id; });
+                                CourseInfo cInfoLocal = localCourseLib?.CourseList?.Find((CourseInfo ci) => { return ci.Id == cInfoRemote.Id; });
                                 if (cInfoLocal == null)
                                 {
                                     continue;
@@ -168,7 +169,7 @@ namespace SoltaRex
                                     {
                                         File.Delete(fileName);
                                     }
-                                    fileName = localFileName(cInfoLocal);
+                                    fileName = localFileName(cInfoLocal) + ".json";
                                     if (File.Exists(fileName))
                                     {
                                         File.Delete(fileName);
@@ -221,6 +222,9 @@ namespace SoltaRex
             }
             else
             {
+                // Waits while another download (the library or a fit) holds the flag.
+                while (downloadInProgress)
+                    await Task.Delay(100);
                 if (!downloadInProgress)
                 {
                     downloadInProgress = true;

@@ -75,6 +75,12 @@ namespace SoltaRex
         }
 
         /// <summary>
+        /// The waypoint of a visited count, mapped as courseWaypointIndex maps
+        /// AbsoluteVisitedWaypointCount.
+        /// </summary>
+        private Vector3 waypointAt(int count) => _course.GetWaypointAt(_course.Reverse ? _course.WaypointCount - 1 - count % _course.WaypointCount : count);
+
+        /// <summary>
         /// Starts at the course's current count, so the rider begins level with the player. course
         /// must not be null.
         /// </summary>
@@ -137,11 +143,11 @@ namespace SoltaRex
 
                 // Distance traversed since last waywpoint was visited
                 float distTraversed = 0;
-                // Sums the legs between the waypoints passed since the course's count, using the
-                // growing indices passed directly to GetWaypointAt.
+                // Sums the legs between the waypoints passed since the course's count, each count
+                // mapped to its waypoint by waypointAt.
                 for (int i = _course.AbsoluteVisitedWaypointCount; i < AbsoluteVisitedWaypointCount - 1; i++)
                 {
-                    distTraversed += World.CalculateTravelDistance(_course.GetWaypointAt(i), _course.GetWaypointAt(i + 1));
+                    distTraversed += World.CalculateTravelDistance(waypointAt(i), waypointAt(i + 1));
                 }
 
                 // Dist from closest wp to myself
@@ -161,11 +167,11 @@ namespace SoltaRex
                 float distTraversed = 0;
                 for (int i = AbsoluteVisitedWaypointCount; i < _course.AbsoluteVisitedWaypointCount - 1; i++)
                 {
-                    distTraversed += World.CalculateTravelDistance(_course.GetWaypointAt(i), _course.GetWaypointAt(i + 1));
+                    distTraversed += World.CalculateTravelDistance(waypointAt(i), waypointAt(i + 1));
                 }
 
                 // Dist from target to closest wp
-                float distFromTargetToWp = World.CalculateTravelDistance(_course.GetWaypointAt(_course.AbsoluteVisitedWaypointCount - 1), targetPosition);
+                float distFromTargetToWp = World.CalculateTravelDistance(waypointAt(_course.AbsoluteVisitedWaypointCount - 1), targetPosition);
                 
 
                 currentDistToTarget = distFromTargetToWp + distTraversed + distFromMeToWp;
@@ -182,9 +188,8 @@ namespace SoltaRex
                     // Try to see if rider is in front/behind of the target rider by comparing the headings.
                     Vector2 pos = new Vector2(Position.X, Position.Y);
                     Vector2 targetPos = new Vector2(targetPosition.X, targetPosition.Y);
-                    // A heading difference above 90° puts this rider behind. The check compares
-                    // raw degrees and does not wrap at 360.
-                    if (Math.Abs((pos - targetPos).ToHeading() - targetHeading) > 90f)
+                    // A heading difference above 90°, wrapped at 360, puts this rider behind.
+                    if (Math.Abs(((pos - targetPos).ToHeading() - targetHeading + 540f) % 360f - 180f) > 90f)
                     {
                         sign = 1;
                     }

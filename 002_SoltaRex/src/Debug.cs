@@ -56,6 +56,7 @@ namespace SoltaRex
                 if(System.Text.Encoding.UTF8.GetBytes(DebugString).Length < MAX_TEXT_LEN)
                 {
                     textElement.Caption = DebugString;
+                    textElementCont.Caption = "";
                 }
                 else
                 {
@@ -65,9 +66,10 @@ namespace SoltaRex
                     // padded with one newline per line of the head. This pushes the remainder
                     // below the head instead of overprinting it.
                     textElementCont.Caption = new String('\n', Utils.LineCount(textHead));
-                    // Replace strips every occurrence of the head, not just the leading one, so a
-                    // head that repeats later in the string is removed there as well.
-                    textElementCont.Caption += DebugString.Replace(textHead, "");
+                    // Only the first occurrence of the head is removed, so text that repeats it
+                    // later stays.
+                    int headAt = DebugString.IndexOf(textHead);
+                    textElementCont.Caption += headAt < 0 ? DebugString : DebugString.Remove(headAt, textHead.Length);
                 }
                 textElement.Draw();
                 textElementCont.Draw();                

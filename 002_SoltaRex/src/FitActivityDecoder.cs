@@ -83,7 +83,7 @@ namespace SoltaRex
             fitReadingSuccess = false;
             try
             {
-                using (System.IO.FileStream fitSource = new System.IO.FileStream(fileName, System.IO.FileMode.Open))
+                using (System.IO.FileStream fitSource = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     Dynastream.Fit.Decode decoder = new Dynastream.Fit.Decode();
                     Dynastream.Fit.MesgBroadcaster mesgBroadcaster = new Dynastream.Fit.MesgBroadcaster();
@@ -213,6 +213,14 @@ namespace SoltaRex
 
                 baseMap.Save(outputMapFile, System.Drawing.Imaging.ImageFormat.Png);
                 profileMap.Save(outputProfileFile, System.Drawing.Imaging.ImageFormat.Png);
+
+                // Frees the drawing handles and lets go of the base map file.
+                gPath1.Dispose();
+                gPath2.Dispose();
+                g1.Dispose();
+                g2.Dispose();
+                baseMap.Dispose();
+                profileMap.Dispose();
             }
         }
     }

@@ -21,9 +21,8 @@ namespace SoltaRex
         public byte HeartRateMax { get; private set; }
         public float SpeedAverage
         {
-            // Average speed in distance units per second; with zero elapsed time this divides by
-            // zero.
-            get { return Distance / (ElapsedTime_ms / 1000.0f); }
+            // Average speed in distance units per second; 0 before any time has elapsed.
+            get { return ElapsedTime_ms > 0 ? Distance / (ElapsedTime_ms / 1000.0f) : 0; }
         }
 
         public long ElapsedTime_ms

@@ -29,14 +29,14 @@ namespace SoltaRex
             // Sets TLS 1.2 for the whole process before the request.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             try
             {
-                HttpResponseMessage response = await client.GetAsync(LatestVersionURI);
+                using HttpResponseMessage response = await client.GetAsync(LatestVersionURI);
                 if (response.IsSuccessStatusCode)
                 {
-                    StreamReader reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+                    using StreamReader reader = new StreamReader(await response.Content.ReadAsStreamAsync());
                     // Expects three lines in this order: ScriptHookV, ScriptHookVDotNet, then the
                     // mod. The && stops at the first line that fails to parse, so Ready is true
                     // only if all three parse.

@@ -209,12 +209,12 @@ namespace SoltaRex
             return result;
         }
         /// <summary>
-        /// Looks the type up by the bare name "ScriptDomain", without the namespace, and
-        /// dereferences the assembly without a null check.
+        /// Unloads the current domain through the host's static Unload; does nothing while the
+        /// assembly or the type is absent.
         /// </summary>
         public static void Unload()
         {
-            Type type = SHVDNAssembly.GetType("ScriptDomain");
+            Type type = SHVDNAssembly?.GetType("SHVDN.ScriptDomain");
             if (type == null)
                 return;
 

@@ -85,7 +85,7 @@ namespace SoltaRex
                 var data = GetData(distance, time);
                 if (data != string.Empty)
                 {
-                    var httpClient = new HttpClient();
+                    using var httpClient = new HttpClient();
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     using (var httpContent = new StringContent(data, Encoding.UTF8, "application/json"))
                     {

@@ -296,7 +296,7 @@ namespace SoltaRex
         {
             // The result is null when the Geo key or the Nation value is missing, or when no
             // culture has that GeoId.
-            var key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International\Geo");
+            using var key = Registry.CurrentUser.OpenSubKey(@"Control Panel\International\Geo");
             string geoID = (string)key?.GetValue("Nation");
             if (geoID == null)
                 return null;
@@ -495,7 +495,10 @@ namespace SoltaRex
                 }
             }
             public bool Empty => normPowerWindow.Count == 0;
-            public bool Valid => (normPowerWindow.Count == NP_WINDOW_SIZE) && (normPowerAccumulator != 0);
+            /// <summary>
+            /// A full window drops its oldest sample at once, so between adds it holds one less.
+            /// </summary>
+            public bool Valid => (normPowerWindow.Count == NP_WINDOW_SIZE - 1) && (normPowerAccumulator != 0);
             public float NormalizedPower => (float)Math.Pow(normPowerAccumulator, 0.25);
             public float IntensityFactor => NormalizedPower / Config.UserFTP;
             /// <summary>

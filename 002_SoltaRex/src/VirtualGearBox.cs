@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using SoltaRex.Workouts;
 
@@ -132,12 +133,12 @@ namespace SoltaRex
             }
 
             var gearRatios = new List<float>();
-            // Ratios are read until the first value that does not parse, and everything after it
-            // is dropped.
+            // Ratios are read, with a dot for decimals whatever the system's culture, until the
+            // first value that does not parse, and everything after it is dropped.
             for(int i = 1; i < configStringSplit.Length; i++)
             {
                 float value = 0.0f;
-                if (!float.TryParse(configStringSplit[i], out value))
+                if (!float.TryParse(configStringSplit[i], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     break;
                 }
@@ -332,7 +333,7 @@ namespace SoltaRex
             var result = CurrentGearingType.ToString();
             foreach (var gr in _gearRatioArray)
             {
-                result += ", " + gr.ToString("F2");
+                result += ", " + gr.ToString("F2", CultureInfo.InvariantCulture);
             }
             return result;
         }

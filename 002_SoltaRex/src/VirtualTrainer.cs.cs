@@ -150,9 +150,9 @@ namespace SoltaRex
             double a10 = 2 * _aeroCoefficient * windSpeedms;
             double a11 = (_aeroCoefficient);
 
-            // Solves a·v³ + b·v² + c·v + d = 0, where d carries minus the power so positive power
-            // gives a positive root.
-            double d = (-power * (1 - velocidadViento)) + a5;
+            // Solves a·v³ + b·v² + c·v + d = 0, where d carries minus the power that reaches the
+            // wheel, as in the Newton form, so positive power gives a positive root.
+            double d = (-power * _transferenceCoefficient * (1 - velocidadViento)) + a5;
             double c = a7 + a8 + a9;
             double b = a10 + a6;
             double a = a11;
@@ -315,11 +315,11 @@ namespace SoltaRex
 
         public bool SetUserSettings(float weight, float bikeWeight)
         {
-            // Unlike the other setters, a weight change does not recompute the target speed or
-            // inertia.
+            // Like the other setters, a weight change recomputes the target speed and inertia.
             if (_totalWeight != weight + bikeWeight)
             {
                 _totalWeight = weight + bikeWeight;
+                simulationParamsChanged();
             }
 
             return true;
@@ -586,7 +586,8 @@ namespace SoltaRex
             }
             else if (System.Math.Abs(q) < epsilon)
             {
-                // With q = 0 the roots are 0 and ±√(−p), but only the nonzero pair is added.
+                // With q = 0 the roots are 0 and, when p is negative, ±√(−p).
+                solutions.Add(0);
                 if (p < 0)
                 {
                     solutions.Add(System.Math.Sqrt(-p));

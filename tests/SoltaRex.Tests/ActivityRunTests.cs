@@ -111,12 +111,17 @@ namespace SoltaRex.Tests
             TestGame.OpenMainMenu(Strings.SaveActivityMenuItem);
             Assert.True(File.Exists(activity.ActivityFilePath));
 
+            // A copy whose name begins with the activity's is another file, and stays.
+            string copy = Path.ChangeExtension(activity.ActivityFilePath, null) + " - Copy.fit";
+            File.Copy(activity.ActivityFilePath, copy);
+
             TestGame.WaitForKeys();
             TestGame.Press(Control.PhoneCancel);
             Assert.True(File.Exists(activity.ActivityFilePath));
             TestGame.WaitForKeys();
             TestGame.Press(Control.FrontendAccept);
-            Assert.Empty(Directory.GetFiles(Config.UserActivitiesPath, Path.GetFileNameWithoutExtension(activity.ActivityFilePath) + "*"));
+            Assert.Equal(new[] { copy }, Directory.GetFiles(Config.UserActivitiesPath, Path.GetFileNameWithoutExtension(activity.ActivityFilePath) + "*"));
+            File.Delete(copy);
             Thread.Sleep(1000);
             Assert.Empty(Received("telemetry"));
         }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -147,6 +148,12 @@ namespace SoltaRex.Tests
             CourseRetriever.CourseLibrary cached = Download(new CourseRetriever(local, "http://127.0.0.1:1/"));
             Assert.True(cached.Local && cached.Ready);
             Assert.Equal(3, cached.toCourseList().Count);
+
+            // An unreadable cached list gives no library, and a later download still runs.
+            File.WriteAllText(local + "courses.json", "{");
+            var offline = new CourseRetriever(local, "http://127.0.0.1:1/");
+            Assert.Null(Download(offline));
+            Assert.Null(Download(offline));
         }
 
         [Fact]
@@ -174,14 +181,23 @@ namespace SoltaRex.Tests
         [Fact]
         public void WaypointsLeadToLapsAtTheStartAndBackwardsToTheFinishPastTheFirst()
         {
+            // The second waypoint of the loop has a range of its own and is not routed.
+            JObject loop = JObject.Parse(File.ReadAllText(Path.Combine(remote, "1.json")));
+            loop["WayPointList"][1]["CloseByRange"] = 30;
+            loop["WayPointList"][1]["Routed"] = false;
+            File.WriteAllText(Path.Combine(remote, "1.json"), loop.ToString());
             var retriever = new CourseRetriever(local, Url);
             Download(retriever);
 
             Assert.Equal(new[] { "0", "1", "2", "3", "lap 1", "0", "1", "2", "3", "lap 2" }, Ride(Load(retriever, 1), 17));
             Assert.Equal(new[] { "3", "2", "1", "0", "lap 1", "3" }, Ride(Load(retriever, 0x8001), 9));
             Assert.Equal(new[] { "4", "3", "2", "1", "0", "finish" }, Ride(Load(retriever, 0x8002), 11));
-            // Each waypoint reached without a stored height got the ground's, in the cached course file.
+            // Each waypoint reached without a stored height got the ground's, in the cached course file,
+            // and kept its range and routing.
             Assert.Contains("\"CloseByRange\"", File.ReadAllText(local + "2-1.json"));
+            JToken second = JObject.Parse(File.ReadAllText(local + "1-1.json"))["WayPointList"][1];
+            Assert.Equal(30, (float)second["CloseByRange"]);
+            Assert.False((bool)second["Routed"]);
         }
 
         /// <summary>
@@ -212,6 +228,14 @@ namespace SoltaRex.Tests
                 OpenCourseScreen(0);
                 TestGame.Press(GTA.Control.FrontendAccept);
                 Assert.Contains(301, RemotePlayers.GetSortedRankingCyclistList(Multiplayer.CurrentCourse.Id).Select(c => c.Id));
+
+                // The leaderboard's energy gauges hold their lit stripes within their 15 rows.
+                string[] frame = StandIn.LastFrame.ToArray();
+                Func<string, float> top = line => float.Parse(line.Split(' ')[2].Split(',')[1], CultureInfo.InvariantCulture);
+                Assert.Contains(frame, line => line.Contains(" size 3x1 "));
+                for (int gauge = 0; gauge < frame.Length; gauge++)
+                    if (frame[gauge].Contains(" size 3x15 "))
+                        Assert.All(frame.Skip(gauge + 1).TakeWhile(line => line.Contains(" size 3x1 ")), line => Assert.InRange(top(line), top(frame[gauge]), top(frame[gauge]) + 14));
             }
             finally
             {

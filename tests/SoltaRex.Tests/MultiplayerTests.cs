@@ -92,8 +92,10 @@ namespace SoltaRex.Tests
             }
         }
 
-        [Fact]
-        public void TheTimersSendTheRidersFiguresOnceASecond()
+        /// <summary>
+        /// Starts the relay on a free port and returns the port.
+        /// </summary>
+        private static int StartRelay()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -102,7 +104,13 @@ namespace SoltaRex.Tests
             MethodInfo relay = Assembly.Load("RageCoop.Server").GetType("RageCoop.Server.Relay").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             new Thread(() => relay.Invoke(null, new object[] { new[] { port.ToString() } })) { IsBackground = true }.Start();
             Thread.Sleep(500);
+            return port;
+        }
 
+        [Fact]
+        public void TheTimersSendTheRidersFiguresOnceASecond()
+        {
+            int port = StartRelay();
             List<UserMetricsMessage> received = new List<UserMetricsMessage>();
             DataTransceiver.Start();
             Multiplayer.Configure("Tester");
@@ -115,6 +123,37 @@ namespace SoltaRex.Tests
 
                 TestGame.RunUntil(() => false, 2500, API.ProcessFrame);
                 Assert.InRange(received.Count(m => m.CyclistId == Multiplayer.LocalId), 2, 3);
+            }
+            finally
+            {
+                Multiplayer.Disconnect();
+                API.ProcessFrame();
+                DataTransceiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheServersStatsShowAndShownAgainFadeFromTheirLastShowing()
+        {
+            int port = StartRelay();
+            DataTransceiver.Start();
+            Multiplayer.Configure("Tester");
+            try
+            {
+                API.Connect("127.0.0.1:" + port);
+                TestGame.RunUntil(() => RemotePlayers.GetCyclist(Multiplayer.LocalId) != null, 5000, API.ProcessFrame);
+                Action<int> stats = money => API.SendCustomEvent(new PlayerStatsMessage().GetMessageHash(), new PlayerStatsMessage { Id = Multiplayer.LocalId, Money = money, Rank = 1 }.ToCustomEventArgs());
+                Func<string> shown = () => string.Join("\n", StandIn.LastFrame);
+                stats(7);
+                TestGame.RunUntil(() => shown().Contains("text \"$7\""), 2000, API.ProcessFrame);
+                DateTime first = DateTime.Now;
+                TestGame.RunUntil(() => false, 1000, API.ProcessFrame);
+
+                // Shown again a second later, the stats stay for their hold of 1.5 s and a fade of
+                // at least 2 s from then, beyond the first showing's fade.
+                stats(8);
+                TestGame.RunUntil(() => DateTime.Now > first.AddSeconds(3.8), 5000, API.ProcessFrame);
+                Assert.Contains("text \"$8\"", shown());
             }
             finally
             {

@@ -405,7 +405,7 @@ namespace SoltaRex.Courses
         {
             float distance = World.GetDistance(position, GetWaypointAt(waypointIndex));
 
-            if (distance < WaypointCloseByRange(waypointIndex, speed))
+            if (distance < WaypointCloseByRange(waypointIndex % WaypointCount, speed))
             {
                 return true;
             }
@@ -520,19 +520,20 @@ namespace SoltaRex.Courses
         public void InsertWayPoint(Vector3 newWayPoint)
         {
 
-            // The point is inserted before the current one. Incrementing the count keeps the
+            // The point is inserted before the current one. Moving the count on by one, and by one
+            // more for each lap already ridden, since each now holds one more point, keeps the
             // forward index on the waypoint that was current: with index 4, the old point moves to
             // 5 and the count moves the index to 5 with it. The file is rewritten at once.
             courseDefinition.WayPointList.Insert(CurrentWaypointIndex, new SerializableVector3(newWayPoint, 0.0f, string.Empty)); // No range or manual waypoint
             SerializeCourse();
-            AbsoluteVisitedWaypointCount++;
+            AbsoluteVisitedWaypointCount += 1 + AbsoluteVisitedWaypointCount / (WaypointCount - 1);
         }
 
         public void EditCurrentWayPoint(Vector3 newWayPoint)
         {
-            // The replacement gets the default close-by range and Routed true, losing the stored
-            // values.
-            courseDefinition.WayPointList[CurrentWaypointIndex] = new SerializableVector3(newWayPoint, 0.0f, string.Empty); // Stays at same index
+            // Only the position changes; the waypoint keeps its close-by range and routing.
+            SerializableVector3 stored = courseDefinition.WayPointList[CurrentWaypointIndex];
+            courseDefinition.WayPointList[CurrentWaypointIndex] = new SerializableVector3(newWayPoint, stored.CloseByRange, stored.Routed.ToString()); // Stays at same index
             SerializeCourse();
         }
 

@@ -52,7 +52,8 @@ namespace SoltaRex.Courses
 
         public static ushort CourseIdWithMostPlayers()
         {
-            return CoursePlayersTable.Values.OrderByDescending(ci => ci.RemotePlayer.Count).FirstOrDefault().Id;
+            // 0, the id no course has, while no one has joined a course.
+            return CoursePlayersTable.Values.OrderByDescending(ci => ci.RemotePlayer.Count).FirstOrDefault()?.Id ?? 0;
         }
 
         /// <summary>

@@ -143,10 +143,13 @@ namespace SoltaRex.Courses
                 else if (File.Exists(localCourseLibraryFileName))
                 {
                     // If an error occurs loading the course library from remote URL
-                    // fallback onto the local file.
+                    // fallback onto the local file. An unreadable file leaves no library.
                     CourseLib = DeserializeCourseLibrary();
-                    CourseLib.Local = true;
-                    CourseLib.Ready = true;
+                    if (CourseLib != null)
+                    {
+                        CourseLib.Local = true;
+                        CourseLib.Ready = true;
+                    }
                 }
 
                 if (CourseLib != null)
@@ -199,8 +202,9 @@ namespace SoltaRex.Courses
             }
             else
             {
-                // When another download holds the flag, course stays null and OnLoadCourseFailed
-                // fires at once rather than waiting.
+                // Waits while another download (the library or a fit) holds the flag.
+                while (downloadInProgress)
+                    await Task.Delay(100);
                 if (!downloadInProgress)
                 {
                     downloadInProgress = true;

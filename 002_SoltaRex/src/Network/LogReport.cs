@@ -200,7 +200,7 @@ namespace SoltaRex.Network
             try
             {
                 Log.Verbose("Start creation of GTA5_Crash.log file");
-                EventLog eventLog = new EventLog(eventLogType);
+                using EventLog eventLog = new EventLog(eventLogType);
                 // Only Error entries newer than the stored tick count and mentioning GTA5.exe are
                 // kept, sorted newest first. The first entry therefore raises LastGTAVCrashTime to
                 // its own ticks, and the later, older entries leave it unchanged.

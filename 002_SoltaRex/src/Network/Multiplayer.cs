@@ -277,7 +277,7 @@ namespace SoltaRex.Network
                                         CourseId = CurrentCourse.Id,
                                         EnergyPct = b.EnergyPct,
                                         Power = b.Power,
-                                        Speed = (byte)(b.Speed * 10f),
+                                        Speed = (byte)Math.Min(255, b.Speed * 10f),
                                         Cadence = b.Cadence,
                                         Distance = (ushort)(b.Distance / 100f),
                                         PositionX = b.Position.X,
@@ -329,7 +329,8 @@ namespace SoltaRex.Network
                 Power = (ushort)(DataTransceiver.Power_w == -1 ? 0 : DataTransceiver.Power_w),
                 FTP = (ushort)Config.UserFTP,
                 Cadence = DataTransceiver.Cadence_rpm,
-                Speed = (byte)(DataTransceiver.Speed_ms * 10f),
+                // Tenths of m/s in a byte: 25.5 m/s and above send 255.
+                Speed = (byte)Math.Min(255, DataTransceiver.Speed_ms * 10f),
                 Weight = (ushort)(Config.UserWeight * 10f),
                 Distance = (ushort)(DataTransceiver.TotalDistance_m / 100f),
                 CourseId = CurrentCourse?.Id ?? 0,

@@ -503,9 +503,9 @@ namespace SoltaRex.Network
                     Vector2 cyclistPos = new Vector2(Position.X, Position.Y);
                     Vector2 playerPos = new Vector2(targetPosition.X, targetPosition.Y);
                     // For an exact tie, the heading toward the cyclist is compared with the
-                    // player's heading. A difference over 90 degrees means the cyclist is behind,
-                    // giving a positive sign.
-                    if (Math.Abs((cyclistPos - playerPos).ToHeading() - targetHeading) > 90)
+                    // player's heading. A difference over 90 degrees, wrapped at 360, means the
+                    // cyclist is behind, giving a positive sign.
+                    if (Math.Abs(((cyclistPos - playerPos).ToHeading() - targetHeading + 540) % 360 - 180) > 90)
                     {
                         sign = 1;
                     } else

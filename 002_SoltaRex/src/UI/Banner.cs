@@ -90,11 +90,11 @@ namespace SoltaRex.UI
                 {
                     // The remaining text and time are stored rather than shown at once, because
                     // ShowNote runs from a background task and Draw picks them up on the next
-                    // frame.
-                    _pendingNoteText = text.Substring(subText.Length, text.Length - subText.Length);
+                    // frame. The time is stored first, since Draw starts on the text.
                     // Later pages get what is left of the total duration but never less than 5000
                     // ms. For example, 12000 ms total with 9000 ms used leaves 5000 ms.
                     _pendingNoteDuration = Math.Max(duration - newDuration, 5000);
+                    _pendingNoteText = text.Substring(subText.Length, text.Length - subText.Length);
                 };
             }
             _bigMessage.Visible = true;

@@ -48,9 +48,9 @@ namespace SoltaRex.UI
             _batteryStripeSize = new SizeF(size.Width, size.Height / STRIPE_COUNT);
             for(int i=0; i<STRIPE_COUNT; ++i)
             {
-                // Stripe i is offset upward by i stripe heights, so stripe 0 sits lowest and takes
-                // the reddest color.
-                _batteryStripe[i] = new ContainerElement(new PointF(0, size.Height - _batteryStripeSize.Height * i), _batteryStripeSize, areaColor[i]);
+                // Stripe i has its top i + 1 stripe heights above the bottom, so stripe 0 sits
+                // lowest, inside the gauge, and takes the reddest color.
+                _batteryStripe[i] = new ContainerElement(new PointF(0, size.Height - _batteryStripeSize.Height * (i + 1)), _batteryStripeSize, areaColor[i]);
                 _batteryContainer.Items.Add(_batteryStripe[i]);
             }
 

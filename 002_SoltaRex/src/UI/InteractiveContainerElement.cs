@@ -115,10 +115,10 @@ namespace SoltaRex.UI
                     if (!_interactive)
                         Task.Run(async () =>
                         {
-                            // The flag is set from a thread-pool thread; a Visible=false during
-                            // those 250 ms does not cancel it.
+                            // The flag is set from a thread-pool thread, and only while the
+                            // element is still shown.
                             await Task.Delay(250); //Workaround for keypresses queued on the main thread...
-                            _interactive = true;
+                            _interactive = _visible;
                         });
                 }
                 else

@@ -54,10 +54,12 @@ namespace SoltaRex.UI
             set
             {
                 _items = value;
-                // Resets to the first entry; OnListChanged is raised afterwards even when Index
-                // did not change.
+                // Resets to the first entry; OnListChanged is raised once, by the Index setter
+                // when the entry changes, or here when it did not.
+                bool raised = Index != 0;
                 Index = 0;
-                OnListChanged?.Invoke(this, null);
+                if (!raised)
+                    OnListChanged?.Invoke(this, null);
             }
         }
 

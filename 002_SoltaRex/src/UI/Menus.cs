@@ -654,9 +654,10 @@ namespace SoltaRex.UI
                         
                         // Remove all files with different extensions that start with the activity name
                         string baseName = Path.GetFileNameWithoutExtension(activityFile);
-                        // The wildcard matches every file whose name begins with the base name,
-                        // including any other activity whose name extends this one.
-                        foreach (FileInfo file in directory.EnumerateFiles(baseName + "*"))
+                        // Only names that go on with "." or "_" (the FIT file, its images and
+                        // screenshots) are this activity's; another file whose name merely begins
+                        // with the base name is kept.
+                        foreach (FileInfo file in directory.EnumerateFiles(baseName + "*").Where(f => f.Name.StartsWith(baseName + ".") || f.Name.StartsWith(baseName + "_")))
                             file.Delete();
                         
                         Notification.PostTicker(Utils.Format(Properties.Strings.ActivityRemoved, baseName), true, true);

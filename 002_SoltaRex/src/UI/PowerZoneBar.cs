@@ -59,9 +59,10 @@ namespace SoltaRex.UI
                 _targetPowerScaleLow = powerL;
             }
 
-            // Offset still to cover, stored as a distance behind the new target. Example: old low
-            // 150, new 200 gives 50, drained at 25 per second over the 2 s tween.
-            _interpolationTargetPowerScale = targetPowerL - _targetPowerScaleLow;
+            // Offset still to cover, stored as a distance behind the new target and measured from
+            // where a running tween has got to. Example: old low 150, new 200 gives 50, drained at
+            // 25 per second over the 2 s tween.
+            _interpolationTargetPowerScale += targetPowerL - _targetPowerScaleLow;
             _interpolationSpeed = _interpolationTargetPowerScale / TWEEN_TIME_SECS;
 
             _powerScaleLow = powerL;
@@ -150,6 +151,8 @@ namespace SoltaRex.UI
                 // Prevent from overflow
                 if (marginInPercent > 0.95)
                     marginInPercent = 0.95f;
+                if (marginInPercent < 0)
+                    marginInPercent = 0;
 
                 PointF targetMarkPosition = new PointF(_barSize.Width * marginInPercent, 0);
 

@@ -17,6 +17,10 @@ namespace SoltaRex.UI
         /// </summary>
         private TextElement[] _moneyText = new TextElement[9];
         private byte alpha=255;
+        /// <summary>
+        /// Counts the shows; a fade task works only while its show is the latest.
+        /// </summary>
+        private int _fade;
         
         /// <summary>
         /// Each one-pixel shift of the outline copies, covering diagonals and the four sides.
@@ -70,15 +74,16 @@ namespace SoltaRex.UI
                 base.Visible = value;
                 if (value)
                 {
-                    // Setting visible again resets opacity, but any earlier fade task keeps
-                    // running and shares this value.
+                    // Setting visible again resets opacity, and an earlier fade task stops at its
+                    // next step without hiding the view.
                     alpha = 255;
+                    int fade = ++_fade;
                     // Fade runs off the game thread: a 1.5 s hold, then one alpha step every 8 ms,
                     // about 2 s to reach zero, and the view hides itself at the end.
                     Task.Run(async() =>
                     {
                         await Task.Delay(1500);
-                        while (alpha>0)
+                        while (alpha>0 && fade == _fade)
                         {
                             await Task.Delay(8);
                             int idx = 0;
@@ -90,7 +95,8 @@ namespace SoltaRex.UI
                             _moneyText[idx].Color = Color.FromArgb(alpha, 21, 120, 17);
                             alpha--;
                         }
-                        base.Visible = false;
+                        if (fade == _fade)
+                            base.Visible = false;
                     });
                 }
             }

@@ -28,7 +28,7 @@ namespace SoltaRex.Workouts
 
             // The constructor decodes immediately, so a missing or locked file throws from the
             // constructor.
-            FileStream fitSource = new FileStream(fileName, FileMode.Open);
+            FileStream fitSource = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
             using (fitSource)
             {
@@ -57,7 +57,8 @@ namespace SoltaRex.Workouts
         private void OnWorkoutMessage(object sender, MesgEventArgs e)
         {
             WorkoutMesg mesg = (WorkoutMesg)e.mesg;
-            this.Workout.Name = mesg.GetWktNameAsString();
+            // A message without a name keeps the one taken from the file name.
+            this.Workout.Name = mesg.GetWktNameAsString() ?? this.Workout.Name;
 
             Sport? sport = mesg.GetSport();
             if (sport != null)

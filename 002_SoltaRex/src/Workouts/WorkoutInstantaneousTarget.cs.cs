@@ -77,13 +77,13 @@ namespace SoltaRex.Workouts
             if (InterpolationSpeed != 0)
             {
                 InterpolationIterations += 1;
+                InterpolatedPower += InterpolationSpeed;
                 // Once the value passes the target it snaps to it and the ramp stops.
                 if ((InterpolationSpeed < 0 && InterpolatedPower < NominalPower )|| (InterpolationSpeed > 0 && InterpolatedPower > NominalPower))
                 {
                     InterpolationSpeed = 0;
                     InterpolatedPower = NominalPower;
                 }
-                InterpolatedPower += InterpolationSpeed;
                 // Changes are flagged only every tenth step or at the end, to limit redraws.
                 if (InterpolationIterations % 10 == 0 || InterpolationSpeed == 0)
                     InterpolatedTargetChanged = true;
