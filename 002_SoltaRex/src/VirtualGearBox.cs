@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using SoltaRex.Workouts;
 
@@ -133,12 +132,12 @@ namespace SoltaRex
             }
 
             var gearRatios = new List<float>();
-            // Ratios are read, with a dot for decimals whatever the system's culture, until the
-            // first value that does not parse, and everything after it is dropped.
+            // Ratios are read until the first value that does not parse, and everything after it
+            // is dropped.
             for(int i = 1; i < configStringSplit.Length; i++)
             {
                 float value = 0.0f;
-                if (!float.TryParse(configStringSplit[i], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                if (!float.TryParse(configStringSplit[i], out value))
                 {
                     break;
                 }
@@ -333,7 +332,7 @@ namespace SoltaRex
             var result = CurrentGearingType.ToString();
             foreach (var gr in _gearRatioArray)
             {
-                result += ", " + gr.ToString("F2", CultureInfo.InvariantCulture);
+                result += ", " + gr.ToString("F2");
             }
             return result;
         }

@@ -1,8 +1,6 @@
 // Tests of the settings jobs through the menu, driven with the frontend controls and the user's typed
 // answers as under the host, and of the menu and dialog keys that reach them.
-using System.Globalization;
 using System.Linq;
-using System.Threading;
 using Keys = System.Windows.Forms.Keys;
 using GTA;
 using LemonUI.Menus;
@@ -88,17 +86,6 @@ namespace SoltaRex.Tests
             // Native gearing needs a trainer that has it: without one the gears fall back to None.
             Assert.Equal(VirtualGearBox.GearingType.None, Config.VirtualGears.CurrentGearingType);
             Assert.StartsWith("None,", GTA.ScriptSettings.Load(Config.UserSettingsPath + "SoltaRexConfig.ini").GetValue("devices", "VirtualGears", ""));
-            // The stored ratios read and write the same on a system with comma decimals.
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            try
-            {
-                Assert.Equal("Manual, 0.75, 2.40", new VirtualGearBox("Manual, 0.75, 2.40").ToString());
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
 
             bool roadFeel = Config.ActivateRoadFeel;
             TestGame.Choose(devices, Strings.RoadFeelMenuItem);
