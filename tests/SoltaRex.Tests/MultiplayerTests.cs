@@ -1,8 +1,10 @@
-// Tests of multiplayer: the course ranking and its gaps, and the network timers that send the rider's
-// figures to the relay.
+// Tests of multiplayer: the course ranking and its gaps, the network timers that send the rider's
+// figures to the relay, and the chat key.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -160,6 +162,30 @@ namespace SoltaRex.Tests
                 Multiplayer.Disconnect();
                 API.ProcessFrame();
                 DataTransceiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void OnAFirstStartTheChatKeyOpensTheChat()
+        {
+            // The host started as a user starts it, with a home folder that holds no settings yet.
+            string home = Path.Combine(Path.GetTempPath(), "soltarex-test-home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var start = new ProcessStartInfo("mono", "../stubs/ScriptHookVDotNet/bin/ScriptHookVDotNet.exe") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = home;
+            try
+            {
+                using (Process host = Process.Start(start))
+                {
+                    host.StandardInput.Write("tick 5\ncontrol MpTextChatAll\ntick 2\nkey T\ntick 2\nquit\n");
+                    host.StandardInput.Close();
+                    Assert.Contains("[chat] open", host.StandardOutput.ReadToEnd());
+                    host.WaitForExit();
+                }
+            }
+            finally
+            {
+                Directory.Delete(home, true);
             }
         }
     }
