@@ -1,5 +1,4 @@
 using Ble.Devices.Services;
-using Ble.Win10;
 
 namespace Ble.Devices
 {
@@ -38,11 +37,6 @@ namespace Ble.Devices
                 // compare RawValue against the same marker.
                 return SterzoService.INVALID_STEERING_ANGLE;
             }
-        }
-
-        public SterzoDevice() : base()
-        {
-
         }
 
         public override DeviceFilter BuildDeviceFilter()

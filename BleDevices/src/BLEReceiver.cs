@@ -12,12 +12,12 @@ namespace BLE_Receiver
     /// <summary>
     /// A controller key went down: longPress is false at once, then true when still held after the long-press time.
     /// </summary>
-    public delegate void KeyPadKeyDownHandler(BLE_Receiver.BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, bool longPress);
+    public delegate void KeyPadKeyDownHandler(BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, bool longPress);
 
     /// <summary>
     /// A controller key went up, after a short or a long press; timePressed in ms.
     /// </summary>
-    public delegate void KeyPadKeyUpHandler(BLE_Receiver.BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, long timePressed);
+    public delegate void KeyPadKeyUpHandler(BLEReceiverDeviceInfo deviceInfo, Guid serviceUuid, GamePadKeyMap.GamePadKey key, long timePressed);
 
     /// <summary>
     /// A found device: identity, presence, Device Information values and the device object.
