@@ -140,13 +140,13 @@ namespace SoltaRex
             if (geoPointList.Count != 0)
             {
                 GeoPoint gpLast = geoPointList.Last();
-                float delat = 0.0f;
+                float delta = 0.0f;
 
-                delat = elev - gpLast.Elevation;
-                if (delat > 0)
-                    TotalElevationUp += delat;
+                delta = elev - gpLast.Elevation;
+                if (delta > 0)
+                    TotalElevationUp += delta;
                 else
-                    TotalElevationDown -= delat;
+                    TotalElevationDown -= delta;
             }
 
             geoPointList.Add(gp);

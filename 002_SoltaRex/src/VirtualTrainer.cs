@@ -34,7 +34,7 @@ namespace SoltaRex
         /// <summary>
         /// Milliseconds with no pedalling and no power before the automatic brake engages.
         /// </summary>
-        private const int MAX_TIME_ZERO_CANDENCE = 10 * 1000; // 10 segs
+        private const int MAX_TIME_ZERO_CADENCE = 10 * 1000; // 10 segs
         private float _targetSpeed;
         private float _currentSpeed;
         private sbyte _windSpeed;
@@ -93,14 +93,14 @@ namespace SoltaRex
             // Three attempts from 22, 11 and 5.5 m/s, since Newton's method can diverge from one
             // start point and still converge from a lower one.
             var firstIterationValue = 22f;
-            success = NewtonApproximationSpeedCalulation(power, firstIterationValue, out speed);
+            success = NewtonApproximationSpeedCalculation(power, firstIterationValue, out speed);
             if (!success)
             {
-                success = NewtonApproximationSpeedCalulation(power, firstIterationValue * 0.5f, out speed);
+                success = NewtonApproximationSpeedCalculation(power, firstIterationValue * 0.5f, out speed);
 
                 if (!success)
                 {
-                    success = NewtonApproximationSpeedCalulation(power, firstIterationValue * 0.25f, out speed);
+                    success = NewtonApproximationSpeedCalculation(power, firstIterationValue * 0.25f, out speed);
                     
                     if (!success)
                     {
@@ -223,7 +223,7 @@ namespace SoltaRex
             {
                 // After more than 10 s idle, friction jumps to 0.5 so the virtual bike comes to a
                 // stop; it is applied once until pedalling resumes.
-                if (currentTime - _lastNonZeroCadenceTime > MAX_TIME_ZERO_CANDENCE && !_autoBrakeApplied && AutoBrakeEnabled == true)
+                if (currentTime - _lastNonZeroCadenceTime > MAX_TIME_ZERO_CADENCE && !_autoBrakeApplied && AutoBrakeEnabled == true)
                 {
                     _currentFriction = 0.5f;
                     _autoBrakeApplied = true;
@@ -341,7 +341,7 @@ namespace SoltaRex
             }
         }
 
-        private bool NewtonApproximationSpeedCalulation(float powerProvided, float initialGuess, out float speed)
+        private bool NewtonApproximationSpeedCalculation(float powerProvided, float initialGuess, out float speed)
         {
             float fvirtual = initialGuess;
             float windSpeedms = _windSpeed/3.6f;

@@ -101,7 +101,7 @@ namespace SoltaRex.Network
         /// <summary>
         /// The burst reserve holds FTP watts for this many seconds, so 250 W gives 15000 J.
         /// </summary>
-        private readonly int BURST_LENGHT_SECONDS = 60;
+        private readonly int BURST_LENGTH_SECONDS = 60;
 
         private bool _catchingUp;
 
@@ -204,7 +204,7 @@ namespace SoltaRex.Network
             // The tag is built after createPedAndBicycle because Name is only assigned there for
             // local bots.
             _nameTag = new TextElement(Name ?? "", new PointF(0, 0), 1.0f, BotNameColors[_botType], Config.NameTagFont, Alignment.Center, false, true);
-            _maxBurstEnergy = FTP * BURST_LENGHT_SECONDS;
+            _maxBurstEnergy = FTP * BURST_LENGTH_SECONDS;
             _burstEnergy = _maxBurstEnergy;
             _lastPowerUpdateTime = 0;
             _virtualTrainer.SetUserSettings(Weight, bike.Mass);

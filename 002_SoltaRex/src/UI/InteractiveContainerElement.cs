@@ -79,13 +79,13 @@ namespace SoltaRex.UI
         /// </summary>
         public virtual PointF RelativeMousePosition()
         {
-            PointF cuursorPos = new PointF();
-            cuursorPos.X = Game.GetControlValueNormalized(GTA.Control.CursorX);
-            cuursorPos.Y = Game.GetControlValueNormalized(GTA.Control.CursorY);
+            PointF cursorPos = new PointF();
+            cursorPos.X = Game.GetControlValueNormalized(GTA.Control.CursorX);
+            cursorPos.Y = Game.GetControlValueNormalized(GTA.Control.CursorY);
             return new PointF
             {
-                X = (cuursorPos.X - (AbsoluteCenterNormalPosition.X - (AbsoluteNormalSize.Width / 2))) / AbsoluteNormalSize.Width,
-                Y = (cuursorPos.Y - (AbsoluteCenterNormalPosition.Y - (AbsoluteNormalSize.Height / 2))) / AbsoluteNormalSize.Height
+                X = (cursorPos.X - (AbsoluteCenterNormalPosition.X - (AbsoluteNormalSize.Width / 2))) / AbsoluteNormalSize.Width,
+                Y = (cursorPos.Y - (AbsoluteCenterNormalPosition.Y - (AbsoluteNormalSize.Height / 2))) / AbsoluteNormalSize.Height
             };
         }
 
@@ -273,25 +273,25 @@ namespace SoltaRex.UI
         {
             if (Enabled && Visible)
             {
-                PointF cuursorPos = new PointF();
-                cuursorPos.X = Game.GetControlValueNormalized(GTA.Control.CursorX);
-                cuursorPos.Y = Game.GetControlValueNormalized(GTA.Control.CursorY);
+                PointF cursorPos = new PointF();
+                cursorPos.X = Game.GetControlValueNormalized(GTA.Control.CursorX);
+                cursorPos.Y = Game.GetControlValueNormalized(GTA.Control.CursorY);
 
                 // Keeps the attack control from firing a weapon while it is used as the left mouse
                 // button for the menu.
                 Function.Call(Hash.DISABLE_PLAYER_FIRING, 0);
                 if (Game.IsControlJustPressed(GTA.Control.Attack))
                 {
-                    if (HandleControl(GTA.Control.Attack, cuursorPos, true)) Audio.PlaySoundFrontendAndForget("SELECT", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
+                    if (HandleControl(GTA.Control.Attack, cursorPos, true)) Audio.PlaySoundFrontendAndForget("SELECT", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
                 }
                 else if (Game.IsControlJustReleased(GTA.Control.Attack))
-                    HandleControl(GTA.Control.Attack, cuursorPos, false);
+                    HandleControl(GTA.Control.Attack, cursorPos, false);
                 if (Game.IsControlJustPressed(GTA.Control.Aim))
                 {
-                    if (HandleControl(GTA.Control.Aim, cuursorPos, true)) Audio.PlaySoundFrontendAndForget("SELECT", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
+                    if (HandleControl(GTA.Control.Aim, cursorPos, true)) Audio.PlaySoundFrontendAndForget("SELECT", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
                 }
                 else if (Game.IsControlJustReleased(GTA.Control.Aim))
-                    HandleControl(GTA.Control.Aim, cuursorPos, false);
+                    HandleControl(GTA.Control.Aim, cursorPos, false);
 
                 // Only one navigation key is handled per frame, in this order of priority.
                 if (Game.IsControlJustPressed(GTA.Control.PhoneLeft))

@@ -371,8 +371,8 @@ namespace SoltaRex.UI
             workoutSelectionSubmenu.Alignment = Alignment.Left;
             workoutSelectionSubmenu.MaxItems = 15;
 
-            NativeItem loadingWorkoutsitem = new NativeItem(Utils.Format(Properties.Strings.LoadingWorkouts));
-            workoutSelectionSubmenu.Add(loadingWorkoutsitem);
+            NativeItem loadingWorkoutsItem = new NativeItem(Utils.Format(Properties.Strings.LoadingWorkouts));
+            workoutSelectionSubmenu.Add(loadingWorkoutsItem);
 
             // The submenu starts with only a loading placeholder; SetWorkoutPlanList replaces it.
             workoutSelectionSubmenuItem = mainMenu.AddSubMenu(workoutSelectionSubmenu);

@@ -305,8 +305,8 @@ namespace SoltaRex.UI
                 float percentageSegmentElapsed = (float)((double)_workout.CurrentSegment.ElapsedDuration / (double)_workout.CurrentSegment.TotalDuration);
                 _progressBar.Progress = percentageSegmentElapsed;
 
-                ChangeCurrentPowerCaption(_workout.CurrentRiderData.PowerWeigtedAverage);
-                ChangeCurrentCadenceCaption(_workout.CurrentRiderData.CadenceWeigtedAverage);
+                ChangeCurrentPowerCaption(_workout.CurrentRiderData.PowerWeightedAverage);
+                ChangeCurrentCadenceCaption(_workout.CurrentRiderData.CadenceWeightedAverage);
                 ChangeCurrentHeartRateCaption(_workout.CurrentRiderData.HeartRate);
 
 

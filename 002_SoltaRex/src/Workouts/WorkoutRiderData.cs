@@ -19,8 +19,8 @@ namespace SoltaRex.Workouts
         private float _cadenceAverage = 0;
         private long lastAverageTime = 0;
 
-        public int PowerWeigtedAverage { get { return (int)Math.Round(_powerAverage); } }
-        public byte CadenceWeigtedAverage { get { return (byte)Math.Round(_cadenceAverage); } }
+        public int PowerWeightedAverage { get { return (int)Math.Round(_powerAverage); } }
+        public byte CadenceWeightedAverage { get { return (byte)Math.Round(_cadenceAverage); } }
 
         public void Update(long time, float distance, int power, byte cadence, byte heartRate)
         {
