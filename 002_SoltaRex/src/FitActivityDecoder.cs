@@ -171,17 +171,17 @@ namespace SoltaRex
                 Bitmap baseMap = new Bitmap(baseMapPath);
                 Bitmap profileMap = new Bitmap(PROFILE_IMAGE_WIDTH, PROFILE_IMAGE_HEIGHT);
                 profileMap.MakeTransparent();
-                Graphics g1 = Graphics.FromImage(baseMap);
-                Graphics g2 = Graphics.FromImage(profileMap);
+                Graphics mapGraphics = Graphics.FromImage(baseMap);
+                Graphics profileGraphics = Graphics.FromImage(profileMap);
 
-                GraphicsPath gPath1 = new GraphicsPath();
-                GraphicsPath gPath2 = new GraphicsPath();
+                GraphicsPath profilePath = new GraphicsPath();
+                GraphicsPath trackPath = new GraphicsPath();
 
-                List<System.Drawing.PointF> points1 = new List<System.Drawing.PointF>();
-                List<System.Drawing.PointF> points2 = new List<System.Drawing.PointF>();
+                List<System.Drawing.PointF> profilePoints = new List<System.Drawing.PointF>();
+                List<System.Drawing.PointF> trackPoints = new List<System.Drawing.PointF>();
                 // The profile polygon starts and ends on the bottom edge, so the filled area sits
                 // under the elevation line.
-                points1.Add(new System.Drawing.PointF(0, profileMap.Height));
+                profilePoints.Add(new System.Drawing.PointF(0, profileMap.Height));
 
                 foreach (GeoPoint gp in geoPointList)
                 {
@@ -196,29 +196,29 @@ namespace SoltaRex
                     _x *= MAP_SCALE_FACTOR;
                     _y *= MAP_SCALE_FACTOR;
 
-                    points2.Add(new System.Drawing.PointF(mapCenter.X + _x, mapCenter.Y + _y));
-                    points1.Add(new System.Drawing.PointF(
+                    trackPoints.Add(new System.Drawing.PointF(mapCenter.X + _x, mapCenter.Y + _y));
+                    profilePoints.Add(new System.Drawing.PointF(
                         (gp.Distance / TotalDistance) * profileMap.Width,
                         profileMap.Height - (gp.Elevation / MaxHeight) * profileMap.Height));
                 }
-                points1.Add(new System.Drawing.PointF(
+                profilePoints.Add(new System.Drawing.PointF(
                     (float)profileMap.Width,
                     profileMap.Height));
 
-                gPath1.AddLines(points1.ToArray());
-                gPath2.AddLines(points2.ToArray());
+                profilePath.AddLines(profilePoints.ToArray());
+                trackPath.AddLines(trackPoints.ToArray());
 
-                g1.DrawPath(new System.Drawing.Pen(UI.Configuration.TrackColor, 3), gPath2);
-                g2.FillPath(new SolidBrush(UI.Configuration.ProfileColor), gPath1);
+                mapGraphics.DrawPath(new System.Drawing.Pen(UI.Configuration.TrackColor, 3), trackPath);
+                profileGraphics.FillPath(new SolidBrush(UI.Configuration.ProfileColor), profilePath);
 
                 baseMap.Save(outputMapFile, System.Drawing.Imaging.ImageFormat.Png);
                 profileMap.Save(outputProfileFile, System.Drawing.Imaging.ImageFormat.Png);
 
                 // Frees the drawing handles and lets go of the base map file.
-                gPath1.Dispose();
-                gPath2.Dispose();
-                g1.Dispose();
-                g2.Dispose();
+                profilePath.Dispose();
+                trackPath.Dispose();
+                mapGraphics.Dispose();
+                profileGraphics.Dispose();
                 baseMap.Dispose();
                 profileMap.Dispose();
             }

@@ -208,39 +208,39 @@ namespace SoltaRex
                 // Primary Stats
                 float dist = data.distance / 1000f;
                 float digits;
-                int locale;
+                int wholeDistance;
 
                 if (Config.Imperial)
                 {
                     // data.distance is in metres. For example, 12345 m becomes 12.345 km, or 7.67
                     // mi.
                     digits = dist * 0.621371f; // distance in miles
-                    locale = (int)digits;
+                    wholeDistance = (int)digits;
                 }
                 else
                 {
                     digits = dist; // distance in km
-                    locale = (int)digits;
+                    wholeDistance = (int)digits;
                 }
 
                 // Distance
-                DrawIntegerNumber(locale,
+                DrawIntegerNumber(wholeDistance,
                                  hudElementPosition["distance"],
                                  displayAlpha,
                                  SMALL_DIGITS_SCALE);
-                PointF localesdecdistancepos = hudElementPosition["distance"];
-                localesdecdistancepos.X += 0.0025f;
-                localesdecdistancepos.Y += 0.0047f;
+                PointF decimalDistancePos = hudElementPosition["distance"];
+                decimalDistancePos.X += 0.0025f;
+                decimalDistancePos.Y += 0.0047f;
                 DrawDigits(".",
-                    localesdecdistancepos,
+                    decimalDistancePos,
                     displayAlpha,
                     SUBSCRIPT_DIGITS_SCALE);
-                localesdecdistancepos.X += 0.006f;
+                decimalDistancePos.X += 0.006f;
                 // This is the single truncated decimal. For 12.345 the integer 12 is drawn full
                 // size, then a small dot and 3 are drawn as subscript at the hand-tuned offsets
                 // above.
-                DrawIntegerNumber((int)((digits - locale) * 10.0f),
-                                    localesdecdistancepos,
+                DrawIntegerNumber((int)((digits - wholeDistance) * 10.0f),
+                                    decimalDistancePos,
                                     displayAlpha,
                                     SUBSCRIPT_DIGITS_SCALE);
                 new CustomSprite(texture["DistanceUnits"].FileName,
@@ -278,10 +278,10 @@ namespace SoltaRex
 
                 // Second Stats
                 // Speed
-                float speed = (Config.Imperial ? 2.23694f : 3.6f);
+                float speedFactor = (Config.Imperial ? 2.23694f : 3.6f);
                 // data.speed is in m/s. It is scaled to km/h or mph and rounded half up. For
                 // example, 5 m/s becomes 18.5, which is shown as 18 km/h.
-                DrawIntegerNumber((int) (data.speed * speed + 0.5f),
+                DrawIntegerNumber((int) (data.speed * speedFactor + 0.5f),
                                     hudElementPosition["speed"],
                                     displayAlpha,
                                     SMALL_DIGITS_SCALE);

@@ -270,10 +270,10 @@ namespace SoltaRex
                 return null;
 
             object domain = GetCurrentScriptDomain();
-            PropertyInfo method = type.GetProperty("AppDomain");
-            if (method != null)
+            PropertyInfo property = type.GetProperty("AppDomain");
+            if (property != null)
             {
-                AppDomain ad = (AppDomain)method.GetValue(domain);
+                AppDomain ad = (AppDomain)property.GetValue(domain);
                 return ad;
             }
             return null;
@@ -313,7 +313,7 @@ namespace SoltaRex
             if (ad == null)
                 return;
 
-            object obj = ad.GetData("Console");
+            object console = ad.GetData("Console");
 
             string method_name;
             // Fatal maps to PrintError; Debug, Verbose and any unknown level fall back to
@@ -350,7 +350,7 @@ namespace SoltaRex
 
             if (method != null)
             {
-                method.Invoke(obj, new object[] { message });
+                method.Invoke(console, new object[] { message });
             }
             else
             {

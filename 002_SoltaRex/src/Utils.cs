@@ -107,14 +107,12 @@ namespace SoltaRex
             double lat1 = DegToRad(to.X);
             var lat2 = DegToRad(from.X);
             var dLon = DegToRad(to.Y) - DegToRad(from.Y);
-            var lon2 = DegToRad(from.X);
-            var lon1 = DegToRad(to.X);
 
-            var y = Math.Sin(dLon) * Math.Cos(lon1);
-            var x = Math.Cos(lon2) *
-                                Math.Sin(lon1) -
-                                Math.Sin(lon2) *
-                                Math.Cos(lon1) *
+            var y = Math.Sin(dLon) * Math.Cos(lat1);
+            var x = Math.Cos(lat2) *
+                                Math.Sin(lat1) -
+                                Math.Sin(lat2) *
+                                Math.Cos(lat1) *
                                 Math.Cos(dLon);
             // A quarter turn is added to the atan2 result so that the map projection in the FIT
             // decoder lines up with screen axes.
@@ -158,11 +156,11 @@ namespace SoltaRex
             while (enumerator.MoveNext())
             {
                 Control coded_param = (Control)enumerator.Current;
-                float val1 = Game.GetControlValueNormalized(coded_param);
-                bool val2 = Game.IsControlEnabled(coded_param);
-                if (val1 != 0.0f)
+                float normalizedValue = Game.GetControlValueNormalized(coded_param);
+                bool enabled = Game.IsControlEnabled(coded_param);
+                if (normalizedValue != 0.0f)
                 {
-                    string tmp_str = ((int)(coded_param)).ToString() + String.Format("({0}:{1});", val1, val2);
+                    string tmp_str = ((int)(coded_param)).ToString() + String.Format("({0}:{1});", normalizedValue, enabled);
                     str_val += tmp_str;
                 }
             }
@@ -363,19 +361,19 @@ namespace SoltaRex
         public static float GetElevationNoFail(GTA.Math.Vector3 position)
         {
             float result;
-            bool LERET = false;
+            bool found = false;
             int attempt = 0;
 
             do
             {
-                LERET = World.GetGroundHeight(position, out result);
-                if (!LERET)
+                found = World.GetGroundHeight(position, out result);
+                if (!found)
                     GTA.Script.Wait(50);
                 attempt++;
             }
-            while (!LERET && attempt < 100);
+            while (!found && attempt < 100);
 
-            if (!LERET)
+            if (!found)
                 result = float.MinValue;
 
             return result;

@@ -346,8 +346,8 @@ namespace SoltaRex
             float fvirtual = initialGuess;
             float windSpeedms = _windSpeed/3.6f;
             float f_vnew, dfdx;
-            float penaltyFactor = 0;
-            float penaltyFactorSpeed = 0.0f;
+            float nextSpeed = 0;
+            float convergedSpeed = 0.0f;
             // Slope is added straight to friction, a small-angle form of the force balance that
             // the cubic solves exactly with sin and cos.
             float terrainFriction = (_currentSlope + _currentFriction) * _totalWeight * G_CONST;
@@ -368,26 +368,26 @@ namespace SoltaRex
                 // When the derivative is zero the previous step is reused instead of dividing.
                 if (dfdx != 0) // no division by zero error
                 {
-                    penaltyFactor = fvirtual - (f_vnew / dfdx);
+                    nextSpeed = fvirtual - (f_vnew / dfdx);
                 }
 
                 // Converged once a step moves less than 0.05 m/s.
-                if (System.Math.Abs(penaltyFactor - fvirtual) < NEWTON_TOLERANCE)
+                if (System.Math.Abs(nextSpeed - fvirtual) < NEWTON_TOLERANCE)
                 {
-                    penaltyFactorSpeed = penaltyFactor;
+                    convergedSpeed = nextSpeed;
                     solve = true;
                 }
-                fvirtual = penaltyFactor;
+                fvirtual = nextSpeed;
             }
 
             if (solve)
             {
-                speed = penaltyFactorSpeed;
+                speed = convergedSpeed;
             }
             else
             {
                 speed = -1;
-                Log.Verbose($"(VTR) Newton didn't converge: iters={iteration} guess={initialGuess} fVirtual={fvirtual} f_vNew={penaltyFactor} slope={_currentSlope} fric={_currentFriction}");
+                Log.Verbose($"(VTR) Newton didn't converge: iters={iteration} guess={initialGuess} fVirtual={fvirtual} f_vNew={nextSpeed} slope={_currentSlope} fric={_currentFriction}");
             }
 
             return solve;
@@ -434,7 +434,7 @@ namespace SoltaRex
             currentSpeedPower = PowerFromSpeed(_currentSpeed);
             friction = TargetForceCalculation(_currentSpeed);
 
-            float milisAcceleration = targetSpeed - _currentSpeed;
+            float speedDifference = targetSpeed - _currentSpeed;
 
             if (_currentSpeed > targetSpeed) //deceleration
             {
@@ -447,7 +447,7 @@ namespace SoltaRex
                 // speed demands.
                 iValues.InertiaApplicationTime = delta_ec / currentSpeedPower;
 
-                iValues.InertiaAcceleration = milisAcceleration / iValues.InertiaApplicationTime;
+                iValues.InertiaAcceleration = speedDifference / iValues.InertiaApplicationTime;
 
                 return iValues;
             }
@@ -477,7 +477,7 @@ namespace SoltaRex
                 }
 
                 iValues.InertiaAcceleration = (currentForce - friction) / _totalWeight;
-                iValues.InertiaApplicationTime = milisAcceleration / iValues.InertiaAcceleration;
+                iValues.InertiaApplicationTime = speedDifference / iValues.InertiaAcceleration;
 
                 return iValues;
             }
@@ -523,8 +523,8 @@ namespace SoltaRex
             // keeps slowing to a stop.
             if ((float)_targetSpeed != _lastTargetSpeed || (float)_targetSpeed == 0)
             {
-                InertiaValues inertiaApplicationTime = calculateInertia(_targetSpeed);
-                _inertia = (inertiaApplicationTime != null) ? inertiaApplicationTime : _inertia;
+                InertiaValues inertiaSolution = calculateInertia(_targetSpeed);
+                _inertia = (inertiaSolution != null) ? inertiaSolution : _inertia;
                 _lastTargetSpeed = _targetSpeed;
             }
         }

@@ -95,7 +95,7 @@ namespace SoltaRex.Courses
         /// </summary>
         public bool SeemsToLoop { get=> World.GetDistance(courseDefinition.WayPointList[INITIAL_WAYPOINT_INDEX].toVector3(), courseDefinition.WayPointList[WaypointCount - 1].toVector3()) < 500.0f; }
 
-        public delegate void LoopEvent(string name, bool noLoop, uint loopNumber, LapData lapData);
+        public delegate void LoopEvent(string name, bool loop, uint loopNumber, LapData lapData);
         public event LoopEvent OnCourseCompleted;
 
         private Course()

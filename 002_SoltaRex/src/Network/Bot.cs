@@ -648,8 +648,8 @@ namespace SoltaRex.Network
             // by one frame of velocity so it does not lag behind.
             if (Ped.IsInRange(position, 20.0f) && ShowName)
             {
-                var testPos = Ped.Bones[Bone.IKHead].Position + new Vector3(0, 0, 0.5f) + Ped.Velocity / Game.FPS;
-                Function.Call(Hash.SET_DRAW_ORIGIN, testPos.X, testPos.Y, testPos.Z, 0);
+                var tagPos = Ped.Bones[Bone.IKHead].Position + new Vector3(0, 0, 0.5f) + Ped.Velocity / Game.FPS;
+                Function.Call(Hash.SET_DRAW_ORIGIN, tagPos.X, tagPos.Y, tagPos.Z, 0);
 
                 // Shrinks with camera distance; past 40 units the scale turns negative.
                 _nameTag.Scale = 0.4f - GameplayCamera.Position.DistanceTo(Position) * 0.01f;

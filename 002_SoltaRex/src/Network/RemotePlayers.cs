@@ -288,17 +288,17 @@ namespace SoltaRex.Network
             lastPlayerWaypointIndex = -1;
             if (CourseCyclists.ContainsKey(courseId) && CourseCyclists[courseId].Cyclists.Count > 0)
             {
-                RemoteCyclist remRemoteCyclist = GetLastRemoteCyclist(courseId);
+                RemoteCyclist lastRemoteCyclist = GetLastRemoteCyclist(courseId);
                 // The local id is also checked here, because a RemoteCyclist could carry the local
                 // id.
-                if (remRemoteCyclist != null && remRemoteCyclist.Id != Multiplayer.LocalId)
+                if (lastRemoteCyclist != null && lastRemoteCyclist.Id != Multiplayer.LocalId)
                 {
                     // The spot is moved 2 m on X and Y so a ped placed there does not overlap the
                     // last rider.
-                    lastPlayerPosition.X = remRemoteCyclist.Position.X + 2;
-                    lastPlayerPosition.Y = remRemoteCyclist.Position.Y + 2;
-                    lastPlayerPosition.Z = remRemoteCyclist.Position.Z;
-                    lastPlayerWaypointIndex = remRemoteCyclist.AbsoluteVisitedWaypointCount;
+                    lastPlayerPosition.X = lastRemoteCyclist.Position.X + 2;
+                    lastPlayerPosition.Y = lastRemoteCyclist.Position.Y + 2;
+                    lastPlayerPosition.Z = lastRemoteCyclist.Position.Z;
+                    lastPlayerWaypointIndex = lastRemoteCyclist.AbsoluteVisitedWaypointCount;
                     foundPlayer = true;
                 }
             }

@@ -58,14 +58,14 @@ namespace SoltaRex.UI
 
             _mainPanel.Centered = false;
 
-            TextElement leftText = new TextElement(INFORMATION, new PointF(_mainPanel.Size.Width*0.04f, _mainPanel.Size.Height * 0.07f), 0.5f * Config.LanguageFontAdjust, Color.White, Config.CommonTextFont, GTA.UI.Alignment.Left);
+            TextElement informationText = new TextElement(INFORMATION, new PointF(_mainPanel.Size.Width*0.04f, _mainPanel.Size.Height * 0.07f), 0.5f * Config.LanguageFontAdjust, Color.White, Config.CommonTextFont, GTA.UI.Alignment.Left);
             // Information text spans 92% of the panel, matching the 4% left margin on both sides;
             // credits below get no wrap width.
-            leftText.WrapWidth = _mainPanel.Size.Width*0.92f;
-            _mainPanel.Items.Add(leftText);
+            informationText.WrapWidth = _mainPanel.Size.Width*0.92f;
+            _mainPanel.Items.Add(informationText);
 
-            TextElement rightText = new TextElement(CREDITS, new PointF(_mainPanel.Size.Width * 0.04f, _mainPanel.Size.Height * 0.5f), 0.5f * Config.LanguageFontAdjust, Color.White, Config.CommonTextFont, GTA.UI.Alignment.Left);
-            _mainPanel.Items.Add(rightText);
+            TextElement creditsText = new TextElement(CREDITS, new PointF(_mainPanel.Size.Width * 0.04f, _mainPanel.Size.Height * 0.5f), 0.5f * Config.LanguageFontAdjust, Color.White, Config.CommonTextFont, GTA.UI.Alignment.Left);
+            _mainPanel.Items.Add(creditsText);
 
             // Button sits flush with the bottom edge of the main panel, at 86% across, and is 60%
             // of the standard button width.

@@ -9,17 +9,17 @@ namespace SoltaRex.UI
 {
     public class CheckBoxItem : InteractiveContainerElement
     {
-        private bool checked_;
+        private bool _checked;
 
         public bool Checked
         {
-            get { return checked_; }
+            get { return _checked; }
             set
             {
                 // Setting the same value does nothing and raises no event.
-                if (checked_ != value)
+                if (_checked != value)
                 {
-                    checked_ = value;
+                    _checked = value;
                     Update();
                     if (CheckboxChanged != null)
                         CheckboxChanged(this, EventArgs.Empty);

@@ -35,7 +35,7 @@ namespace SoltaRex.UI
 
             SizeF titleContainerSize = new SizeF(dialog.Size.Width, Configuration.TitleHeight);
             SizeF mainPanelSize = new SizeF(dialog.Size.Width, dialog.Size.Height - Configuration.TitleHeight);
-            PointF mainPanelSizePosition = new PointF(0, Configuration.TitleHeight);
+            PointF mainPanelPos = new PointF(0, Configuration.TitleHeight);
 
             InteractiveContainerElement titleContainer = new InteractiveContainerElement(PointF.Empty, titleContainerSize, Configuration.TitleBkgColor)
             {
@@ -52,7 +52,7 @@ namespace SoltaRex.UI
                 new PointF(titleIcon.Position.X + titleIcon.Size.Width + Configuration.TitleMargin.Width, titleContainer.Position.Y + Configuration.TitleMargin.Height),
                 1.0f * Config.LanguageFontAdjust, Color.White, Config.TitleFont, GTA.UI.Alignment.Left, true, false);
             titleContainer.Items.Add(titleText);
-            _mainPanel = new InteractiveContainerElement(mainPanelSizePosition, mainPanelSize, Configuration.MainPanelBkgColor)
+            _mainPanel = new InteractiveContainerElement(mainPanelPos, mainPanelSize, Configuration.MainPanelBkgColor)
             {
                 Centered = false
             };

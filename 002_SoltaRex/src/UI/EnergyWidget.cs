@@ -38,10 +38,10 @@ namespace SoltaRex.UI
             }
 
             //create the composite container
-            InteractiveContainerElement _batteryContainer = new InteractiveContainerElement();
-            _batteryContainer.Position = position;
-            _batteryContainer.Size = size;
-            _batteryContainer.Centered = false;
+            InteractiveContainerElement batteryContainer = new InteractiveContainerElement();
+            batteryContainer.Position = position;
+            batteryContainer.Size = size;
+            batteryContainer.Centered = false;
 
 
             _batteryStripe = new ContainerElement[STRIPE_COUNT];
@@ -51,10 +51,10 @@ namespace SoltaRex.UI
                 // Stripe i has its top i + 1 stripe heights above the bottom, so stripe 0 sits
                 // lowest, inside the gauge, and takes the reddest color.
                 _batteryStripe[i] = new ContainerElement(new PointF(0, size.Height - _batteryStripeSize.Height * (i + 1)), _batteryStripeSize, areaColor[i]);
-                _batteryContainer.Items.Add(_batteryStripe[i]);
+                batteryContainer.Items.Add(_batteryStripe[i]);
             }
 
-            Items.Add(_batteryContainer);
+            Items.Add(batteryContainer);
         }
 
         public byte EnergyLevel

@@ -44,26 +44,26 @@ namespace SoltaRex.UI
 
 
 
-            InteractiveContainerElement subContainer1 = new InteractiveContainerElement(
+            InteractiveContainerElement windContainer = new InteractiveContainerElement(
                 PointF.Empty, 
                 new SizeF(container.Size.Width * 0.28f, container.Size.Height * 0.24f), 
                 Color.Transparent );
             // The wind box sits in the right 28% of the container, near its bottom (71.5% down).
             // The slope box sits above it at the top.
-            subContainer1.Position = new PointF(container.Size.Width * 0.72f, container.Size.Height * 0.715f);
-            subContainer1.Centered = false;
+            windContainer.Position = new PointF(container.Size.Width * 0.72f, container.Size.Height * 0.715f);
+            windContainer.Centered = false;
 
-            InteractiveContainerElement subContainer2 = new InteractiveContainerElement(
+            InteractiveContainerElement slopeContainer = new InteractiveContainerElement(
                 PointF.Empty,
                 new SizeF(container.Size.Width * 0.28f, container.Size.Height * 0.24f), 
                 Color.Transparent);
-            subContainer2.Position = new PointF(container.Size.Width * 0.72f, 0);
-            subContainer2.Centered = false;
+            slopeContainer.Position = new PointF(container.Size.Width * 0.72f, 0);
+            slopeContainer.Centered = false;
 
 
             _windSpeed = new GTA.UI.TextElement(
                 "",
-                new PointF(subContainer1.Size.Width * 0.64f, subContainer1.Size.Height * 0.24f),
+                new PointF(windContainer.Size.Width * 0.64f, windContainer.Size.Height * 0.24f),
                 0.6f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -74,7 +74,7 @@ namespace SoltaRex.UI
 
             _currentSlope = new GTA.UI.TextElement(
                 "",
-                new PointF(subContainer2.Size.Width * 0.80f , subContainer2.Size.Height * 0.2f),
+                new PointF(slopeContainer.Size.Width * 0.80f , slopeContainer.Size.Height * 0.2f),
                 0.6f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -85,7 +85,7 @@ namespace SoltaRex.UI
 
             _windSpeedUnits = new GTA.UI.TextElement(
                 "",
-                new PointF(subContainer1.Size.Width, subContainer1.Size.Height * 0.62f),
+                new PointF(windContainer.Size.Width, windContainer.Size.Height * 0.62f),
                 0.25f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -96,7 +96,7 @@ namespace SoltaRex.UI
 
             _currentSlopeUnits = new GTA.UI.TextElement(
                 "%",
-                new PointF(subContainer2.Size.Width, subContainer2.Size.Height * 0.50f),
+                new PointF(slopeContainer.Size.Width, slopeContainer.Size.Height * 0.50f),
                 0.3f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -110,7 +110,7 @@ namespace SoltaRex.UI
 
             _windSpeedLabel = new GTA.UI.TextElement(
                 Utils.Format(Strings.Wind),
-                new PointF(subContainer1.Size.Width * 0.64f, subContainer1.Size.Height * 0f),
+                new PointF(windContainer.Size.Width * 0.64f, windContainer.Size.Height * 0f),
                 0.2f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -122,7 +122,7 @@ namespace SoltaRex.UI
 
             _currentSlopeLabel = new GTA.UI.TextElement(
                 "",
-                new PointF(subContainer2.Size.Width, subContainer2.Size.Height * 0f),
+                new PointF(slopeContainer.Size.Width, slopeContainer.Size.Height * 0f),
                 0.2f * Config.LanguageFontAdjust,
                 Color.White,
                 Config.HUDMagnitudesFont,
@@ -134,25 +134,25 @@ namespace SoltaRex.UI
             _windSockIcon = new CustomSprite(
                 @"Scripts\mod_textures\wind_arrow.png",
                 new SizeF(16,16),
-                new PointF(subContainer1.Size.Width *0.65f, subContainer1.Size.Height * 0f),
+                new PointF(windContainer.Size.Width *0.65f, windContainer.Size.Height * 0f),
                 Color.FromArgb(255, 255, 255, 255) //we always use white, modification for color will be done by blending parameter
             );
             _windSockIcon.Enabled = false;
 
 
-            subContainer1.Items.Add(_windSpeed);
-            subContainer1.Items.Add(_windSpeedUnits);
-            subContainer1.Items.Add(_windSpeedLabel);
+            windContainer.Items.Add(_windSpeed);
+            windContainer.Items.Add(_windSpeedUnits);
+            windContainer.Items.Add(_windSpeedLabel);
 
-            subContainer2.Items.Add(_currentSlope);
-            subContainer2.Items.Add(_currentSlopeUnits);
-            subContainer2.Items.Add(_currentSlopeLabel);
+            slopeContainer.Items.Add(_currentSlope);
+            slopeContainer.Items.Add(_currentSlopeUnits);
+            slopeContainer.Items.Add(_currentSlopeLabel);
 
             // The arrow is added last so it draws over the wind texts.
-            subContainer1.Items.Add(_windSockIcon);
+            windContainer.Items.Add(_windSockIcon);
             
-            container.Items.Add(subContainer1);
-            container.Items.Add(subContainer2);
+            container.Items.Add(windContainer);
+            container.Items.Add(slopeContainer);
 
             this.Items.Add(container);
         }

@@ -391,10 +391,9 @@ namespace SoltaRex.UI
         }
 
         /// <summary>
-        /// Despite the parameter name, the point is the box centre, matching
-        /// AbsoluteCenterNormalPosition.
+        /// The point is the box centre, as AbsoluteCenterNormalPosition gives it.
         /// </summary>
-        protected static bool IsMouseInBoundsNormalized(PointF topLeftNormal, SizeF boxSizeNormal)
+        protected static bool IsMouseInBoundsNormalized(PointF centerNormal, SizeF boxSizeNormal)
         {
             PointF curPos = new PointF();
             curPos.X = Game.GetControlValueNormalized(GTA.Control.CursorX);
@@ -405,8 +404,8 @@ namespace SoltaRex.UI
 
             // Edges count as inside horizontally but not vertically, so a cursor exactly on the
             // top or bottom border is outside.
-            bool inX = curPos.X >= topLeftNormal.X - halfSizeX && curPos.X <= topLeftNormal.X + halfSizeX;
-            bool inY = curPos.Y > topLeftNormal.Y - halfSizeY && curPos.Y < topLeftNormal.Y + halfSizeY;
+            bool inX = curPos.X >= centerNormal.X - halfSizeX && curPos.X <= centerNormal.X + halfSizeX;
+            bool inY = curPos.Y > centerNormal.Y - halfSizeY && curPos.Y < centerNormal.Y + halfSizeY;
 
             return inX && inY;
         }

@@ -34,7 +34,7 @@ namespace SoltaRex.UI
 
             SizeF titleContainerSize = new SizeF(dialog.Size.Width, (Configuration.TitleHeight*0.5f));
             SizeF mainPanelSize = new SizeF(dialog.Size.Width, dialog.Size.Height - (Configuration.TitleHeight*0.5f));
-            PointF mainPanelSizePosition = new PointF(0, (Configuration.TitleHeight*0.5f));
+            PointF mainPanelPos = new PointF(0, (Configuration.TitleHeight*0.5f));
 
             InteractiveContainerElement titleContainer = new InteractiveContainerElement(PointF.Empty, titleContainerSize, Configuration.TitleBkgColor)
             {
@@ -46,7 +46,7 @@ namespace SoltaRex.UI
                 0.5f * Config.LanguageFontAdjust, Color.White, Config.TitleFont, GTA.UI.Alignment.Left, true, false);
             titleContainer.Items.Add(titleText);
 
-            _mainPanel = new InteractiveContainerElement(mainPanelSizePosition, mainPanelSize, Configuration.MainPanelBkgColor)
+            _mainPanel = new InteractiveContainerElement(mainPanelPos, mainPanelSize, Configuration.MainPanelBkgColor)
             {
                 Centered = false
             };
@@ -58,13 +58,13 @@ namespace SoltaRex.UI
 
         public void UpdateRanking(ushort courseId)
         {
-            LBItemData _currentPlayerItemData;
+            LBItemData itemData;
             LBItemWidget lbWidget;
             int index = 0;
             List<Cyclist> cyclists = RemotePlayers.GetSortedRankingCyclistList(courseId);
             foreach (Cyclist cyclist in cyclists)
             {
-                _currentPlayerItemData = new LBItemData() {
+                itemData = new LBItemData() {
                     Name = cyclist.Name, 
                     Id = cyclist.Id, 
                     PrintColor = cyclist.Color,
@@ -79,7 +79,7 @@ namespace SoltaRex.UI
                 if (_lbItems.Count <= index)
                 {
                     //add a new item at the end
-                    lbWidget = new LBItemWidget(Position, new SizeF(Size.Width, 25), _currentPlayerItemData);
+                    lbWidget = new LBItemWidget(Position, new SizeF(Size.Width, 25), itemData);
                     lbWidget.SetRanking(index + 1);
                     //position it after the last one
                     lbWidget.Position = new PointF(0, index * 25);
@@ -90,7 +90,7 @@ namespace SoltaRex.UI
                 }
                 else
                 {
-                    _lbItems[index].ItemData = _currentPlayerItemData;
+                    _lbItems[index].ItemData = itemData;
                     _lbItems[index].SetRanking(index + 1);
                 }
                 //Hide low ranking players

@@ -67,23 +67,23 @@ namespace SoltaRex.UI
 
         public ListItemWidget(PointF position, SizeF size, List<object> items, int index = 0) : base(position, size)
         {
-            SizeF arrowSize = new SizeF(30, 30);
+            SizeF widgetSize = new SizeF(30, 30);
             // Width and height are at least 30 pixels so the arrow sprites fit.
             if (Size.Width > 30)
             {
-                arrowSize.Width = Size.Width;
+                widgetSize.Width = Size.Width;
             }
             if (Size.Height > 30)
             {
-                arrowSize.Height = Size.Height;
+                widgetSize.Height = Size.Height;
             }
-            Size = arrowSize;
+            Size = widgetSize;
 
             _items = items;
 
-            SizeF s = new SizeF(30, 30);
-            _arrowLeft = new Sprite("commonmenu", "arrowleft", s, new PointF(s.Width * 1, 0));
-            _arrowRight = new Sprite("commonmenu", "arrowright", s, new PointF(Size.Width - s.Width * 2, 0));
+            SizeF arrowSize = new SizeF(30, 30);
+            _arrowLeft = new Sprite("commonmenu", "arrowleft", arrowSize, new PointF(arrowSize.Width * 1, 0));
+            _arrowRight = new Sprite("commonmenu", "arrowright", arrowSize, new PointF(Size.Width - arrowSize.Width * 2, 0));
             // Each arrow background is three arrows wide, leaving the sprite centred in it with a
             // 30-pixel margin on both sides.
             _arrowLeftBkg = new ContainerElement(PointF.Empty, new SizeF(_arrowLeft.Size.Width * 3, _arrowLeft.Size.Height), Color.Gray);

@@ -204,7 +204,7 @@ namespace SoltaRex.UI
         private static NativeMenu workoutSelectionSubmenu = null;
         private static NativeItem workoutSelectionSubmenuItem = null;
         private static EnvironmentHUD environmentHUD = null;
-        private static NativeListItem<VirtualGearBox.GearingType> virtualGearsSubMenu = null;
+        private static NativeListItem<VirtualGearBox.GearingType> virtualGearsMenuItem = null;
         private static NativeCheckboxItem trainerRoadFeelMenuItem = null;
 
         #endregion
@@ -275,7 +275,7 @@ namespace SoltaRex.UI
                     ftpMenuItem.Enabled = true;
                     stravaMenuItem.Enabled = true;
                     trainerDiffMenuItem.Enabled = true;
-                    virtualGearsSubMenu.Enabled = true;
+                    virtualGearsMenuItem.Enabled = true;
                     trainerRoadFeelMenuItem.Enabled = true;
                     bikeListMenuItem.Enabled = true;
                     pedListMenuItem.Enabled = true;
@@ -299,7 +299,7 @@ namespace SoltaRex.UI
                     ftpMenuItem.Enabled = false;
                     stravaMenuItem.Enabled = false;
                     trainerDiffMenuItem.Enabled = false;
-                    virtualGearsSubMenu.Enabled = false;
+                    virtualGearsMenuItem.Enabled = false;
                     trainerRoadFeelMenuItem.Enabled = false;
                     bikeListMenuItem.Enabled = false;
                     pedListMenuItem.Enabled = false;
@@ -534,14 +534,14 @@ namespace SoltaRex.UI
             };
             
             // Virtual gearing
-            var gearingTypeNames = new VirtualGearBox.GearingType[] { VirtualGearBox.GearingType.None, VirtualGearBox.GearingType.Manual, VirtualGearBox.GearingType.Auto, VirtualGearBox.GearingType.Native };
-            virtualGearsSubMenu = new NativeListItem<VirtualGearBox.GearingType>(Utils.Format(Properties.Strings.VirtualGearsMenuItem), Utils.Format(Properties.Strings.VirtualGearsMenuDescription), gearingTypeNames);
-            virtualGearsSubMenu.Enabled = false;
+            var gearingTypes = new VirtualGearBox.GearingType[] { VirtualGearBox.GearingType.None, VirtualGearBox.GearingType.Manual, VirtualGearBox.GearingType.Auto, VirtualGearBox.GearingType.Native };
+            virtualGearsMenuItem = new NativeListItem<VirtualGearBox.GearingType>(Utils.Format(Properties.Strings.VirtualGearsMenuItem), Utils.Format(Properties.Strings.VirtualGearsMenuDescription), gearingTypes);
+            virtualGearsMenuItem.Enabled = false;
             // IndexOf returns -1 if the saved type is not one of these four.
-            virtualGearsSubMenu.SelectedIndex = Array.IndexOf(gearingTypeNames, Config.VirtualGears.CurrentGearingType);
-            deviceSettingsSubMenu.Add(virtualGearsSubMenu);
+            virtualGearsMenuItem.SelectedIndex = Array.IndexOf(gearingTypes, Config.VirtualGears.CurrentGearingType);
+            deviceSettingsSubMenu.Add(virtualGearsMenuItem);
             
-            virtualGearsSubMenu.ItemChanged += (sender, args) =>
+            virtualGearsMenuItem.ItemChanged += (sender, args) =>
             {
                 // Native gearing is only accepted when a device that supports it is present;
                 // otherwise both the value and the list selection fall back to None, so the menu
@@ -549,7 +549,7 @@ namespace SoltaRex.UI
                 if (args.Object == VirtualGearBox.GearingType.Native && !DataTransceiver.IsNativeGearingDevicePresent())
                 {
                     args.Object = VirtualGearBox.GearingType.None;
-                    virtualGearsSubMenu.SelectedIndex = Array.IndexOf(gearingTypeNames, VirtualGearBox.GearingType.None);
+                    virtualGearsMenuItem.SelectedIndex = Array.IndexOf(gearingTypes, VirtualGearBox.GearingType.None);
                 }
                 Config.VirtualGears.CurrentGearingType = args.Object; //Changing also the VirtualGearBox object
                 // Assigning the property to itself is what triggers the save, because the line

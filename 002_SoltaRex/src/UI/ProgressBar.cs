@@ -22,10 +22,10 @@ namespace SoltaRex.UI
         public ProgressBar(PointF position, SizeF size)
             : base()
         {
-            InteractiveContainerElement pzBarContainer = new InteractiveContainerElement();
-            pzBarContainer.Position = position;
-            pzBarContainer.Size = size;
-            pzBarContainer.Centered = false;
+            InteractiveContainerElement barContainer = new InteractiveContainerElement();
+            barContainer.Position = position;
+            barContainer.Size = size;
+            barContainer.Centered = false;
 
             _barSize = size;
 
@@ -40,9 +40,9 @@ namespace SoltaRex.UI
                 Color.FromArgb(255, 255, 0, 0));
 
             // Background goes in first so the foreground draws on top of it.
-            pzBarContainer.Items.Add(_barBackground);
-            pzBarContainer.Items.Add(_barForeground);
-            Items.Add(pzBarContainer);
+            barContainer.Items.Add(_barBackground);
+            barContainer.Items.Add(_barForeground);
+            Items.Add(barContainer);
         }
 
         /**

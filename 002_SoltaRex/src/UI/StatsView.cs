@@ -37,31 +37,30 @@ namespace SoltaRex.UI
                 };
         public StatsView(PointF position, SizeF scale) : base()
         {
-            InteractiveContainerElement workoutInfoContainer = new InteractiveContainerElement();
-            workoutInfoContainer.Position = position;
-            workoutInfoContainer.Size = new SizeF(Size.Width * scale.Width,
+            InteractiveContainerElement moneyContainer = new InteractiveContainerElement();
+            moneyContainer.Position = position;
+            moneyContainer.Size = new SizeF(Size.Width * scale.Width,
                                                               Size.Height * scale.Height);
 
             float lineHeightAbs = (this.Size.Height * 0.045f);
-            float totalHeight = workoutInfoContainer.Size.Height * 0.9f;  // Font vertical adjust
-            // Despite the name, this value is the text scale passed to each label.
-            float fontSizeLimit = totalHeight / lineHeightAbs;          // How many lines can we fit in this views?
+            float totalHeight = moneyContainer.Size.Height * 0.9f;  // Font vertical adjust
+            float textScale = totalHeight / lineHeightAbs;          // How many lines can we fit in this views?
 
-            PointF OriginTLC = new PointF(workoutInfoContainer.Size.Width / 2, (workoutInfoContainer.Size.Height - totalHeight) / 2);
+            PointF OriginTLC = new PointF(moneyContainer.Size.Width / 2, (moneyContainer.Size.Height - totalHeight) / 2);
             int idx = 0;
             foreach (var o in offsets)
             {
                 var pos = new PointF(OriginTLC.X + o.X, OriginTLC.Y + o.Y);
-                _moneyText[idx] = new TextElement("$0", pos, fontSizeLimit * Config.LanguageFontAdjust, Color.FromArgb(alpha, 255, 255, 255), Config.HUDMagnitudesFont, GTA.UI.Alignment.Center);
-                workoutInfoContainer.Items.Add(_moneyText[idx]);
+                _moneyText[idx] = new TextElement("$0", pos, textScale * Config.LanguageFontAdjust, Color.FromArgb(alpha, 255, 255, 255), Config.HUDMagnitudesFont, GTA.UI.Alignment.Center);
+                moneyContainer.Items.Add(_moneyText[idx]);
                 idx++;
             }
             // The coloured label is added after the outline copies so it draws on top of them.
-            _moneyText[idx] = new TextElement("$0", new PointF(workoutInfoContainer.Size.Width / 2, (workoutInfoContainer.Size.Height - totalHeight) / 2), fontSizeLimit * Config.LanguageFontAdjust, Color.FromArgb(alpha, 21, 120, 17), Config.HUDMagnitudesFont, GTA.UI.Alignment.Center);
-            workoutInfoContainer.Items.Add(_moneyText[idx]);
+            _moneyText[idx] = new TextElement("$0", new PointF(moneyContainer.Size.Width / 2, (moneyContainer.Size.Height - totalHeight) / 2), textScale * Config.LanguageFontAdjust, Color.FromArgb(alpha, 21, 120, 17), Config.HUDMagnitudesFont, GTA.UI.Alignment.Center);
+            moneyContainer.Items.Add(_moneyText[idx]);
 
 
-            Items.Add(workoutInfoContainer);
+            Items.Add(moneyContainer);
         }
         public override bool Visible
         {

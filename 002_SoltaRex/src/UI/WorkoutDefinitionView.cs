@@ -184,7 +184,7 @@ namespace SoltaRex.UI
                 return;
 
             double timeLeft = _workout.TotalDuration - _workout.ElapsedDuration;
-            System.TimeSpan t1 = System.TimeSpan.FromSeconds(timeLeft);
+            System.TimeSpan timeLeftSpan = System.TimeSpan.FromSeconds(timeLeft);
 
             // Hours are shown only at one hour or more left, otherwise minutes and seconds.
             if (!_workout.TimeDuration)
@@ -193,11 +193,11 @@ namespace SoltaRex.UI
             }
             else if (timeLeft >= 3600)
             {
-                _timeLeftText.Caption = t1.ToString(@"hh\:mm\:ss");
+                _timeLeftText.Caption = timeLeftSpan.ToString(@"hh\:mm\:ss");
             }
             else
             {
-                _timeLeftText.Caption = t1.ToString(@"mm\:ss");
+                _timeLeftText.Caption = timeLeftSpan.ToString(@"mm\:ss");
             }
 
             // Fraction from 0 to 1; the progress bar takes fractions, not percents.

@@ -55,23 +55,23 @@ namespace SoltaRex.UI
             container.Centered = true;
             
 
-            SizeF panelSize1 = new SizeF(
+            SizeF progressBarPanelSize = new SizeF(
                 container.Size.Width,
                 Configuration.TitleHeight);
 
             // The main panel fills whatever height is left below the title strip, starting right
             // under it.
-            SizeF panelSize2 = new SizeF(
+            SizeF mainPanelSize = new SizeF(
                 container.Size.Width,
-                container.Size.Height - panelSize1.Height);
+                container.Size.Height - progressBarPanelSize.Height);
 
-            PointF panel2Position = new PointF(0, panelSize1.Height);    
+            PointF mainPanelPosition = new PointF(0, progressBarPanelSize.Height);    
 
             
 
             InteractiveContainerElement progressBarPanel = new InteractiveContainerElement(
                 PointF.Empty, 
-                panelSize1, 
+                progressBarPanelSize, 
                 Color.Transparent
             );
             progressBarPanel.Centered = false;
@@ -97,8 +97,8 @@ namespace SoltaRex.UI
 
 
             _mainPanel = new InteractiveContainerElement(
-                panel2Position, 
-                panelSize2, 
+                mainPanelPosition, 
+                mainPanelSize, 
                 Configuration.MainPanelBkgColor
             );
             _mainPanel.Centered = false;
