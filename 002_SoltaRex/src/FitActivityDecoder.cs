@@ -202,7 +202,7 @@ namespace SoltaRex
                         profileMap.Height - (gp.Elevation / MaxHeight) * profileMap.Height));
                 }
                 profilePoints.Add(new System.Drawing.PointF(
-                    (float)profileMap.Width,
+                    profileMap.Width,
                     profileMap.Height));
 
                 profilePath.AddLines(profilePoints.ToArray());

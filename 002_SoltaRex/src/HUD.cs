@@ -367,7 +367,7 @@ namespace SoltaRex
                                     Color.FromArgb((int)(displayAlpha * 255f), 255, 255, 255)).Draw();
                 // Climb is stored in metres. In imperial mode it is converted to feet and rounded
                 // to the nearest foot.
-                DrawIntegerNumber(Config.Imperial ? (int)System.Math.Round((double)(data.climb * 3.28084f)) : data.climb,
+                DrawIntegerNumber(Config.Imperial ? (int)System.Math.Round(data.climb * 3.28084f) : data.climb,
                     hudElementPosition["climb"],
                     displayAlpha,SMALL_DIGITS_SCALE);
 

@@ -72,7 +72,7 @@ namespace SoltaRex
             if (mi == null)
                 return null;
 
-            FieldInfo fl = (object)mi as FieldInfo;
+            FieldInfo fl = mi as FieldInfo;
 
             if (fl != null)
             {
@@ -97,7 +97,7 @@ namespace SoltaRex
             if (mi == null)
                 return null;
 
-            FieldInfo fl = (object)mi as FieldInfo;
+            FieldInfo fl = mi as FieldInfo;
 
             if (fl != null)
             {
@@ -205,8 +205,7 @@ namespace SoltaRex
             if (prop == null)
                 return null;
 
-            var result = prop.GetValue(null);
-            return result;
+            return prop.GetValue(null);
         }
         /// <summary>
         /// Unloads the current domain through the host's static Unload; does nothing while the
@@ -273,8 +272,7 @@ namespace SoltaRex
             PropertyInfo property = type.GetProperty("AppDomain");
             if (property != null)
             {
-                AppDomain ad = (AppDomain)property.GetValue(domain);
-                return ad;
+                return (AppDomain)property.GetValue(domain);
             }
             return null;
         }

@@ -69,8 +69,7 @@ namespace SoltaRex
                 double lon2 = lon1 + Math.Atan2(Math.Sin(brng) * Math.Sin(d) * Math.Cos(lat1), Math.Cos(d) - Math.Sin(lat1) * Math.Sin(lat2));
                 // Wraps the longitude into the range from -π to π.
                 lon2 = (lon2 + Math.PI) % (2 * Math.PI) - Math.PI;
-                PointF target = new PointF() { X = RadToDeg(lat2), Y = RadToDeg(lon2), };
-                return target;
+                return new PointF() { X = RadToDeg(lat2), Y = RadToDeg(lon2), };
             }
             else
             {
@@ -160,8 +159,7 @@ namespace SoltaRex
                 bool enabled = Game.IsControlEnabled(coded_param);
                 if (normalizedValue != 0.0f)
                 {
-                    string tmp_str = ((int)(coded_param)).ToString() + String.Format("({0}:{1});", normalizedValue, enabled);
-                    str_val += tmp_str;
+                    str_val += ((int)(coded_param)).ToString() + String.Format("({0}:{1});", normalizedValue, enabled);
                 }
             }
             return str_val;

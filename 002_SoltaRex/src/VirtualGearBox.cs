@@ -307,7 +307,7 @@ namespace SoltaRex
                 {
                     // The rise is scaled by elapsed time. For example, 40 W/s over 250 ms adds 10
                     // W, capped at the target.
-                    _currentVirtualTargetPower_w += (_deltaPower_w * (((float)clutchTime) / 1000f));
+                    _currentVirtualTargetPower_w += (_deltaPower_w * (clutchTime / 1000f));
                     if (_deltaPower_w > 0 && _currentVirtualTargetPower_w > _virtualTargetPower_w ||
                         _deltaPower_w < 0 && _currentVirtualTargetPower_w < _virtualTargetPower_w)
                     {

@@ -361,9 +361,9 @@ namespace SoltaRex
 
                 // Residual of power out minus transferred power in; the sign of the air speed
                 // makes a strong tailwind push rather than resist.
-                f_vnew = (float)(fvirtual * ((_aeroCoefficient * airSpeed * airSpeed) + terrainFriction) * System.Math.Sign(airSpeed) - (float)powerProvided * _transferenceCoefficient);
+                f_vnew = fvirtual * ((_aeroCoefficient * airSpeed * airSpeed) + terrainFriction) * System.Math.Sign(airSpeed) - powerProvided * _transferenceCoefficient;
 
-                dfdx = (float)(_aeroCoefficient * ((3 * fvirtual) + windSpeedms) * airSpeed + terrainFriction);
+                dfdx = _aeroCoefficient * ((3 * fvirtual) + windSpeedms) * airSpeed + terrainFriction;
 
                 // When the derivative is zero the previous step is reused instead of dividing.
                 if (dfdx != 0) // no division by zero error
@@ -396,7 +396,7 @@ namespace SoltaRex
         private void applyInertia(long inertiaElapsedTime)
         {
             // Milliseconds to seconds; 250 ms becomes 0.25 s.
-            float ft = (float)((inertiaElapsedTime) / 1000.0f); // elapsed time sec
+            float ft = inertiaElapsedTime / 1000.0f; // elapsed time sec
 
             _currentSpeed = _currentSpeed + _inertia.InertiaAcceleration * ft;
 
@@ -521,7 +521,7 @@ namespace SoltaRex
             _targetSpeed = calculateVirtualSpeedCubic(_power, false);
             // Inertia is recomputed on any change, and always at zero target speed so the bike
             // keeps slowing to a stop.
-            if ((float)_targetSpeed != _lastTargetSpeed || (float)_targetSpeed == 0)
+            if (_targetSpeed != _lastTargetSpeed || _targetSpeed == 0)
             {
                 InertiaValues inertiaSolution = calculateInertia(_targetSpeed);
                 _inertia = (inertiaSolution != null) ? inertiaSolution : _inertia;

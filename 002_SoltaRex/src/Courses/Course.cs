@@ -207,7 +207,7 @@ namespace SoltaRex.Courses
         {
             Course course = new Course();
 
-            course.WaypointColor = Color.FromArgb(int.Parse(Course.DefaultWaypointColor, System.Globalization.NumberStyles.HexNumber)); ;
+            course.WaypointColor = Color.FromArgb(int.Parse(Course.DefaultWaypointColor, System.Globalization.NumberStyles.HexNumber));
             course.WaypointRadius = DefaultWaypointRadius;
 
             try
@@ -235,7 +235,7 @@ namespace SoltaRex.Courses
         {
             Course course = new Course();
 
-            course.WaypointColor = Color.FromArgb(int.Parse(Course.DefaultWaypointColor, System.Globalization.NumberStyles.HexNumber)); ;
+            course.WaypointColor = Color.FromArgb(int.Parse(Course.DefaultWaypointColor, System.Globalization.NumberStyles.HexNumber));
             course.WaypointRadius = DefaultWaypointRadius;
 
             try
@@ -280,7 +280,7 @@ namespace SoltaRex.Courses
             // and radius.
             if (courseDefinition.WayPointConfig != null)
             {
-                WaypointColor = Color.FromArgb(int.Parse(courseDefinition.WayPointConfig.Color, System.Globalization.NumberStyles.HexNumber)); ;
+                WaypointColor = Color.FromArgb(int.Parse(courseDefinition.WayPointConfig.Color, System.Globalization.NumberStyles.HexNumber));
                 WaypointRadius = courseDefinition.WayPointConfig.Radius;
             }
 

@@ -366,7 +366,6 @@ namespace SoltaRex.Courses
         {
             string mapFile = localMapFileName(courseInfo);
             string prfFile = localProfileFileName(courseInfo);
-            var fileIn = localFileName(courseInfo);
             // Placeholders are returned whenever the generated images do not exist yet.
             map = NO_COURSE_MAP_FILE;
             prf = NO_COURSE_PROFILE_FILE;

@@ -281,7 +281,7 @@ namespace SoltaRex.Network
                     if (Timer.MillisSinceStartup() - _lastPowerUpdateTime > UPDATE_POWER_INTERVAL)
                     {
                         powerChanged = true;
-                        _currentPower = (ushort)(FTP); 
+                        _currentPower = FTP; 
                         _lastPowerUpdateTime = Timer.MillisSinceStartup();
                     }
 
@@ -295,7 +295,7 @@ namespace SoltaRex.Network
                         // it closes the gap faster.
                         if (dist > 500)
                         {
-                            _currentPower = (ushort)(FTP);
+                            _currentPower = FTP;
                             _fluctuation = random.Next(60, 100) / 100.0f;
                             _catchingUp = true;
                         }
@@ -310,7 +310,7 @@ namespace SoltaRex.Network
                                     _currentPower = (ushort)(Weight * userWpKg);
                                     if (dist > 50)
                                     {
-                                        _currentPower = (ushort)(FTP);
+                                        _currentPower = FTP;
                                         _fluctuation = random.Next(60, 100) / 100.0f;
                                         _catchingUp = true;
                                     }
@@ -396,7 +396,7 @@ namespace SoltaRex.Network
 
                                     break;
                                 case BotType.BOT_TIMETRIALER:
-                                    _currentPower = (ushort)FTP;
+                                    _currentPower = FTP;
                                     break;
                                 case BotType.BOT_WORKOUT:
                                     // Workout target power comes from the workout; when there is
@@ -426,15 +426,15 @@ namespace SoltaRex.Network
                                     // over 10.
                                     if (dist > 50)
                                     {
-                                        _currentPower = (ushort)(((float)userPower) * 1.3f);
+                                        _currentPower = (ushort)(userPower * 1.3f);
                                     }
                                     else if (dist > 10)
                                     {
-                                        _currentPower = (ushort)(((float)userPower) * 1.15f);
+                                        _currentPower = (ushort)(userPower * 1.15f);
                                     }
                                     else if (dist < -10)
                                     {
-                                        _currentPower = (ushort)(((float)userPower) * 0.7f);
+                                        _currentPower = (ushort)(userPower * 0.7f);
                                     }
                                     break;
                                 default:
@@ -454,14 +454,14 @@ namespace SoltaRex.Network
                         }
                         // A negative fluctuation shrinks power; the catch-up values never go below
                         // -49%, so the result stays non-negative.
-                        _currentPower = (ushort)((float)_currentPower * (1.0f + _fluctuation));
+                        _currentPower = (ushort)(_currentPower * (1.0f + _fluctuation));
                     }
 
                     long timeDelta = Timer.MillisSinceStartup() - _lastUpdateTime;
 
                     // Joules used = watts × seconds since the last frame, e.g. 300 W over 16 ms is
                     // 4 J after truncation.
-                    long energyUsed = (long)(_currentPower * ((float)(timeDelta) / 1000.0f));
+                    long energyUsed = (long)(_currentPower * (timeDelta / 1000.0f));
                     _energy -= energyUsed;
                     if (_energy < 0)
                     {
@@ -485,7 +485,7 @@ namespace SoltaRex.Network
                     {
                         // If _currentPower is above FTP the value is negative, so hard riding
                         // empties the reserve even outside a burst.
-                        long burstEnergyRegain = (long)((FTP - _currentPower) * ((float)(timeDelta) / 1000.0f));
+                        long burstEnergyRegain = (long)((FTP - _currentPower) * (timeDelta / 1000.0f));
                         _burstEnergy += burstEnergyRegain;
                         if(_burstEnergy > _maxBurstEnergy)
                         {
@@ -520,8 +520,8 @@ namespace SoltaRex.Network
 
                     ApplyPower(_currentPower, userCadence);
 
-                    _distanceTraveledSinceDestinationChange += _lastBotSpeed * ((float)(timeDelta)/1000.0f);
-                    _distance += _lastBotSpeed * ((float)(timeDelta)/1000.0f);
+                    _distanceTraveledSinceDestinationChange += _lastBotSpeed * (timeDelta/1000.0f);
+                    _distance += _lastBotSpeed * (timeDelta/1000.0f);
 
                     // A bot counts as stuck once it has gone more than 20% past the route
                     // distance, or more than 10 s worth of travel at its speed, whichever is

@@ -23,7 +23,7 @@ namespace SoltaRex.Network
         /// <summary>
         /// Same -1 guard as Power; a UserWeight of 0 is not guarded here.
         /// </summary>
-        internal override float WattPerKg => (float)(DataTransceiver.Power_w == -1? 0 : DataTransceiver.Power_w / Config.UserWeight);
+        internal override float WattPerKg => DataTransceiver.Power_w == -1? 0 : DataTransceiver.Power_w / Config.UserWeight;
         internal override float Speed => DataTransceiver.Speed_ms;
         internal override byte Cadence => DataTransceiver.Cadence_rpm;
         internal override float Distance => DataTransceiver.TotalDistance_m;

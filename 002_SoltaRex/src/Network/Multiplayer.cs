@@ -323,7 +323,7 @@ namespace SoltaRex.Network
             if (UI.Menus.AutoPilot) flags |= (byte)BotDifficultyModifiers.AutoPilot;
             if (UI.Menus.AvoidObstacles) flags |= (byte)BotDifficultyModifiers.AvoidObstacles;
 
-            UserMetricsMessage m = new UserMetricsMessage
+            return new UserMetricsMessage
             {
                 CyclistId = LocalId,
                 Power = (ushort)(DataTransceiver.Power_w == -1 ? 0 : DataTransceiver.Power_w),
@@ -337,7 +337,6 @@ namespace SoltaRex.Network
                 CourseAbsoluteCurrentWaypointIndex = CurrentCourse?.AbsoluteVisitedWaypointCount ?? -1,
                 ConfigFlags = flags,
             };
-            return m;
         }
 
         private static void OnNetworkConnection(System.Object sender, RageCoop.Client.Player p)

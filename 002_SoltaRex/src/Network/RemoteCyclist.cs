@@ -126,7 +126,7 @@ namespace SoltaRex.Network
                 {
                     return 0;
                 }
-                return Power / Weight;;
+                return Power / Weight;
             }
         }
         /// <summary>

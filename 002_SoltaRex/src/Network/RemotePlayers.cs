@@ -91,7 +91,7 @@ namespace SoltaRex.Network
         internal static void UpdateLocalCyclist(Course currentCourse)
         {
             // With no current course, the local rider is filed under course 0.
-            ushort courseId = currentCourse == null ? (ushort)0 : currentCourse.Id; ;
+            ushort courseId = currentCourse == null ? (ushort)0 : currentCourse.Id;
             int userId = Multiplayer.LocalId;
             // handle the case when the current course doesn't exist in the remote list
             UpdateCourseCyclists(courseId);
@@ -181,12 +181,11 @@ namespace SoltaRex.Network
         {
             // Course 0 is left out because it holds riders without a course. The result is 0 when
             // no real course has riders.
-            ushort courseId = CourseCyclists.Values
+            return CourseCyclists.Values
                 .Where(ci => ci.CourseId != 0)
                 .OrderByDescending(ci => ci.Cyclists.Count)
                 .FirstOrDefault()
                 ?.CourseId ?? 0;
-            return courseId;
         }
 
         internal static bool IsAnyPlayerInCourse(ushort courseId)

@@ -57,7 +57,7 @@ namespace SoltaRex.UI
             _mainPanel.Centered = false;
 
             int itemNum = 0;
-            foreach (DeviceFunctionType functionType in Enum.GetValues(typeof(DeviceFunctionType)).Cast<DeviceFunctionType>())
+            foreach (DeviceFunctionType functionType in Enum.GetValues(typeof(DeviceFunctionType)))
             {
                 // RunningSpeed goes back to slot 1, the same cell as another function, so it must
                 // only be shown when that function's widget is hidden; RefreshDeviceInfo hides

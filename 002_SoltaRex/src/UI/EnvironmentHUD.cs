@@ -231,7 +231,7 @@ namespace SoltaRex.UI
         /// <summary>
         /// Takes the direction in radians and rotates the arrow sprite in degrees.
         /// </summary>
-        public float WindDirection { set { _windSockIcon.Rotation = (float)Utils.RadToDeg(value); } }
+        public float WindDirection { set { _windSockIcon.Rotation = Utils.RadToDeg(value); } }
         
         
         public void Update()

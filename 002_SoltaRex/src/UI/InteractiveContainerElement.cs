@@ -382,8 +382,7 @@ namespace SoltaRex.UI
                 {
                     if (item is InteractiveContainerElement)
                     {
-                        bool r = ((InteractiveContainerElement)item).HandleKey(keyPressed);
-                        anybodyElse |= r;
+                        anybodyElse |= ((InteractiveContainerElement)item).HandleKey(keyPressed);
                     }
                 }
             }

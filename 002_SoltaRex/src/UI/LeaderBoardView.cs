@@ -20,7 +20,7 @@ namespace SoltaRex.UI
 
         public LeaderBoardView(SizeF scale)
         {
-            _title = Utils.Format(Properties.Strings.LeaderBoard);; 
+            _title = Utils.Format(Properties.Strings.LeaderBoard);
             Centered = true;
             _lbItems = new List<LBItemWidget>();
 
@@ -70,7 +70,7 @@ namespace SoltaRex.UI
                     PrintColor = cyclist.Color,
                     Distance = cyclist.DistanceToPlayer(),
                     WattPerKg = cyclist.WattPerKg,
-                    FTPWattPerKg = (float) cyclist.FTP / cyclist.Weight,
+                    FTPWattPerKg = cyclist.FTP / cyclist.Weight,
                     EnergyPct = cyclist.EnergyPct,
                     Speed = cyclist.Speed
                 };

@@ -524,7 +524,7 @@ namespace SoltaRex.UI
             else
             {
                 // % Difficulty Mode
-                trainerDiffMenuItem.SelectedIndex = (byte)(Config.TrainerDifficulty / (100 / (trainerDifficultyLevels.Length - 2)));
+                trainerDiffMenuItem.SelectedIndex = Config.TrainerDifficulty / (100 / (trainerDifficultyLevels.Length - 2));
             }
             deviceSettingsSubMenu.Add(trainerDiffMenuItem);
             

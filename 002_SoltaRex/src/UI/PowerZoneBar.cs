@@ -87,7 +87,7 @@ namespace SoltaRex.UI
                 {
                     // Maps power linearly onto the bar width. Example: scale 100..300 on a 200 px
                     // bar puts 250 W at 150 px.
-                    float pos = ((float)_barSize.Width * ((float)(value - _powerScaleLow) / (float)(_powerScaleHigh - _powerScaleLow)));
+                    float pos = (_barSize.Width * ((float)(value - _powerScaleLow) / (float)(_powerScaleHigh - _powerScaleLow)));
 
                     // The cursor is clamped to 0..width so readings outside the scale pin it to an
                     // edge.

@@ -67,11 +67,11 @@ namespace SoltaRex.UI
                         // Ramps are drawn as a staircase of one-pixel slices so the slope shows; a
                         // width under one pixel gives no slices and the segment draws nothing.
                         int segmentDivisions = (int)(segmentWidth / MIN_PIXELS_PER_BAR);
-                        normalizedWidth = (float)segmentWidth / segmentDivisions;
+                        normalizedWidth = segmentWidth / segmentDivisions;
 
                         // Power step per slice. Example: 100 to 200 W over 50 slices rises 2 W per
                         // slice; the last slice stays one step short of the end power.
-                        float powerDelta = (float)(segment.EndTargetPower - segment.StartTargetPower) / (float)segmentDivisions;
+                        float powerDelta = (float)(segment.EndTargetPower - segment.StartTargetPower) / segmentDivisions;
 
                         for (int i = 0; i < segmentDivisions; i++)
                         {

@@ -302,8 +302,7 @@ namespace SoltaRex.UI
 
                 // This is the elapsed fraction of the segment. A segment with zero TotalDuration
                 // makes this NaN or infinity.
-                float percentageSegmentElapsed = (float)((double)_workout.CurrentSegment.ElapsedDuration / (double)_workout.CurrentSegment.TotalDuration);
-                _progressBar.Progress = percentageSegmentElapsed;
+                _progressBar.Progress = (float)((double)_workout.CurrentSegment.ElapsedDuration / (double)_workout.CurrentSegment.TotalDuration);
 
                 ChangeCurrentPowerCaption(_workout.CurrentRiderData.PowerWeightedAverage);
                 ChangeCurrentCadenceCaption(_workout.CurrentRiderData.CadenceWeightedAverage);
@@ -432,13 +431,13 @@ namespace SoltaRex.UI
 
 
                 //use red color when power is higher than 0.20 the target
-                if (_targetPowerValue != 0 && power > (float)_targetPowerValue * 1.20f)
+                if (_targetPowerValue != 0 && power > _targetPowerValue * 1.20f)
                 {
                     _actualPower.Color = Color.Red;
                     _actualPowerUnits.Color = Color.Red;
                 }
                 // use gray color when power is lower than 0.20 the target
-                else if (_targetPowerValue != 0 && power < (float)_targetPowerValue * 0.80f)
+                else if (_targetPowerValue != 0 && power < _targetPowerValue * 0.80f)
                 {
                     _actualPower.Color = Color.Gray;
                     _actualPowerUnits.Color = Color.Gray;

@@ -35,7 +35,7 @@ namespace SoltaRex.Workouts
             InterpolatedPower = NominalPower;
             NominalPower = power;
 
-            InterpolationSpeed = (float)((NominalPower - InterpolatedPower) / 30);
+            InterpolationSpeed = (NominalPower - InterpolatedPower) / 30;
             InterpolationIterations = 0;
             
             NominalTargetChanged = true;

@@ -38,11 +38,11 @@ namespace SoltaRex.Workouts
                 if (Power != -1)
                 {
                     // New value weighs 75%: average 100 and reading 200 give 175.
-                    _powerAverage = _powerAverage * 0.25f + (float)Power * 0.75f;
+                    _powerAverage = _powerAverage * 0.25f + Power * 0.75f;
                 }
                 if (Cadence != 255)
                 {
-                    _cadenceAverage = _cadenceAverage * 0.25f + (float)Cadence * 0.75f;
+                    _cadenceAverage = _cadenceAverage * 0.25f + Cadence * 0.75f;
                 }
                 lastAverageTime = time;
             }
