@@ -303,7 +303,7 @@ namespace SoltaRex
             return new Atmosphere
             {
                 windResCoeff = density * DEFAULT_FRONTAL_AREA_DRAG,
-                realWindSpeed_kmh = Function.Call<float>(Hash.GET_WIND_SPEED) * 3.6f
+                realWindSpeed_kmh = Function.Call<float>(Hash.GET_WIND_SPEED) * Utils.MPS_TO_KMH
             };
         }
 

@@ -214,7 +214,7 @@ namespace SoltaRex
                 {
                     // data.distance is in metres. For example, 12345 m becomes 12.345 km, or 7.67
                     // mi.
-                    digits = dist * 0.621371f; // distance in miles
+                    digits = dist * Utils.KM_TO_MILES; // distance in miles
                     wholeDistance = (int)digits;
                 }
                 else
@@ -278,7 +278,7 @@ namespace SoltaRex
 
                 // Second Stats
                 // Speed
-                float speedFactor = (Config.Imperial ? 2.23694f : 3.6f);
+                float speedFactor = (Config.Imperial ? Utils.MPS_TO_MPH : Utils.MPS_TO_KMH);
                 // data.speed is in m/s. It is scaled to km/h or mph and rounded half up. For
                 // example, 5 m/s becomes 18.5, which is shown as 18 km/h.
                 DrawIntegerNumber((int) (data.speed * speedFactor + 0.5f),
@@ -367,7 +367,7 @@ namespace SoltaRex
                                     Color.FromArgb((int)(displayAlpha * 255f), 255, 255, 255)).Draw();
                 // Climb is stored in metres. In imperial mode it is converted to feet and rounded
                 // to the nearest foot.
-                DrawIntegerNumber(Config.Imperial ? (int)System.Math.Round(data.climb * 3.28084f) : data.climb,
+                DrawIntegerNumber(Config.Imperial ? (int)System.Math.Round(data.climb * Utils.MTS_TO_FEET) : data.climb,
                     hudElementPosition["climb"],
                     displayAlpha,SMALL_DIGITS_SCALE);
 

@@ -138,7 +138,7 @@ namespace SoltaRex
             double sen = _currentSlope * cos;
 
             // Wind is stored in km/h; 36 km/h becomes 10 m/s.
-            double windSpeedms = _windSpeed / 3.6f;
+            double windSpeedms = _windSpeed / Utils.MPS_TO_KMH;
 
             // With keFactor the cubic also balances the change in kinetic energy against the
             // current speed; with it off the result is the steady-state speed.
@@ -344,7 +344,7 @@ namespace SoltaRex
         private bool NewtonApproximationSpeedCalculation(float powerProvided, float initialGuess, out float speed)
         {
             float fvirtual = initialGuess;
-            float windSpeedms = _windSpeed/3.6f;
+            float windSpeedms = _windSpeed/Utils.MPS_TO_KMH;
             float f_vnew, dfdx;
             float nextSpeed = 0;
             float convergedSpeed = 0.0f;
@@ -488,7 +488,7 @@ namespace SoltaRex
 
         public float TargetForceCalculation(float fspeed)
         {
-            float windSpeedms = _windSpeed / 3.6f;
+            float windSpeedms = _windSpeed / Utils.MPS_TO_KMH;
             float fairSpeed = (fspeed + windSpeedms);
 
 

@@ -6,6 +6,7 @@ using GTBikeNetworkMessages;
 using SoltaRex;
 using RageCoop.Client;
 using static SoltaRex.Network.Bot;
+using SoltaRex.Network.Types;
 
 namespace SoltaRex.Network
 {
@@ -147,7 +148,7 @@ namespace SoltaRex.Network
         /// <summary>
         /// Bit 0 of ConfigFlags marks a rider who is training.
         /// </summary>
-        internal bool IsWorkingOut => (Metrics.ConfigFlags & 1) == 1;
+        internal bool IsWorkingOut => (Metrics.ConfigFlags & (byte)BotDifficultyModifiers.Workout) == (byte)BotDifficultyModifiers.Workout;
         internal override Color Color
         {
             get

@@ -152,7 +152,7 @@ namespace SoltaRex.UI
                 _imagesChanged = true;
 
                 // Distance is stored in km. Miles are km × 0.621371, so 100 km shows as "62.1".
-                float units_mult = ImperialUnits ? 0.621371f : 1f;
+                float units_mult = ImperialUnits ? Utils.KM_TO_MILES : 1f;
                 float distance = _activityInfo.TotalDistance * units_mult;
                 string distUnits = ImperialUnits ? "Mi" : "km";
                 string speedUnits = ImperialUnits ? "Mph" : "kph";
@@ -164,7 +164,7 @@ namespace SoltaRex.UI
                 _activityDistanceUnits.Position = new PointF(_activityDistance.Position.X + _activityDistance.Width, _activityDistanceUnits.Position.Y);
 
                 // Metres to feet: 1000 m becomes 3280 ft. The cast truncates rather than rounds.
-                units_mult = ImperialUnits ? 3.28084f : 1f;
+                units_mult = ImperialUnits ? Utils.MTS_TO_FEET : 1f;
                 int v = ImperialUnits ? (int)(_activityInfo.ElevationGain * units_mult) : _activityInfo.ElevationGain;
                 string eleUnits = ImperialUnits ? "ft" : "m";
                 _activityElevationGain.Caption = Utils.Format(Strings.ElevationGainParams, v, eleUnits);
@@ -248,7 +248,7 @@ namespace SoltaRex.UI
 
                 // Speed is stored in m/s. 10 m/s shows as 36 kph (× 3.6) or 22 mph (× 2.23694),
                 // rounded to a whole number.
-                units_mult = ImperialUnits ? 2.23694f : 3.6f;
+                units_mult = ImperialUnits ? Utils.MPS_TO_MPH : Utils.MPS_TO_KMH;
                 _activitySpeed.Caption = string.Format("{0}", Math.Round(_activityInfo.AverageSpeed_ms * units_mult));
                 _activitySpeedUnits.Caption = speedUnits;
                 _activitySpeedUnits.Position = new PointF(_activitySpeed.Position.X + _activitySpeed.Width, _activitySpeedUnits.Position.Y);

@@ -430,7 +430,7 @@ namespace SoltaRex.UI
 
             // Course distance is stored in kilometres and converted to miles when needed. For
             // example, 40 km becomes 24.85 mi, which is shown as "24.9".
-            float courseDistance = ImperialUnits ? (course.Distance * 0.621371f) : course.Distance;
+            float courseDistance = ImperialUnits ? (course.Distance * Utils.KM_TO_MILES) : course.Distance;
             string distanceUnit = ImperialUnits ? "Mi" : "Km";
             _courseDistance.Caption = string.Format("{0:F1}", courseDistance);
             _courseDistanceUnits.Caption = distanceUnit;
@@ -438,7 +438,7 @@ namespace SoltaRex.UI
             
             // Elevation gain is stored in metres. The conversion to feet is truncated, not
             // rounded: 500 m becomes 1640.42 ft, which is shown as 1640.
-            int courseElevation = ImperialUnits ? (int)(course.ElevationGain * 3.28084f) : course.ElevationGain;
+            int courseElevation = ImperialUnits ? (int)(course.ElevationGain * Utils.MTS_TO_FEET) : course.ElevationGain;
             string elevationUnit = ImperialUnits ? "ft" : "m";
             _courseElevationGain.Caption = string.Format("{0}", courseElevation);
             _courseElevGainUnits.Caption = elevationUnit;

@@ -169,7 +169,7 @@ namespace SoltaRex.UI
 
                     // A steering value of 32767 is taken as "no reading" and shown as 0; other
                     // values are tenths of a degree, e.g. -125 shows as -12.5 deg.
-                    float steering = DataTransceiver.SteeringAngle == 32767 ? 0.0f : DataTransceiver.SteeringAngle / 10.0f;
+                    float steering = DataTransceiver.SteeringAngle == Ble.Devices.Services.SterzoService.INVALID_STEERING_ANGLE ? 0.0f : DataTransceiver.SteeringAngle / 10.0f;
                     _deviceTypeViews[DeviceFunctionType.Steering].SetInfo(DeviceInfo.GetCurrentDeviceFor(DeviceFunctionType.Steering), steering.ToString() + " deg");
                     _deviceTypeViews[DeviceFunctionType.Steering].Visible = true;
                     _deviceTypeViews[DeviceFunctionType.Steering].AutoStatus = DeviceInfo.IsDeviceFunctionAuto(DeviceFunctionType.Steering);

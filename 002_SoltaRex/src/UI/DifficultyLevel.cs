@@ -11,7 +11,7 @@ namespace SoltaRex.UI
         public byte level;
         public DifficultyLevel(byte lvl)
         {            
-            if (lvl != 255)
+            if (lvl != Config.TRAINER_CONTROL_DISABLED_DIFFICULTY)
             {
                 // Larger values are capped, so 150 becomes 100.
                 lvl = Math.Min(lvl, (byte)100);
@@ -23,7 +23,7 @@ namespace SoltaRex.UI
 
         public override string ToString()
         {
-            if (level != 255)
+            if (level != Config.TRAINER_CONTROL_DISABLED_DIFFICULTY)
             {
                 return level.ToString() + "%";            
             }

@@ -214,7 +214,7 @@ namespace SoltaRex.UI
         public float WindSpeed { set { 
                 if (Config.Imperial)
                 {
-                    float windSpeedMilesHour = 0.621371f * value;
+                    float windSpeedMilesHour = Utils.KM_TO_MILES * value;
                     _windSpeed.Caption = ((Int32)Math.Round(windSpeedMilesHour)).ToString();
                     _windSpeedUnits.Caption = "Mph"; 
                 }

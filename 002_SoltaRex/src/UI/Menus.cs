@@ -104,7 +104,7 @@ namespace SoltaRex.UI
                 float kgUserWeight = Config.Imperial ? w / 2.20462f : w;
 
                 // Skip value change if it is out of bounds
-                if (kgUserWeight < 40f || kgUserWeight > 150f) return;
+                if (kgUserWeight < Config.MIN_USER_WEIGHT || kgUserWeight > Config.MAX_USER_WEIGHT) return;
 
                 Config.UserWeight = (float)Math.Round(kgUserWeight);
 
@@ -430,7 +430,7 @@ namespace SoltaRex.UI
                 if (!float.TryParse(input, out ftp)) return;
 
                 // Values outside 50–500 W are ignored silently, with no message to the user.
-                if (ftp < 50f || ftp > 500f) return;
+                if (ftp < Config.MIN_USER_FTP || ftp > Config.MAX_USER_FTP) return;
 
                 Config.UserFTP = ftp;
                 ftpMenuItem.AltTitle = $"{ftp} W";
@@ -512,11 +512,11 @@ namespace SoltaRex.UI
             // Trainer Difficulty
             DifficultyLevel[] trainerDifficultyLevels = new DifficultyLevel[]{new DifficultyLevel(0), new DifficultyLevel(25),
                                                                               new DifficultyLevel(50), new DifficultyLevel(75),
-                                                                              new DifficultyLevel(100), new DifficultyLevel(255)}; // 0, 25, 50, 75, 100%, ERG
+                                                                              new DifficultyLevel(100), new DifficultyLevel(Config.TRAINER_CONTROL_DISABLED_DIFFICULTY)}; // 0, 25, 50, 75, 100%, ERG
             trainerDiffMenuItem = new NativeListItem<DifficultyLevel>(Utils.Format(Properties.Strings.TrainerDifficultyMenuItem), Utils.Format(Properties.Strings.TrainerDifficultyMenuDescription), trainerDifficultyLevels);
             trainerDiffMenuItem.Enabled = false;
             
-            if (Config.TrainerDifficulty == 255)
+            if (Config.TrainerDifficulty == Config.TRAINER_CONTROL_DISABLED_DIFFICULTY)
             {
                 // ERG Mode
                 trainerDiffMenuItem.SelectedIndex = trainerDifficultyLevels.Length - 1;

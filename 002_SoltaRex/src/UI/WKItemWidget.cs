@@ -52,7 +52,7 @@ namespace SoltaRex.UI
         {
             _timeDuration = timeDuration;
              // Medal sits at the top right, sized to match the 24 px medal sprite.
-             MEDAL_POSITION = new PointF(Size.Width - 24, 0);
+             MEDAL_POSITION = new PointF(Size.Width - MEDAL_SIZE.Width, 0);
             _textElement = new TextElement("", new PointF(2, 0) ,0.5f * Config.LanguageFontAdjust, Color.White, Config.TitleFont, GTA.UI.Alignment.Left);
 
 
