@@ -1,4 +1,4 @@
-// SoltaRexScript, activities: joined to the start. An activity starts when the rider starts to ride with
+// SoltaRexScript, activities: an activity starts when the rider starts to ride with
 // the mod active; "Save activity" ends it, writes its FIT file, sends the telemetry and opens the summary.
 // Screenshots are taken every ScreenshotIntervalKm, and the Strava link is checked at start.
 using GTA.UI;

@@ -1,4 +1,4 @@
-// SoltaRexScript, courses: joined to the start. The course library comes from the course server into
+// SoltaRexScript, courses: the course library comes from the course server into
 // a folder beside the settings, the course screen's choice is loaded and ridden from waypoint to
 // waypoint to its laps and finish, the destination key sets a random destination, and the autopilot
 // rides the bike to the GPS waypoint.

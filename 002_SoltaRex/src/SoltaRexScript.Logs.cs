@@ -1,4 +1,4 @@
-// SoltaRexScript, logs: joined to the start. The start keeps the host's logs, checks for a game crash,
+// SoltaRexScript, logs: the start keeps the host's logs, checks for a game crash,
 // lists the pending logs and reads the latest versions file; the About screen's button and a crash
 // start a send that the tick carries on, one log at a time.
 using System;

@@ -1,4 +1,4 @@
-// SoltaRexScript, menus: the menu and its screens joined to the start. The menu key opens it, the
+// SoltaRexScript, menus: the menu and its screens. The menu key opens it, the
 // mod's own menu and dialog keys (a Bluetooth controller's included) reach it as frontend controls,
 // and its handlers activate the mod, change the bike or the character and choose the devices.
 using GTA;

@@ -1,4 +1,4 @@
-// SoltaRexScript, workouts: joined to the start. The workout library fills the Workouts menu, the
+// SoltaRexScript, workouts: the workout library fills the Workouts menu, the
 // selected workout starts when the banner's countdown ends, runs on the sensor readings every tick and
 // gives the trainer its ERG target, and ending a running workout early goes through the confirmation
 // dialog.

@@ -1,6 +1,6 @@
 // SoltaRexScript: the mod's start. The script host instantiates it; it creates the mod's parts and
 // wires every hook that nothing else calls. This file holds the start, the keys and the riding; the
-// other SoltaRexScript.*.cs files join the menus, courses, workouts, activities, multiplayer and logs.
+// other SoltaRexScript.*.cs files hold the menus, courses, workouts, activities, multiplayer and logs.
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Tests of the activities joined to the start: a ride saved from the menu is written and summarised,
+// Tests of the activities: a ride saved from the menu is written and summarised,
 // accepted to the Strava account linked through the web stand-in, or discarded after confirmation; the
 // telemetry is sent per ride unless opted out, and a running workout is confirmed before the save.
 using System;

@@ -1,4 +1,4 @@
-// Tests of the workouts joined to the start: the library's plan in the Workouts menu, the picked
+// Tests of the workouts: the library's plan in the Workouts menu, the picked
 // workout run on the ride with the trainer's ERG target after the banner's countdown, and the
 // confirmation asked before a running workout is ended by picking another one.
 using System;

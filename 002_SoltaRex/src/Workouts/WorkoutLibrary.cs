@@ -27,8 +27,8 @@ namespace SoltaRex.Workouts
 
         /// <summary>
         /// Loads the library as the course library loads: the remote list replaces a cached one
-        /// with a lower ListVersion (keeping the plans only the cache lists) and then refreshes
-        /// every plan file; otherwise the cache is used and only missing files are downloaded.
+        /// with a lower ListVersion and then refreshes every plan file; otherwise the cache is used
+        /// and only missing files are downloaded.
         /// </summary>
         public static async Task Download()
         {
