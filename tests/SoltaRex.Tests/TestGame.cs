@@ -1,4 +1,4 @@
-// Test set-up: the tests run one at a time in the game folder (002_SoltaRex), as the mod does under the
+// Test set-up: the tests run one at a time in the game folder (SoltaRex), as the mod does under the
 // host, with one start class driven frame by frame as the host drives it, and sensors from a test file.
 using System;
 using System.IO;
@@ -32,9 +32,9 @@ namespace SoltaRex.Tests
         internal static void Init()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "002_SoltaRex")))
+            while (!Directory.Exists(Path.Combine(dir, "SoltaRex")))
                 dir = Path.GetDirectoryName(dir);
-            Environment.CurrentDirectory = Path.Combine(dir, "002_SoltaRex");
+            Environment.CurrentDirectory = Path.Combine(dir, "SoltaRex");
             File.WriteAllText(DeviceFile, "");
             BluetoothRadio.BleAdapter.DeviceFile = DeviceFile;
         }
